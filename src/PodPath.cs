@@ -93,7 +93,7 @@ public sealed class PodPath
             t += Dt;
 
             // The push is excluded, so a start at or below ground level cannot count as a landing.
-            bool landed = pos.y <= ground && t > Push;
+            bool landed = pos.y <= ground && t - Dt >= Push;
             if (landed) pos.y = ground;
             _pos.Add(pos);
             _chute.Add(open);

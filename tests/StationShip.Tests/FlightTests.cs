@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+namespace StationShip.Tests
+{
+    internal static class Near
+    {
+        public static void Is(Vector3 want, Vector3 got, float tol = 1e-3f) =>
+            Assert.True(Vector3.Distance(want, got) <= tol, $"expected {want.ToString("F4")}, got {got.ToString("F4")}");
+    }
+
+    public class ShipSimTests
+    {
+        private static readonly Vector3 Home = new Vector3(10f, 2f, -5f);
+
+        // Steps while `going` holds; gives the seconds, the largest acceleration and each arrival.
+        private static float Fly(ShipSim s, Func<bool> going, out float peak, List<ShipPhase> arrivals = null)
+        {
+            float t = 0f;
+            peak = 0f;
+            while (going())
+            {
+                s.Step(0.02f);
+                t += 0.02f;
+                peak = Mathf.Max(peak, s.Accel.magnitude);
+                if (s.Arrived) arrivals?.Add(s.ArrivedFrom);
+                Assert.True(t < 300f, $"still {s.Phase}");
+            }
+            return t;
+        }
+
+        private static float Until(ShipSim s, ShipPhase phase, List<ShipPhase> arrivals = null) => Fly(s, () => s.Phase != phase, out _, arrivals);
+
+        [Fact]
+        public void Launch_ClimbsToItsHeight_Holds_AndLandsBack()
+        {
+            var s = new ShipSim();
+            s.Reset(Home);
+            Assert.True(s.Launch(ShipSim.DefaultHeight));
+            Assert.False(s.Launch(ShipSim.DefaultHeight));
+            Assert.InRange(Until(s, ShipPhase.Hold), ShipSim.ClimbSeconds - 0.05f, ShipSim.ClimbSeconds + 0.05f);
+            Assert.True(s.Arrived);
+            Assert.Equal(ShipPhase.Climb, s.ArrivedFrom);
+            Assert.Equal(ShipSim.DefaultHeight, s.Height, 3);
+
+            s.Step(5f);
+            Assert.False(s.Arrived);
+            Near.Is(Home + Vector3.up * ShipSim.DefaultHeight, s.Pos);
+
+            Assert.True(s.Land());
+            Assert.Equal(ShipPhase.Descend, s.Phase);
+            Assert.InRange(Until(s, ShipPhase.Parked), ShipSim.ClimbSeconds - 0.05f, ShipSim.ClimbSeconds + 0.05f);
+            Near.Is(Home, s.Pos);
+            Assert.False(s.Land());
+        }
+
+        [Fact]
+        public void TallClimb_TakesLonger_ToStayUnderTheAccelerationLimit()
+        {
+            var s = new ShipSim();
+            s.Reset(Home);
+            s.Launch(2000f);
+            float up = Fly(s, () => s.Phase != ShipPhase.Hold, out float peak);
+            Assert.True(up > ShipSim.ClimbSeconds + 5f, $"took {up}");
+            Assert.True(peak <= ShipSim.AccelLimit, $"peak {peak}");
+        }
+
+        [Fact]
+        public void LandDuringClimb_BrakesFirst_ThenComesDown_UnlessStopped()
+        {
+            var s = new ShipSim();
+            s.Reset(Home);
+            s.Launch(100f);
+            s.Step(10f);
+            Assert.True(s.Land());
+            Assert.Equal(ShipPhase.Brake, s.Phase);
+            var arrivals = new List<ShipPhase>();
+            Fly(s, () => s.Phase == ShipPhase.Brake, out float peak, arrivals);
+            Assert.True(peak <= ShipSim.BrakeAccel * 1.02f, $"brake peak {peak}");
+            Assert.Equal(ShipPhase.Descend, s.Phase);         // the landing goes on by itself
+            Until(s, ShipPhase.Parked, arrivals);
+            Assert.Equal(new[] { ShipPhase.Descend }, arrivals);
+            Near.Is(Home, s.Pos);
+
+            s.Launch(100f);
+            s.Step(10f);
+            s.Land();
+            s.Step(0.5f);
+            Assert.True(s.Stop());                            // stopping in the brake drops the landing
+            Until(s, ShipPhase.Hold);
+            s.Step(20f);
+            Assert.Equal(ShipPhase.Hold, s.Phase);
+            Assert.False(s.Stop());
+        }
+
+        [Fact]
+        public void LandAwayFromThePad_CrossesOverIt_ThenComesDown()
+        {
+            var s = new ShipSim();
+            s.HoldAt(Home + new Vector3(50f, 80f, 0f), Home);
+            Assert.True(s.Land());
+            Assert.Equal(ShipPhase.Cross, s.Phase);
+            var arrivals = new List<ShipPhase>();
+            Until(s, ShipPhase.Descend, arrivals);
+            Near.Is(Home + Vector3.up * 80f, s.Pos);
+            Until(s, ShipPhase.Parked, arrivals);
+            Assert.Equal(new[] { ShipPhase.Descend }, arrivals);
+            Near.Is(Home, s.Pos);
+        }
+
+        [Fact]
+        public void Side_GoesOutAndComesBackByItself()
+        {
+            var s = new ShipSim();
+            Vector3 at = Home + Vector3.up * 50f;
+            s.HoldAt(at, Home);
+            Assert.True(s.Side(new Vector3(0f, 0f, 3f)));
+            Assert.False(s.Side(Vector3.right));
+            s.Step(ShipSim.SideSeconds);
+            Assert.Equal(ShipPhase.Side, s.Phase);            // out there it turns back by itself
+            Assert.False(s.Arrived);
+            Near.Is(at + Vector3.forward * ShipSim.SideReach, s.Pos);
+            Until(s, ShipPhase.Hold);
+            Assert.Equal(ShipPhase.Side, s.ArrivedFrom);
+            Near.Is(at, s.Pos);
+        }
+
+        [Fact]
+        public void Follower_PlayingTheRelayedSegment_IsWhereTheHostIs()
+        {
+            var host = new ShipSim();
+            var follower = new ShipSim();
+            host.Reset(Home);
+            host.Launch(100f);
+            host.Step(10f);
+            follower.Play(host.Phase, host.Seg, host.Clock, host.Home);
+            Near.Is(host.Pos, follower.Pos);
+            Near.Is(host.Vel, follower.Vel);
+
+            host.Stop();
+            host.Step(1f);
+            follower.Play(host.Phase, host.Seg, host.Clock, host.Home);
+            Assert.Equal(ShipPhase.Brake, follower.Phase);
+            Near.Is(host.Pos, follower.Pos);
+            Near.Is(host.Vel, follower.Vel);
+        }
+    }
+
+    public class ManualFlightTests
+    {
+        [Fact]
+        public void FullStickForward_FliesForwardAtTopSpeed_ReachedGradually()
+        {
+            Vector2 tilt = ManualFlight.Tilt(Quaternion.identity, Quaternion.Euler(ManualFlight.StickLimitDeg, 0f, 0f));
+            Vector3 want = ManualFlight.Want(Vector3.forward, tilt, Vector2.zero, 20f, 100f, 1);
+            Near.Is(new Vector3(0f, 0f, 20f), want);
+
+            Vector3 vel = Vector3.zero;
+            float yawV = 0f;
+            ManualFlight.Step(ref vel, ref yawV, want, 14f, 0, 0.02f);
+            Assert.Equal(ManualFlight.Accel[0] * 0.02f, vel.magnitude, 4);   // capped by the rate's push
+            Assert.Equal(ManualFlight.TurnAccel * 0.02f, yawV, 4);
+            for (int i = 0; i < 3000; i++) ManualFlight.Step(ref vel, ref yawV, want, 14f, 0, 0.02f);
+            Near.Is(want, vel, 0.01f);
+        }
+
+        [Fact]
+        public void StickAndThumb_HaveDeadZones_AndCapsOnDiagonalsClimbAndDescent()
+        {
+            float Tilt(float deg) => ManualFlight.Tilt(Quaternion.identity, Quaternion.Euler(deg, 0f, 0f)).y;
+            float Up(float thumb, float alt) => ManualFlight.Want(Vector3.forward, Vector2.zero, new Vector2(0f, thumb), 20f, alt, 1).y;
+            Assert.Equal(0f, Tilt(2f));
+            Assert.Equal(0.25f, Tilt(13.17f), 2);             // sin 13.17° / sin 24° = 0.56: 0.5 past the dead zone, squared
+            Assert.Equal(1f, Tilt(40f), 3);
+            Assert.Equal(0f, ManualFlight.WantYaw(new Vector2(ManualFlight.ThumbDead, 0f), 2));
+            Assert.Equal(20f, ManualFlight.Want(Vector3.forward, new Vector2(1f, 1f), Vector2.zero, 20f, 100f, 1).magnitude, 3);
+            Assert.Equal(12f, Up(1f, 100f), 3);
+            Assert.Equal(0f, Up(0.1f, 100f));
+            Assert.Equal(-8f, Up(-1f, 40f), 3);               // sqrt(2 * 4 * 0.8 * 10) at 40 m
+            Assert.Equal(0f, Up(-1f, 25f), 3);                // at the floor, no descent at all
+        }
+    }
+
+    public class ShipSpaceTests
+    {
+        private static Footprint Ship(float x, float z, float yaw = 0f, float low = 0f) =>
+            Footprint.At(new Vector3(x, low, z), yaw, ShipSpace.DefaultHalfX, ShipSpace.DefaultHalfZ, low, low + ShipSpace.DefaultHeight);
+
+        [Fact]
+        public void Decide_Stays_Moves_HasNoRoom_OrRefusesOneTooMany()
+        {
+            Footprint me = Ship(0f, 0f);
+            var clear = new List<Footprint> { Ship(100f, 0f) };
+            var beside = new List<Footprint> { Ship(20f, 0f) };
+            SpawnVerdict Decide(int here, int max) => ShipSpace.Decide(here, max, me, clear, null, out _);
+            Assert.Equal(SpawnVerdict.Stay, Decide(0, 2));
+            Assert.Equal(SpawnVerdict.Move, ShipSpace.Decide(0, 2, me, beside, null, out Vector3 at));
+            Near.Is(new Vector3(-10.5f, 0f, 0f), at);        // the nearest clear spot of the first ring
+            Assert.Equal(SpawnVerdict.NoRoom, ShipSpace.Decide(0, 2, me, beside, p => false, out at));
+            Near.Is(me.Centre, at);
+            Assert.Equal(SpawnVerdict.TooMany, Decide(2, 2));
+            Assert.Equal(SpawnVerdict.TooMany, Decide(1, 0));   // 0 counts as 1
+            Assert.Equal(SpawnVerdict.Stay, Decide(7, 12));     // 12 counts as 8
+            Assert.Equal(SpawnVerdict.TooMany, Decide(8, 12));
+        }
+
+        [Fact]
+        public void Overlap_KeepsTheGap_SidewaysAtAnAngleAndInHeight()
+        {
+            bool Hits(Footprint o) => ShipSpace.Overlap(Ship(0f, 0f), o, ShipSpace.Gap);
+            Assert.False(Hits(Ship(21f, 0f)));                // 9 + 9 + 3
+            Assert.True(Hits(Ship(20f, 0f)));
+            Assert.True(Hits(Ship(30f, 0f, 90f)));            // turned across: 9 + 24 + 3
+            Assert.False(Hits(Ship(36.5f, 0f, 90f)));
+            Assert.False(Hits(Ship(0f, 0f, 0f, 29.5f)));      // above: 26 + 3
+            Assert.True(Hits(Ship(0f, 0f, 0f, 28f)));
+        }
+
+        [Fact]
+        public void Jams_MoveOnlyTheYoungerStillShip_Level()
+        {
+            var all = new List<Footprint> { Ship(0f, 0f), Ship(10f, 0f), Ship(200f, 0f) };
+            bool[] Movers(bool[] still, float[] born) => ShipSpace.Movers(all, still, born);
+            Assert.Equal(new[] { true, true, false }, ShipSpace.Jammed(all));
+            Assert.Equal(new[] { false, false }, ShipSpace.Jammed(new List<Footprint> { Ship(0f, 0f), Ship(17.9f, 0f) }));
+            Assert.Equal(new[] { false, true, false }, Movers(new[] { true, true, true }, new[] { 1f, 2f, 1f }));
+            Assert.Equal(new[] { false, false, false }, Movers(new[] { true, false, true }, new[] { 1f, 2f, 1f }));
+            Assert.Equal(new[] { false, true, false }, Movers(new[] { true, true, true }, new[] { 5f, 5f, 5f }));
+
+            var pos = new Vector3(0f, 5f, 0f);
+            int steps = 0;
+            while (!ShipSpace.GlideStep(ref pos, new Vector3(21f, -3f, 0f), 0.5f)) steps++;
+            Assert.Equal(20, steps);                          // 21 m at 2 m/s: 10.5 s
+            Near.Is(new Vector3(21f, 5f, 0f), pos);           // never down into the ground
+        }
+    }
+}
