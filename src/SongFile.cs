@@ -49,6 +49,73 @@ internal static class SongFile
         }
     }
 
+    /// <summary>
+    /// Decodes the whole file to interleaved float samples: a source reader on its first audio
+    /// stream, asked for float PCM so that it puts the decoder in, then read to the end.
+    /// </summary>
+    public static unsafe Pcm Read(string path)
+    {
+        // This worker thread joins COM; "already joined" answers are fine.
+        CoInitializeEx(IntPtr.Zero, 0);
+        Ok(MFStartup(MfVersion, 0), "MFStartup");
+        IntPtr reader = IntPtr.Zero, want = IntPtr.Zero, got = IntPtr.Zero;
+        try
+        {
+            Ok(MFCreateSourceReaderFromURL(path, IntPtr.Zero, out reader), "MFCreateSourceReaderFromURL");
+            // IMFSourceReader: 4 SetStreamSelection, 6 GetCurrentMediaType, 7 SetCurrentMediaType,
+            // 9 ReadSample.
+            Ok(((delegate* unmanaged[Stdcall]<IntPtr, int, int, int>)Slot(reader, 4))(reader, FirstAudio, 1), "SetStreamSelection");
+            Ok(MFCreateMediaType(out want), "MFCreateMediaType");
+            Guid major = _major, audio = _audio, subtype = _subtype, fl = _float, channels = _channels, rate = _rate;
+            // IMFAttributes: 7 GetUINT32, 24 SetGUID.
+            var setGuid = (delegate* unmanaged[Stdcall]<IntPtr, Guid*, Guid*, int>)Slot(want, 24);
+            Ok(setGuid(want, &major, &audio), "SetGUID major type");
+            Ok(setGuid(want, &subtype, &fl), "SetGUID subtype");
+            Ok(((delegate* unmanaged[Stdcall]<IntPtr, int, int*, IntPtr, int>)Slot(reader, 7))(reader, FirstAudio, null, want), "SetCurrentMediaType");
+            Ok(((delegate* unmanaged[Stdcall]<IntPtr, int, IntPtr*, int>)Slot(reader, 6))(reader, FirstAudio, &got), "GetCurrentMediaType");
+            var getU32 = (delegate* unmanaged[Stdcall]<IntPtr, Guid*, int*, int>)Slot(got, 7);
+            int ch, hz;
+            Ok(getU32(got, &channels, &ch), "GetUINT32 channels");
+            Ok(getU32(got, &rate, &hz), "GetUINT32 sample rate");
+
+            var data = new System.Collections.Generic.List<float>();
+            var readSample = (delegate* unmanaged[Stdcall]<IntPtr, int, int, int*, int*, long*, IntPtr*, int>)Slot(reader, 9);
+            while (true)
+            {
+                int stream, flags;
+                long time;
+                IntPtr sample = IntPtr.Zero, buffer = IntPtr.Zero;
+                Ok(readSample(reader, FirstAudio, 0, &stream, &flags, &time, &sample), "ReadSample");
+                try
+                {
+                    // A read can end the stream with no sample, or hand out a sample and no end.
+                    if (sample != IntPtr.Zero)
+                    {
+                        // IMFSample 41 ConvertToContiguousBuffer; IMFMediaBuffer 3 Lock, 4 Unlock.
+                        Ok(((delegate* unmanaged[Stdcall]<IntPtr, IntPtr*, int>)Slot(sample, 41))(sample, &buffer), "ConvertToContiguousBuffer");
+                        byte* bytes;
+                        int max, len;
+                        Ok(((delegate* unmanaged[Stdcall]<IntPtr, byte**, int*, int*, int>)Slot(buffer, 3))(buffer, &bytes, &max, &len), "Lock");
+                        var chunk = new float[len / 4];
+                        Marshal.Copy((IntPtr)bytes, chunk, 0, chunk.Length);
+                        ((delegate* unmanaged[Stdcall]<IntPtr, int>)Slot(buffer, 4))(buffer);
+                        data.AddRange(chunk);
+                    }
+                }
+                finally { Release(buffer); Release(sample); }
+                if ((flags & EndOfStream) != 0) break;
+            }
+            return new Pcm { Data = data.ToArray(), Channels = ch, Rate = hz };
+        }
+        finally { Release(got); Release(want); Release(reader); }
+
+        // IUnknown 2 Release.
+        static void Release(IntPtr o)
+        {
+            if (o != IntPtr.Zero) ((delegate* unmanaged[Stdcall]<IntPtr, uint>)Slot(o, 2))(o);
+        }
+    }
+
     /// <summary>One waveform character per twentieth of a second.</summary>
     public static string Levels(Pcm s)
     {

@@ -131,7 +131,7 @@ namespace StationShip
             if (run != _run)
             {
                 ArkBus.Log($"ship {Uid}: the host says run {run}, phase {ph}");
-                if (_run == Run.Idle)
+                if (_run == Run.None)
                 {
                     var tower = ArkBus.Tower(s.Tower) ?? World.NearestTower(Hull.position);
                     if (tower == null)
@@ -149,7 +149,7 @@ namespace StationShip
                     // launch from the airlock reads the pad rate at the hull.
                     _rate = s.Rate;
                 }
-                else if (run == Run.Idle)
+                else if (run == Run.None)
                 {
                     // The host went back to the ship without launching: what this
                     // machine started (a landing, a crane run) is never reported
@@ -162,7 +162,7 @@ namespace StationShip
                     _climb = TowerPath.Climb(s.LastPos, s.Height);
                 }
                 // Load and Idle leave _lastPos untouched.
-                if (run != Run.Idle && run != Run.Load)
+                if (run != Run.None && run != Run.Load)
                 {
                     _lastPos = s.LastPos;
                 }
@@ -213,7 +213,7 @@ namespace StationShip
             }
             // The legs lock while a run plays (the host does the same) so two
             // machines never write the same joints.
-            if (_run == Run.Idle && Mathf.Abs(_legU - s.LegU) > 0.001f)
+            if (_run == Run.None && Mathf.Abs(_legU - s.LegU) > 0.001f)
             {
                 _legU = s.LegU;
                 TowerRig.FoldLegs(_legs, _legRest, _legU);
@@ -260,7 +260,7 @@ namespace StationShip
             var s = _fm.S;
             if (s == null) { return; }
             // During a tower run the replay owns the hull, and the pose logic below is skipped.
-            if (_run != Run.Idle)
+            if (_run != Run.None)
             {
                 FollowRun(dt);
                 return;
@@ -483,7 +483,7 @@ namespace StationShip
         /// Nothing here can burn it at the root: a run, a fly, a move or a flight.
         public bool Still
         {
-            get { return Parked && _pending == Go.None && _run == Run.Idle && !_flying && !Sim.Moving; }
+            get { return Parked && _pending == Go.None && _run == Run.None && !_flying && !Sim.Moving; }
         }
 
         public Footprint Print
@@ -841,7 +841,7 @@ namespace StationShip
 
         // ------------------------------------------------------------ towers
 
-        public bool InRun { get { return _run != Run.Idle; } }
+        public bool InRun { get { return _run != Run.None; } }
 
         /// Finds the four legs and the seats, and lines every seat up on its own
         /// butt target.

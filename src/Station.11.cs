@@ -608,7 +608,7 @@ internal sealed partial class Station : INetThing
         // This keeps BeltCheck from strapping them back in until belts are switched on again.
         _beltFree = true;   // the player chose to leave: stop strapping them back in
         Unstrap();
-        if (_pod != null && _podPhase == PodPhase.Seated) PodUnstrap();
+        if (_pod != null && _podPhase == PodPhase.Docked) PodUnstrap();
         World.Notify("Seatbelt released");
     }
 

@@ -173,17 +173,6 @@ namespace StationShip
             s.Play();
         }
 
-        private sealed class AirParts
-        {
-            public Transform OuterPivot, InnerPivot, Cover;
-            public Vector3 OuterHome, InnerHome;
-            public Quaternion CoverHome;
-            public GameObject AlarmRoom, AlarmTunnel, BeepRoom, BeepTunnel, Rush;
-            public GameObject DoorIn, DoorOut, ThunkIn, ThunkOut, Burst, Swirl;
-            public GameObject[] Beacons;
-            public Canvas Tunnel, Room, Big;
-        }
-
         private sealed class Pad
         {
             public int N;

@@ -180,7 +180,7 @@ internal sealed partial class Station
     {
         if (e.Name == "Btn_OPEN/CLOSE" && !_doorFree.activeSelf)
         {
-            var small = _run != RunPhase.Idle ? "TOWER LAUNCH RUNNING" : (_pending == Go.Launch ? "LAUNCH COUNTDOWN" : (_pending == Go.Land ? "SHIP IS LANDING" : (!Parked ? "WHILE FLYING" : "DOORS ARE BUSY")));
+            var small = _run != Run.None ? "TOWER LAUNCH RUNNING" : (_pending == Go.Launch ? "LAUNCH COUNTDOWN" : (_pending == Go.Land ? "SHIP IS LANDING" : (!Parked ? "WHILE FLYING" : "DOORS ARE BUSY")));
             RefuseHere(e, Door("Open") ? "CAN'T CLOSE" : "CAN'T OPEN", small);
             return false;
         }

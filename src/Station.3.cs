@@ -75,7 +75,7 @@ internal sealed partial class Station
     }
 
     private static string Sg(float v) { var a = Mathf.Round(Mathf.Abs(v) * 100f) / 100f; return ((v < 0f) && (a > 0f) ? "-" : "+") + a.ToString("0.00"); }
-    private string StateWord() { if (_run != RunPhase.Idle) { return "TOWER"; } if (_flying) { return "MANUAL"; } if (_pending == Go.Land) { return "CLOSING"; } if (_pending == Go.Launch) { return "COUNTDOWN"; } if (Parked) { return "LAUNCH FIRST"; } return Sim.Phase == ShipPhase.Hold ? "HOLDING" : (Sim.Phase == ShipPhase.Climb ? "CLIMBING" : "AUTO LAND"); }
+    private string StateWord() { if (_run != Run.None) { return "TOWER"; } if (_flying) { return "MANUAL"; } if (_pending == Go.Land) { return "CLOSING"; } if (_pending == Go.Launch) { return "COUNTDOWN"; } if (Parked) { return "LAUNCH FIRST"; } return Sim.Phase == ShipPhase.Hold ? "HOLDING" : (Sim.Phase == ShipPhase.Climb ? "CLIMBING" : "AUTO LAND"); }
 
     private void FlyWatch()
     {
@@ -188,7 +188,7 @@ internal sealed partial class Station
         _pcRoot = null;
     }
 
-    private bool PcWantsMovie => _pcVidR != null && PcScreen.Mode == PcScreen.Source.Status && (StationMod.PrefPcMonitor?.Value ?? 0) == 1;
+    private bool PcWantsMovie => _pcVidR != null && PcScreen.Mode == PcScreen.Kind.Off && (StationMod.PrefPcMonitor?.Value ?? 0) == 1;
 
     private float PcMovieDist(Transform head)
     {
@@ -212,7 +212,7 @@ internal sealed partial class Station
             return;
         }
 
-        var busy = _flying || Sim.Moving || _run != RunPhase.Idle;
+        var busy = _flying || Sim.Moving || _run != Run.None;
         _pcFanSpin = Mathf.MoveTowards(_pcFanSpin, busy ? 1400f : 700f, 400f * Time.deltaTime);
         foreach (var f in _pcFans) { if (f != null) { f.localRotation *= Quaternion.Euler(0f, 0f, _pcFanSpin * Time.deltaTime); } }
 
@@ -223,10 +223,10 @@ internal sealed partial class Station
         }
 
         var why = "";
-        var live = PcScreen.Mode != PcScreen.Source.Status ? PcScreen.Frame() : null;
+        var live = PcScreen.Mode != PcScreen.Kind.Off ? PcScreen.Frame() : null;
         var haveLive = live != null;
         var movieOn = !haveLive && PcWantsMovie && _pcMovieOn;
-        if (PcScreen.Mode != PcScreen.Source.Status && !haveLive && PcScreen.Problem.Length > 0) { why = "PC SCREEN UNAVAILABLE"; }
+        if (PcScreen.Mode != PcScreen.Kind.Off && !haveLive && PcScreen.Problem.Length > 0) { why = "PC SCREEN UNAVAILABLE"; }
         else if (!haveLive && PcWantsMovie && !_pcMovieOn) { why = "NO MOVIE - BONEMENU > MOVIES"; }
 
         if (haveLive && _pcLiveMat.mainTexture != live) { _pcLiveMat.SetTexture("_BaseMap", live); _pcLiveMat.SetTexture("_MainTex", live); _pcLiveMat.SetColor("_BaseColor", Color.white); }
@@ -247,10 +247,10 @@ internal sealed partial class Station
         _pcStatus.Show();
         if (_pcMon.Quad.activeSelf)
         {
-            PcPanels.DrawDesktop(_pcMon.Page, d.ToString("HH:mm"), st, _lastAlt, _flying ? _flyVel.magnitude : Sim.Vel.magnitude, why, PcScreen.Mode != PcScreen.Source.Status ? "PC " + PcScreen.Word : ((StationMod.PrefPcMonitor?.Value ?? 0) == 1 ? "MOVIE" : "STATUS"), t);
+            PcPanels.DrawDesktop(_pcMon.Page, d.ToString("HH:mm"), st, _lastAlt, _flying ? _flyVel.magnitude : Sim.Vel.magnitude, why, PcScreen.Mode != PcScreen.Kind.Off ? "PC " + PcScreen.Word : ((StationMod.PrefPcMonitor?.Value ?? 0) == 1 ? "MOVIE" : "STATUS"), t);
             _pcMon.Show();
         }
     }
 
-    private string StateWordShort() => _run != RunPhase.Idle ? "TOWER" : (_flying ? "MANUAL" : (Parked ? "PARKED" : (Sim.Phase == ShipPhase.Hold ? "HOLDING" : (Sim.Phase == ShipPhase.Climb ? "CLIMBING" : "LANDING"))));
+    private string StateWordShort() => _run != Run.None ? "TOWER" : (_flying ? "MANUAL" : (Parked ? "PARKED" : (Sim.Phase == ShipPhase.Hold ? "HOLDING" : (Sim.Phase == ShipPhase.Climb ? "CLIMBING" : "LANDING"))));
 }

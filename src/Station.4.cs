@@ -76,7 +76,7 @@ internal sealed partial class Station : INetThing
     private string PadWhyNot(bool stop)
     {
         // The first matching reason wins, so a tower run hides every later reason.
-        if (_run != RunState.Idle) return "TOWER LAUNCH";
+        if (_run != Run.None) return "TOWER LAUNCH";
         if (_pending == Go.Launch) return "LAUNCH COUNTDOWN";
         // The stop key reports LANDED while parked; the other keys ask for a launch first.
         if (Parked) return stop ? "LANDED" : "LAUNCH FIRST";
@@ -476,7 +476,7 @@ internal sealed partial class Station : INetThing
         {
             if (_podPhase != PodPhase.Docked) { Say("ESCAPE POD: NOT DOCKED"); return; }
             // A tower refusal also sets _podRefusedUntil 3 s ahead and shares it.
-            if (_run != RunState.Idle) { Say("ESCAPE POD: NOT AVAILABLE ON THE TOWER"); _podRefusedUntil = Time.time + 3f; PodShare(true); return; }
+            if (_run != Run.None) { Say("ESCAPE POD: NOT AVAILABLE ON THE TOWER"); _podRefusedUntil = Time.time + 3f; PodShare(true); return; }
             if (_airPhase == AirPhase.Vent || _airPhase == AirPhase.Count) { Say("ESCAPE POD: AIRLOCK CYCLING - WAIT"); return; }
             // The hatch is closed before sealing starts.
             _podHatchOpen = false;
@@ -492,7 +492,7 @@ internal sealed partial class Station : INetThing
         {
             if (_podPhase == PodPhase.Return) { Say("ESCAPE POD: ALREADY RETURNING"); return; }
             if (_podPhase != PodPhase.Away && _podPhase != PodPhase.Landed) { Say("ESCAPE POD: ALREADY DOCKED"); return; }
-            if (_run != RunState.Idle) { Say("ESCAPE POD: RETURN AFTER THE TOWER RUN"); return; }
+            if (_run != Run.None) { Say("ESCAPE POD: RETURN AFTER THE TOWER RUN"); return; }
             if (_air != null && (_airPhase == AirPhase.Vent || _airPhase == AirPhase.Count)) { Say("ESCAPE POD: AIRLOCK CYCLING - WAIT"); return; }
             Vector3 pos = _pod.Body.position;
             Vector3 dock = _pod.Dock.position;

@@ -122,7 +122,7 @@ internal sealed partial class Station : INetThing {
 		Vector3 dock = _pod.Dock.position;
 		Quaternion dockRot = _pod.Dock.rotation;
 		// While the ship moves, lead the dock pose by one step of the hull's motion.
-		if (Moving || _run != RunAll.Idle) {
+		if (Moving || _run != Run.None) {
 			dock += Hull.GetPointVelocity(dock) * dt;
 			Vector3 turn = Hull.angularVelocity * (Mathf.Rad2Deg * dt);
 			if (turn.sqrMagnitude > 1e-6f) dockRot = Quaternion.Euler(turn) * dockRot;
@@ -205,7 +205,7 @@ internal sealed partial class Station : INetThing {
 	// Covers stay free while a hand rests on them. Returns whether the parts are held.
 	private bool PodHoldStep(bool flying) {
 		bool any = flying || _podPhase == PodPhase.Redock || (_podPhase == PodPhase.Landed && PodT < 2f)
-			|| (_podPhase == PodPhase.Docked && (_frozen || _jammed || _run != RunAll.Idle || Moving || _podFromReturn));
+			|| (_podPhase == PodPhase.Docked && (_frozen || _jammed || _run != Run.None || Moving || _podFromReturn));
 		// Note the name: spring true means the parts are held kinematic, not free on their
 		// springs. The single | evaluates both sides.
 		bool spring = Fingertip.Known | any;

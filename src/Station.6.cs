@@ -86,7 +86,7 @@ internal sealed partial class Station : INetThing
             if (!SitSeatName(s.transform.parent.name)) return;
             if (!s.gameObject.activeInHierarchy || s.rigManager != null) return;
             if (SeatTakenByOther(s)) return;
-            if (pod && _podPhase != PodPhase.Onboard && _podPhase != PodPhase.Landed) return;
+            if (pod && _podPhase != PodPhase.Docked && _podPhase != PodPhase.Landed) return;
             var to = s.transform.parent.position - head.position;
             float d = to.magnitude; if (d > 2f /*m*/) return;
             float ang = Vector3.Angle(head.forward, to); if (ang > 28f) return;
@@ -177,7 +177,7 @@ internal sealed partial class Station : INetThing
                 UnityEngine.Object.Destroy(_sitHintGo.transform.GetChild(i).gameObject);
             // Sized to the 160×56 canvas.
             _sitHintGo.transform.localScale = new Vector3(0.27f, 0.095f, 1f);
-            _sitHint = new Canvas(_sitHintGo.transform, 160, 56, hideChildren: true);
+            _sitHint = new Canvas(_sitHintGo.transform, 160, 56, blank: true);
             // The key always ends in a number, so it never equals "" and the first call always
             // draws.
             _sitDrawn = "";

@@ -169,12 +169,12 @@ internal sealed partial class Station : INetThing
         _pilotRig = World.Deep(root, "PilotRig");
         _coneRig = World.Deep(root, "ConeRig");
         _charge = World.Deep(root, "ChargeFx");
-        _data = new Canvas(World.Deep(root, "ModOverlay_Data"), 215, 121, dark: true);
-        _logScreen = new Canvas(World.Deep(root, "ModOverlay_Log"), 215, 121, dark: true);
-        _wall = new Canvas(World.Deep(root, "ModOverlay_Wall"), 230, 200, dark: true);
-        _wallTop = new Canvas(World.Deep(root, "ModOverlay_WallTop"), 160, 300, dark: true);
-        _wallOrbit = new Canvas(World.Deep(root, "ModOverlay_WallBar"), 160, 140, dark: true);
-        _wallRight = new Canvas(World.Deep(root, "ModOverlay_WallRight"), 160, 440, dark: true);
+        _data = new Canvas(World.Deep(root, "ModOverlay_Data"), 215, 121, blank: true);
+        _logScreen = new Canvas(World.Deep(root, "ModOverlay_Log"), 215, 121, blank: true);
+        _wall = new Canvas(World.Deep(root, "ModOverlay_Wall"), 230, 200, blank: true);
+        _wallTop = new Canvas(World.Deep(root, "ModOverlay_WallTop"), 160, 300, blank: true);
+        _wallOrbit = new Canvas(World.Deep(root, "ModOverlay_WallBar"), 160, 140, blank: true);
+        _wallRight = new Canvas(World.Deep(root, "ModOverlay_WallRight"), 160, 440, blank: true);
         _wallTx = World.Deep(root, "WallTx").gameObject;
         _scan = World.Deep(root, "WallScan");
         _wallFire = World.Deep(root, "WallFire").gameObject;
@@ -269,44 +269,26 @@ internal sealed partial class Station : INetThing
         // Idempotent: only the first call tears down; every later call returns here.
         if (Disposed) return;
         Disposed = true;
-        // Captured so every teardown warning and the closing line name this ship.
-        uint was = Uid;
+        // Each step is fenced and names this ship: a throw in one must not stop the steps after it.
+        var td = new Teardown { was = Uid, Owner = this };
         // A ship that is gone leaves the bus: forget removes it for good instead of just freeing it.
         ArkBus.Remove(this, forget);
-        Contain("music", () => { Music(false); StopLoose(); });
-        Contain("seatbelt", Unstrap);
-        Contain("props", () => World.StopBouncing(_loose));
-        Contain("button pad", PadDispose);
-        Contain("gaming PC", PcDispose);
-        Contain("tower", () => { _tower?.Stop(); _tx?.Stop(); _lockLoop?.Stop();
-            _loopHigh?.Stop(); _loopLow?.Stop(); _loopGate?.Stop(); });
-        Contain("lights", DimReset);
-        Contain("screens", () => {
-            SayPrinter.Stop(); _printSay.Clear(); _said = "";
-            _strip0.Blank(); _strip1.Blank(); if (_rocketOut) World.GroundRays(_saved);
-            if (_overrideOn) _a.SetLayerWeight(_doorLayer, 0f);
-            RestoreLabels("station stripped", _stand);
-            RestoreLabels("ship stripped", _all);
-            if (_dataOff) _data.Blank(); if (_wallOff) _wall.Blank(); });
-        Contain("airlock", AirDispose);
-        Contain("pod", PodDispose);
-        Contain("keypads", KeyDispose);
-        Contain("movies", MovieDispose);
-        Contain("sit", SitDispose);
-        Contain("speaker", () => { Muted = false; Loud = 1f; Off = new UnityEngine.Vector3(80f, 0f, 0f);
-            Free = 0f; Hard = false; Bed = NoBed; Filter = NoFilter; MusicGain = 1f; VoiceGain = 1f; _cfgDst = "";
-            SetMuted(_muted); });
-        // The field is cleared before the call, so the reset action runs at most once even if it
-        // leads back into teardown.
-        Contain("reset", () => { Reset? r = _reset; _reset = null; r?.Invoke(); });
-        ArkBus.Line($"ship {was} ended: sequences stopped, riders released, nothing carried over");
-
-        // One teardown step, fenced: a throw here must not stop the steps after it.
-        void Contain(string what, Action step)
-        {
-            try { step(); }
-            catch (Exception e) { MelonLogger.Warning($"[StationShip] ship {was}: {what} teardown: {World.Oops(e)}"); }
-        }
+        td.Guard("music", td.StopBig);
+        td.Guard("seatbelt", Unstrap);
+        td.Guard("props", td.EndRide);
+        td.Guard("button pad", PadDispose);
+        td.Guard("gaming PC", PcDispose);
+        td.Guard("tower", td.ReleaseTower);
+        td.Guard("lights", DimReset);
+        td.Guard("screens", td.DisposeScreens);
+        td.Guard("airlock", AirDispose);
+        td.Guard("pod", PodDispose);
+        td.Guard("keypads", KeyDispose);
+        td.Guard("movies", MovieDispose);
+        td.Guard("sit", SitDispose);
+        td.Guard("speaker", td.DestroyPa);
+        td.Guard("despawn", td.FreshOnDespawn);
+        ArkBus.Line($"ship {td.was} ended: sequences stopped, riders released, nothing carried over");
     }
 
     /// <summary>
@@ -457,7 +439,7 @@ internal sealed partial class Station : INetThing
             return;
         }
 
-        if (_run != Run.Still) { Say("TOWER LAUNCH RUNNING"); return; }
+        if (_run != Run.None) { Say("TOWER LAUNCH RUNNING"); return; }
         if (_pending != Go.None) { Say(_pending == Go.Launch ? "COUNTDOWN RUNNING" : "LANDING"); return; }
         if (!Parked) { Say(Sim.Phase == ShipPhase.Hold ? "ALREADY UP" : "ALREADY FLYING"); return; }
 
@@ -497,7 +479,7 @@ internal sealed partial class Station : INetThing
     public void PressLand()
     {
         // A tower launch in progress is not this button's to cancel.
-        if (_run != Run.Still) { Say("LAUNCH IN PROGRESS"); return; }
+        if (_run != Run.None) { Say("LAUNCH IN PROGRESS"); return; }
 
         _noTakeOver = Time.time + 2f;
 

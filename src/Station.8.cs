@@ -81,6 +81,59 @@ internal sealed partial class Station
         }
     }
 
+    // "Hold me in place in flight": each step of a manual flight, after the hull is aimed, every
+    // part of you and of what you hold gets the change in the ship's speed at its place. Standing,
+    // you also turn with the ship, and the part of the turn that the speeds don't carry is made up
+    // by small shifts of the rig.
+    void CarryStep()
+    {
+        RigManager rig = Player.RigManager;
+        bool seated;
+        if (!_flying || !CarryMe(rig, out seated)) { CarryEnd(); _carry.Forget(); return ; }
+        try
+        {
+            Vector3 p0 = Hull.position;
+            Quaternion r0 = Hull.rotation;
+            float dt = Time.fixedDeltaTime;
+            if (!_carry.Step(p0, r0, _shipSet ? _shipP : p0, _shipSet ? _shipR : r0, dt)) { _cWhyNot = "the ship is still, or jumped"; CarryEnd(); return ; }
+            if (!_cOn) { CarryBegin(rig, p0, r0, seated); }
+            else if (Time.time >= _cNextList || rig.Pointer != _cRigPtr) { CarryList(rig); }
+            _cSeated = seated;
+            void Carry(Rigidbody b, float drag)
+            {
+                if (b == null || b.isKinematic) { return ; }
+                b.velocity += _carry.SpeedChange(b.worldCenterOfMass, b.velocity, drag);
+                if (!_cSeated) { b.angularVelocity += _carry.TurnChange; }   // a seat turns you itself
+            }
+            for (int i = 0; i < _cBodies.Length; i++) { Carry(_cBodies[i], _cDrag[i]); }
+            foreach (Rigidbody b in _cHeld) { Carry(b, b != null ? b.drag : 0f); }
+            if (!_cSeated)
+            {
+                _cTurned += Mathf.Abs(_carry.YawDeg);
+                _cPend += _carry.Slip(rig.physicsRig.rbFeet.position);
+                if (_cPend.sqrMagnitude > CarrySlipStep * CarrySlipStep)
+                {
+                    SimpleTransform st = SimpleTransform.Create(_cPend, Quaternion.identity);
+                    rig.physicsRig.Teleport(st, false);
+                    foreach (Rig r in rig.remapRigs)
+                    {
+                        if (r != null) { r.Teleport(st, false); }
+                    }
+                    _cShifts++;
+                    _cShifted += _cPend.magnitude;
+                    _cPend = Vector3.zero;
+                }
+            }
+            CarryMeasure(rig, p0, r0, dt);
+        }
+        catch (Exception e)
+        {
+            // After the third error CarryMe says no, and the next step ends the carry.
+            MelonLogger.Warning($"[StationShip] CARRY: {e}");
+            if (++_cErrors >= 3) { _cSaidError = true; }
+        }
+    }
+
     public void PhysicsStep()
     {
         // Cleared at the start of every step, before anything moves.
@@ -111,7 +164,7 @@ internal sealed partial class Station
         // Runs before the role checks, so followers and runs get it too.
         SafetyNet();
         if (!Boss) { Follow(Time.fixedDeltaTime); return ; }
-        if (_run != RunRole.None) { RunStep(Time.fixedDeltaTime); return ; }
+        if (_run != Run.None) { RunStep(Time.fixedDeltaTime); return ; }
 
         TakeOver();
 
@@ -253,7 +306,7 @@ internal sealed partial class Station
 
         // Parked gives 0, or 1 with a launch pending. Climb and runs give 1. Hold gives 2, or 3
         // with a landing pending. Any other phase gives 3.
-        int want = _run != RunRole.None ? 1 : (Sim.Phase == ShipPhase.Parked ? (_pending == Go.Launch ? 1 : 0) : (Sim.Phase == ShipPhase.Climb ? 1 : (Sim.Phase == ShipPhase.Hold ? (_pending == Go.Land ? 3 : 2) : 3)));   // which buttons may be pushed
+        int want = _run != Run.None ? 1 : (Sim.Phase == ShipPhase.Parked ? (_pending == Go.Launch ? 1 : 0) : (Sim.Phase == ShipPhase.Climb ? 1 : (Sim.Phase == ShipPhase.Hold ? (_pending == Go.Land ? 3 : 2) : 3)));   // which buttons may be pushed
         // Written only when it changes.
         if (_a.GetInteger("ShipState") != want) { _a.SetInteger("ShipState", want); }
 
@@ -353,7 +406,7 @@ internal sealed partial class Station
             ValueTuple.Create("MUSIC", $"{Panels.Fit(MusicWord.ToUpperInvariant(), 8)} {pct}%", _launchOn ? Green : White),
         };
         Panels.DrawData(_data.Page, rows, pct, _dbg1, _dbg2);
-        Tower momt = World.NearestTower(Hull.position);
+        LaunchTower momt = World.NearestTower(Hull.position);
         momt?.Music(MusicWord, pct);
         _data.Show();
 
@@ -505,7 +558,7 @@ internal sealed partial class Station
         p.HullOpen = !Door("Closed");
         p.Engines = (_flames.activeSelf || Sim.Moving);
         p.LegsOut = _legU < 0.5f;
-        if (_run != RunRole.None)
+        if (_run != Run.None)
         {
             p.Flight = RunWord();
             p.Speed = _runSpeed;

@@ -255,7 +255,7 @@ namespace StationShip
         private int _txPos;
         private ushort _shareSeq, _poseSeq, _sentTower;
         private float _nextShare, _nextPose, _nextPilot, _silentUntil;
-        private bool _fAway, _wasPilot, _snapDone;
+        private bool _fAway, _wasPilot;
         private int _farBits;
         private bool _farFly, _jammed, _gliding, _noRoomSaid;
         private Vector3 _glideTo;
@@ -412,7 +412,7 @@ namespace StationShip
                     NotifyAll("Airlock: close the inner door first");
                     return;
                 }
-                else if (_run != Station.Run.Idle) Say("AIRLOCK: NOT DURING A TOWER LAUNCH");
+                else if (_run != Station.Run.None) Say("AIRLOCK: NOT DURING A TOWER LAUNCH");
                 else if (PodOnDoor)
                 { Say("AIRLOCK: ESCAPE POD DOCKED - NO EJECT"); NotifyAll("Airlock: the escape pod is docked on the outer door"); }
                 else if (_airPhase == Station.AirPhase.Idle) AirGo(Station.AirPhase.Count, "AIRLOCK: EJECT IN 3");

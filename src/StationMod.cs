@@ -21,6 +21,8 @@ using LabFusion.Player;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 
+[assembly: MelonInfo(typeof(StationShip.StationMod), "StationShip", StationShip.StationMod.Version, "StationShip")]
+
 namespace StationShip
 {
     public class StationMod : MelonMod
@@ -565,12 +567,12 @@ namespace StationShip
                     if (!v) World.Each(s => s.Fish?.SetLeds(new Color(0.1f, 0.75f, 1f) * 1.2f)); });
             Page cabinPage = page.CreatePage("Cabin lights", new Color(1f, 0.9f, 0.6f));
             _cabinItem = cabinPage.CreateFloat("Brightness (%)", Color.white, PrefCabinLight.Value, 10f, 10f, 100f,
-                v => { if (!_menuQuiet) World.Each(s => s.DimSet(v / 100f, false)); });
-            cabinPage.CreateFunction("100%", Color.white, () => World.Each(s => s.DimSet(1f, false)));
-            cabinPage.CreateFunction("60%", Color.white, () => World.Each(s => s.DimSet(0.6f, false)));
-            cabinPage.CreateFunction("30%", Color.white, () => World.Each(s => s.DimSet(0.3f, false)));
+                v => { if (!_menuQuiet) World.Each(s => s.DimSet(v / 100f, false, share: true)); });
+            cabinPage.CreateFunction("100%", Color.white, () => World.Each(s => s.DimSet(1f, false, share: true)));
+            cabinPage.CreateFunction("60%", Color.white, () => World.Each(s => s.DimSet(0.6f, false, share: true)));
+            cabinPage.CreateFunction("30%", Color.white, () => World.Each(s => s.DimSet(0.3f, false, share: true)));
             // Night is a fixed 25 percent with the night flag.
-            cabinPage.CreateFunction("NIGHT", Color.cyan, () => World.Each(s => s.DimSet(0.25f, true)));
+            cabinPage.CreateFunction("NIGHT", Color.cyan, () => World.Each(s => s.DimSet(0.25f, true, share: true)));
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace StationShip
                     l1c = Amber; er1 = "POD DOCKING"; er1c = Amber;
                     break;
                 default:
-                    if (_run != RunState.InSpace) { l1 = "NOT AVAILABLE"; l2 = Time.time < _podRefusedUntil ? "ON THE TOWER" : "TOWER LAUNCH"; l1c = Amber; }
+                    if (_run != Run.None) { l1 = "NOT AVAILABLE"; l2 = Time.time < _podRefusedUntil ? "ON THE TOWER" : "TOWER LAUNCH"; l1c = Amber; }
                     else { l1 = "DOCKED"; l2 = _podHatchOpen ? "HATCH OPEN" : "HATCH SHUT"; l1c = Green; }
                     er1 = "POD DOCKED"; er1c = Green;
                     break;
@@ -237,7 +237,7 @@ namespace StationShip
         {
             // Props are held only while frozen, outside space or moving. Once the ship sits still
             // in space, everything held is let go.
-            if (!_frozen && _run == RunState.InSpace && !Moving)
+            if (!_frozen && _run == Run.None && !Moving)
             {
                 if (_loads.Count > 0) RideEnd();
                 return;

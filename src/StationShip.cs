@@ -702,6 +702,12 @@ namespace StationShip
             foreach (var f in _spkFilters) if (f != null) f.enabled = on;
         }
 
+        // A speaker's filters: the behaviours on the source's own object other than the source.
+        void FiltersOf(AudioSource a)
+        {
+            foreach (var b in a.GetComponents<Behaviour>()) if (b.TryCast<AudioSource>() == null) _spkFilters.Add(b);
+        }
+
         int ChoiceId => Current == null ? 0 : Current.Id;
 
         // The light mode (plus a flag when launch music is off), the light colour and the light clock.
