@@ -1,5 +1,7 @@
 using System;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("StationShip.Tests")]
+
 namespace StationShip
 {
     /// <summary>The small timing and ordering rules that lobby sync shares between its parts.</summary>
