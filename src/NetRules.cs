@@ -1,6 +1,7 @@
 using System;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("StationShip.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("StationShip.Host")]
 
 namespace StationShip
 {

@@ -1,0 +1,201 @@
+// Stands in for the mod loader and the game: the command loop. A person types on standard input
+// what they would do in the game (open BoneMenu, press a button with a finger, spawn something,
+// let time run) and reads what the mod prints.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using BoneLib.BoneMenu;
+using Il2CppUltEvents;
+using StationShip;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace StationShipHost
+{
+    public static class Program
+    {
+        // Where things stand by default: the tower's pad is the origin, the player a little aside.
+        public static readonly Vector3 PlayerAt = new Vector3(16f, 0f, 0f);
+        static readonly Vector3 TowerAt = new Vector3(0f, 0f, -TowerPath.Pad.z);
+
+        const string Help =
+            "commands: menu [PATH] | press PATH | set PATH VALUE | touch [ship|tower] PART | spawn NAME [x y z] |\n" +
+            "          frames N | ship | help | quit      (PATH: labels split by /, e.g. Station Ship/LAUNCH DIRECT)";
+
+        public static void Main(string[] args)
+        {
+            Host.Load();
+            Host.LoadLevel("Blank Hangar", PlayerAt);
+            Host.Frames(2);
+            Console.WriteLine(Help);
+            bool echo = Console.IsInputRedirected;
+            while (true)
+            {
+                if (!echo) Console.Write("> ");
+                string line = Console.ReadLine();
+                if (line == null) break;
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                if (echo) Console.WriteLine("> " + line);
+                if (line == "quit") break;
+                try
+                {
+                    string answer = Run(line);
+                    if (answer.Length > 0) Console.WriteLine(answer);
+                }
+                catch (Exception e) { Console.WriteLine("! " + e.Message); }
+            }
+            Host.Quit();
+        }
+
+        // One command; its answer (empty for none).
+        public static string Run(string line)
+        {
+            int sp = line.IndexOf(' ');
+            string cmd = sp < 0 ? line : line.Substring(0, sp), rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            switch (cmd)
+            {
+                case "menu":
+                    {
+                        if (rest.Length == 0) return Menu(Page.Root);
+                        Element e = Element(rest);
+                        return e is PageLinkElement l ? Menu(l.LinkedPage) : e.ElementName + (Value(e) != null ? ": " + Value(e) : "");
+                    }
+                case "press": Element(rest).Press(); Host.Frame(); return "";
+                case "set":
+                    {
+                        int v = rest.LastIndexOf(' ');
+                        Element e = Element(rest.Substring(0, v));
+                        if (!e.Set(rest.Substring(v + 1))) return "! " + e.ElementName + " doesn't take " + rest.Substring(v + 1);
+                        Host.Frame();
+                        return e.ElementName + ": " + Value(e);
+                    }
+                case "touch": return Touch(rest);
+                case "spawn": return Spawn(rest);
+                case "frames": Host.Frames(int.Parse(rest)); return "";
+                case "ship": return Ships();
+                case "help": return Help;
+                default: return "! no command " + cmd + "\n" + Help;
+            }
+        }
+
+        // ------------------------------------------------------------ BoneMenu
+
+        public static string Value(Element e)
+        {
+            switch (e)
+            {
+                case BoolElement b: return b.Value ? "on" : "off";
+                case IntElement i: return i.Value.ToString(CultureInfo.InvariantCulture);
+                case FloatElement f: return f.Value.ToString("0.##", CultureInfo.InvariantCulture);
+                default: return null;
+            }
+        }
+
+        // The page's tree, one element a line with its value, sub-pages indented under their link.
+        public static string Menu(Page page)
+        {
+            var sb = new System.Text.StringBuilder();
+            Menu(page, "", sb);
+            return sb.ToString().TrimEnd('\n');
+        }
+
+        static void Menu(Page page, string indent, System.Text.StringBuilder sb)
+        {
+            foreach (Element e in page.Elements)
+            {
+                string v = Value(e);
+                sb.Append(indent).Append(e.ElementName).Append(e is PageLinkElement ? " >" : v != null ? ": " + v : "").Append('\n');
+                if (e is PageLinkElement l) Menu(l.LinkedPage, indent + "  ", sb);
+            }
+        }
+
+        // An element by its labels from the root page; a label may hold "/" itself.
+        public static Element Element(string path)
+        {
+            Element found = Find(Page.Root, path);
+            if (found == null) throw new ArgumentException("no menu element " + path);
+            return found;
+        }
+
+        static Element Find(Page page, string path)
+        {
+            foreach (Element e in page.Elements)
+                if (e.ElementName == path) return e;
+            foreach (Element e in page.Elements)
+                if (e is PageLinkElement l && path.StartsWith(e.ElementName + "/", StringComparison.Ordinal))
+                {
+                    Element inner = Find(l.LinkedPage, path.Substring(e.ElementName.Length + 1));
+                    if (inner != null) return inner;
+                }
+            return null;
+        }
+
+        // ------------------------------------------------------------ the world
+
+        static List<Transform> Spawned(string which)
+        {
+            var all = new List<Transform>();
+            foreach (GameObject g in SceneManager.GetActiveScene().GetRootGameObjects())
+                if (g.activeInHierarchy && g.name.StartsWith("StationShip_", StringComparison.Ordinal)
+                    && (which == null || g.name.StartsWith(which, StringComparison.OrdinalIgnoreCase))) all.Add(g.transform);
+            // By name backwards: a ship (MeridianArk) before a tower (LaunchTower), so a button both
+            // have is the ship's.
+            all.Sort((a, b) => string.CompareOrdinal(b.name, a.name));
+            return all;
+        }
+
+        static string Touch(string rest)
+        {
+            string[] w = rest.Split(' ', 2);
+            string which = null, part = rest;
+            if (w.Length == 2) { which = w[0] == "ship" ? "StationShip_MeridianArk" : w[0] == "tower" ? "StationShip_LaunchTower" : w[0]; part = w[1]; }
+            foreach (Transform root in Spawned(which))
+                foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
+                    if (t.name == part && ((t.Find("Contact") ?? t).GetComponent<TriggerEvents3D>() != null || t.Find("Cap") != null))
+                    {
+                        Host.Touch(t);
+                        return "";
+                    }
+            return "! no button " + part + (which != null ? " on " + which : "");
+        }
+
+        static string Spawn(string rest)
+        {
+            string[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0)
+            {
+                var names = new List<string>();
+                foreach (string[] n in Placeholder.Names()) names.Add(string.Join(" or ", n));
+                return "spawn one of: " + string.Join(", ", names);
+            }
+            string root = Placeholder.RootName(w[0]);
+            Vector3 at = w.Length >= 4 ? new Vector3(F(w[1]), F(w[2]), F(w[3]))
+                : root == "StationShip_LaunchTower" ? TowerAt
+                : root == "StationShip_MeridianArk" ? Vector3.zero
+                : Host.Rig.transform.position + new Vector3(-2f, 0.5f, 2f);
+            GameObject go = Host.Spawn(w[0], at);
+            Host.Frame();
+            return "spawned " + go.name + " at " + at.ToString("F1");
+        }
+
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        // Each ship: where it is, its state words and the last lines of its log.
+        static string Ships()
+        {
+            var sb = new System.Text.StringBuilder();
+            MethodInfo word = typeof(Station).GetMethod("StateWord", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo shortWord = typeof(Station).GetMethod("StateWordShort", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo lines = typeof(Station).GetField("_lines", BindingFlags.NonPublic | BindingFlags.Instance);
+            World.Each(s =>
+            {
+                sb.Append(s.Root.name).Append(" (ship ").Append(s.Uid).Append(") at ").Append(s.Hull.position.ToString("F1"))
+                  .Append(": ").Append(shortWord.Invoke(s, null)).Append(", ").Append(word.Invoke(s, null)).Append('\n');
+                foreach (string l in (List<string>)lines.GetValue(s)) sb.Append("  | ").Append(l).Append('\n');
+            });
+            return sb.Length == 0 ? "no ship" : sb.ToString().TrimEnd('\n');
+        }
+    }
+}

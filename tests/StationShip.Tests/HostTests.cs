@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BoneLib.BoneMenu;
+using StationShipHost;
+using UnityEngine;
+using Xunit;
+
+namespace StationShip.Tests
+{
+    // Tests that drive the mod through the host share its static state (the loaded mod, the level,
+    // the clock): they run alone, one at a time.
+    [CollectionDefinition("Host", DisableParallelization = true)]
+    public class HostCollection { }
+
+    [Collection("Host")]
+    public class HostTests
+    {
+        // What the mod prints while the action runs.
+        private static string Printed(Action a)
+        {
+            TextWriter was = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { a(); }
+            finally { Console.SetOut(was); }
+            return log.ToString();
+        }
+
+        [Fact]
+        public void Host_LoadsTheMod_SpawnsAShipClean_AndItsMenuHoldsTheRootItems()
+        {
+            string userData = Path.Combine(Path.GetTempPath(), "stationship-host-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", userData);
+            try
+            {
+                Host.Load();
+                Assert.Equal("StationShip", Host.Info.Name);
+                Assert.Equal("StationShip.StationMod", Host.Mod.GetType().FullName);
+
+                string spawn = Printed(() =>
+                {
+                    Host.LoadLevel("Host test", Program.PlayerAt);
+                    Host.Spawn("StationShip_MeridianArk", Vector3.zero);
+                    Host.Frames(10);
+                });
+                Assert.Contains("ship spawned clean: landed, power off, nothing queued", spawn);
+                Assert.DoesNotContain("[WARNING]", spawn);
+
+                // The root page's items, in the order StationMod makes them.
+                Element link = Page.Root.Elements.First(e => e.ElementName == "Station Ship");
+                Page root = Assert.IsType<PageLinkElement>(link).LinkedPage;
+                var expected = new List<string>
+                {
+                    "LAUNCH DIRECT", "LAUNCH TOWER", "LOAD (crane only)", "ABORT", "Release seatbelt",
+                    "Max flight speed", "Hold me in place in flight", "PC screen", "Crane speed", "LAND",
+                    "STOP (hover here)", "Back to the ship", "Reset ship (everyone)", "Airlock: inner door open/close",
+                    "Airlock: EJECT", "Escape pod: LAUNCH", "Escape pod: return to ship", "Escape pod: board (backup)",
+                    "Escape pod: release my belt", "Ship lock (keypad)", "Max ships", "Net debug (console screen)",
+                    "Where is my netlog?", "Height (m)", "Safety (30 m limit)", "Damage NPCs", "Hurt other players",
+                    "Can hurt you", "Shockwave pushes me", "Shockwave pushes objects", "Damage (100 = lethal)",
+                    "Laser radius (m)", "Machine sounds (%)", "Broadcast voice lines", "TALK button (live voice)",
+                    "Ship microphone", "Hear myself (test)", "Laser shake", "Piranha tank", "Cabin lights",
+                    "Launch music", "Movies", "Equalizer",
+                };
+                Assert.Equal(expected, root.Elements.Select(e => e.ElementName).ToList());
+                Assert.Contains("  Height (m): 480", Program.Menu(Page.Root).Split('\n'));
+
+                // A press of the root page's first item, as the README's session does.
+                string press = Printed(() => Program.Run("press Station Ship/LAUNCH DIRECT"));
+                Assert.Contains("LAUNCH IN 5 S", press);
+            }
+            finally
+            {
+                // An empty level after: the ship leaves the mod's lists and the bus.
+                Printed(() => { Host.LoadLevel("Empty", Program.PlayerAt); Host.Frames(2); });
+                Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
+                try { Directory.Delete(userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            }
+        }
+    }
+}
