@@ -53,6 +53,8 @@ namespace StationShipHost
             Info = asm.GetCustomAttribute<MelonInfoAttribute>();
             MelonMod mod = (MelonMod)Activator.CreateInstance(Info.SystemType);
             mod.Setup(Info);
+            // Fusion, started by the loader too, keeps the microphone it reads in its own preferences.
+            MelonPreferences.CreateCategory("BONELAB Fusion").CreateEntry("Input Device", "");
             mod.HarmonyInstance.PatchAll(asm);
             Mod = mod;
             mod.OnInitializeMelon();
@@ -66,8 +68,8 @@ namespace StationShipHost
 
         // ------------------------------------------------------------ the level
 
-        // A new scene: a large ground collider (its top at y 0) and the player's rig, then the
-        // level-loaded hook.
+        // A new scene: a large ground collider (its top at y 0), a level button that Fusion relays
+        // (an RPCEvent, as a Fusion level has) and the player's rig, then the level-loaded hook.
         public static void LoadLevel(string name, Vector3 playerAt)
         {
             if (Rig != null) Rig.OnDestroy();
@@ -75,6 +77,7 @@ namespace StationShipHost
             var ground = new GameObject("Ground").AddComponent<BoxCollider>();
             ground.size = new Vector3(4000f, 2f, 4000f);
             ground.center = new Vector3(0f, -1f, 0f);
+            new GameObject("RPC_LevelDoor").AddComponent<LabFusion.Marrow.Integration.RPCEvent>();
             MakeRig(playerAt);
             Hooking.RaiseLevelLoaded(new LevelInfo(name));
         }
@@ -186,13 +189,99 @@ namespace StationShipHost
             hand.position += at - RightTip.position;
         }
 
+        // ------------------------------------------------------------ a hand
+
+        public static GameObject Held { get; private set; }    // what the right hand holds (a spawned item)
+        static Vector3? _stoodAt;                               // where the feet were before stepping up to reach
+
+        // The player holds the right hand at a place (stepping up to it first, as for a button, if
+        // it is out of reach), with the item it holds there too, or one it takes now; null lets go,
+        // the item staying where it is, puts the hand back at rest and steps back.
+        public static void HandAt(Vector3? at, GameObject take = null)
+        {
+            Transform hand = Player.RightHand.transform;
+            if (take != null) Held = take;
+            if (at == null) Held = null;
+            Player.SetHeld(Player.RightHand, Held != null ? Held.GetComponentInChildren<Rigidbody>().gameObject : null);
+            if (at == null)
+            {
+                hand.localPosition = HandRest;
+                if (_stoodAt != null && Rig.activeSeat == null) Rig.Teleport(_stoodAt.Value, true);
+                _stoodAt = null;
+                return;
+            }
+            if ((at.Value - Player.Head.position).magnitude > Reach)
+            {
+                if (Rig.activeSeat != null) throw new InvalidOperationException("out of reach from your seat (Release seatbelt is in BoneMenu)");
+                _stoodAt ??= Rig.physicsRig.rbFeet.position;
+                Rig.Teleport(at.Value + new Vector3(0f, -1.15f, -0.45f), true);
+            }
+            hand.position = at.Value;
+            if (Held != null) Held.transform.position += at.Value - Held.GetComponentInChildren<Rigidbody>().position;
+        }
+
+        // ------------------------------------------------------------ a cover, a look, the B button
+
+        static readonly System.Collections.Generic.Dictionary<Transform, Quaternion> CoverRest =
+            new System.Collections.Generic.Dictionary<Transform, Quaternion>();
+
+        // The player steps up to a button's cover (as to a button; seated, they only reach out) and
+        // flips it with the right hand: up on its hinge (its local x axis) by 100 degrees, or back
+        // down to where it rests. True: it is up now.
+        public static bool Flip(Transform cover)
+        {
+            if (Rig.activeSeat == null)
+            {
+                Rig.Teleport(cover.position + new Vector3(0f, -1.15f, -0.45f), true);
+                Frame();
+            }
+            else if ((cover.position - Player.Head.position).magnitude > Reach)
+                throw new InvalidOperationException(cover.name + " is out of reach from your seat (Release seatbelt is in BoneMenu)");
+            if (!CoverRest.TryGetValue(cover, out Quaternion rest)) CoverRest[cover] = rest = cover.localRotation;
+            bool up = Quaternion.Angle(cover.localRotation, rest) < 35f;
+            cover.localRotation = up ? rest * Quaternion.Euler(-100f, 0f, 0f) : rest;
+            Frame();
+            return up;
+        }
+
+        // The player steps up to a part, 1 m before it on the side it faces, at its level (seated,
+        // they only turn their head), and looks at it.
+        public static void Look(Transform part)
+        {
+            if (Rig.activeSeat == null)
+            {
+                Vector3 front = Vector3.ProjectOnPlane(part.forward, Vector3.up);
+                Rig.Teleport(part.position + (front.sqrMagnitude > 1e-4f ? front.normalized : Vector3.back), true);
+            }
+            Player.Head.rotation = Quaternion.LookRotation(part.position - Player.Head.position);
+            Frame();
+        }
+
+        // The player holds the right controller's B button down for n frames, then lets go.
+        public static void HoldB(int frames)
+        {
+            Player.RightController.BButton = true;
+            try { Frames(frames); }
+            finally { Player.RightController.BButton = false; }
+            Frame();
+        }
+
         // ------------------------------------------------------------ frames
+
+        // Paced: in a lobby, frames keep the game's pace (one step of real time each), so that the
+        // players' clocks agree; alone, or not paced, they run as fast as they can.
+        public static bool Paced;
+        static readonly System.Diagnostics.Stopwatch Wall = System.Diagnostics.Stopwatch.StartNew();
+        static double _frameAt;
 
         // One frame: the clock, the animators (and their timed moves), the controllers' inputs, a
         // fingertip entering a trigger, then the loader's callbacks around one physics step of
         // the rig (a seated rig held by its seat), and the lobby's messages.
         public static void Frame()
         {
+            if (Paced && NetworkInfo.HasServer)
+                while (Wall.Elapsed.TotalSeconds < _frameAt + Time.fixedDeltaTime) System.Threading.Thread.Sleep(1);
+            _frameAt = Wall.Elapsed.TotalSeconds;
             Time.Advance(Time.fixedDeltaTime);
             foreach (Animator a in Object.FindObjectsOfType<Animator>())
                 if (a.runtimeAnimatorController != null) a.Update(Time.deltaTime);
@@ -208,14 +297,30 @@ namespace StationShipHost
             }
             Mod.OnUpdate();
             Mod.OnFixedUpdate();
+            if (Rig != null) Rig.FixedUpdate();
+            // The engine's physics step: the bodies' asked-for moves, then the player's rig going on
+            // at its speed.
+            Physics.Simulate(Time.fixedDeltaTime);
             if (Rig != null)
             {
-                Rig.FixedUpdate();
+                Drift(Time.fixedDeltaTime);
                 // The game's seat holds a seated rig where the seat is.
                 if (Rig.activeSeat != null) Rig.Teleport(Rig.activeSeat.buttTargetInWorld, false);
             }
             Mod.OnLateUpdate();
             if (NetworkInfo.HasServer) LocalLobby.Pump();
+        }
+
+        // The player's body keeps the speed it was given (no gravity or friction here): the rig
+        // moves with its feet's velocity and turns about them with their spin round the vertical.
+        static void Drift(float dt)
+        {
+            Rigidbody feet = Rig.physicsRig.rbFeet;
+            if (feet.velocity == Vector3.zero && feet.angularVelocity.y == 0f) return;
+            Transform root = Rig.transform;
+            Vector3 at = feet.position;
+            Quaternion turn = Quaternion.AngleAxis(feet.angularVelocity.y * Mathf.Rad2Deg * dt, Vector3.up);
+            root.SetPositionAndRotation(at + turn * (root.position - at) + feet.velocity * dt, turn * root.rotation);
         }
 
         public static void Frames(int n)

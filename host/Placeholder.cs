@@ -88,7 +88,7 @@ namespace StationShipHost
         static Type TypeOf(string name)
         {
             if (Types.Count == 0)
-                foreach (Assembly a in new[] { typeof(GameObject).Assembly, typeof(TriggerEvents3D).Assembly })
+                foreach (Assembly a in new[] { typeof(GameObject).Assembly, typeof(TriggerEvents3D).Assembly, typeof(LabFusion.Marrow.Integration.RPCEvent).Assembly })
                     foreach (Type t in a.GetExportedTypes())
                         if (typeof(Component).IsAssignableFrom(t) && !t.IsAbstract) Types[t.Name] = t;
             if (!Types.TryGetValue(name, out Type found)) throw new ArgumentException("no component type " + name);
@@ -163,6 +163,7 @@ namespace StationShipHost
             foreach (After x in afters) { x.A = anim; Afters.Add(x); }
             foreach (string[] w in wires)
             {
+                if (w[0] != "wire") { try { Rules.Add(RuleOf(root, anim, w)); } catch (Exception x) { throw Bad(file, w, x); } continue; }
                 // "%" in the actions is the part's {...} item: wire Send_{A,B} call RPC_%
                 int o = w[1].IndexOf('{'), e = w[1].IndexOf('}');
                 string acts = string.Join(" ", w, 2, w.Length - 2);
@@ -184,7 +185,7 @@ namespace StationShipHost
         static void Line(string[] w, Transform root, RuntimeAnimatorController ctl, List<After> afters, List<string[]> wires, Dictionary<Transform, int> laid)
         {
             if (w[0] == "name") return;
-            if (w[0] == "wire") { wires.Add(w); return; }
+            if (w[0] == "wire" || w[0] == "follow" || w[0] == "while") { wires.Add(w); return; }
             if (w[0] == "layer")
             {
                 var l = ctl.AddLayer(w[1], w[2]);
@@ -342,8 +343,49 @@ namespace StationShipHost
 
         static readonly List<After> Afters = new List<After>();
 
+        // "follow PART TARGET [if P=N]": PART's world x and z go to TARGET's each frame (while int P is N);
+        // "while LAYER STATE[,STATE...] show PART": PART is on while the layer is in one of those states.
+        sealed class Rule
+        {
+            public Animator A;
+            public int Layer;
+            public string[] States;
+            public Transform Part, Target;
+            public string If;
+            public int Value;
+        }
+
+        static readonly List<Rule> Rules = new List<Rule>();
+
+        static Rule RuleOf(Transform root, Animator anim, string[] w)
+        {
+            if (w[0] == "follow")
+            {
+                string[] cond = w.Length > 4 ? w[4].Split('=') : null;
+                return new Rule { A = anim, Part = Deep(root, w[1]), Target = Deep(root, w[2]), If = cond?[0],
+                    Value = cond != null ? int.Parse(cond[1], CultureInfo.InvariantCulture) : 0 };
+            }
+            return new Rule { A = anim, Layer = anim.GetLayerIndex(w[1]), States = w[2].Split(','), Part = Deep(root, w[4]) };
+        }
+
         public static void Step()
         {
+            Rules.RemoveAll(r => r.A == null || r.Part == null);
+            foreach (Rule r in Rules)
+            {
+                if (r.Target != null)
+                {
+                    if (r.If != null && r.A.GetInteger(r.If) != r.Value) continue;
+                    Vector3 p = r.Part.position;
+                    p.x = r.Target.position.x;
+                    p.z = r.Target.position.z;
+                    r.Part.position = p;
+                    continue;
+                }
+                AnimatorStateInfo st = r.A.GetCurrentAnimatorStateInfo(r.Layer);
+                bool on = Array.Exists(r.States, st.IsName);
+                if (r.Part.gameObject.activeSelf != on) r.Part.gameObject.SetActive(on);
+            }
             Afters.RemoveAll(x => x.A == null);
             foreach (After x in Afters)
             {

@@ -21,11 +21,19 @@ namespace StationShipHost
 
         const string Help =
             "commands: menu [PATH] | press PATH | set PATH VALUE | touch [ship|tower] PART | spawn NAME [x y z] |\n" +
-            "          frames N | ship | help | quit      (PATH: labels split by /, e.g. Station Ship/LAUNCH DIRECT)";
+            "          hand [x y z [NAME]] |\n" +
+            "          lift [ship|tower] COVER | look [ship|tower] PART | hold B N |\n" +
+            "          despawn NAME | level NAME | frames N | ship | screen [ship|tower] PART | relay [in] [ship|tower] PART |\n" +
+            "          lobby [open PORT NAME | join PORT NAME | leave] | help | quit\n" +
+            "          (PATH: labels split by /, e.g. Station Ship/LAUNCH DIRECT)";
 
         public static void Main(string[] args)
         {
+            // The microphones plugged in, if the environment names them: STATIONSHIP_MICS=Headset,USB Mic
+            string mics = Environment.GetEnvironmentVariable("STATIONSHIP_MICS");
+            if (!string.IsNullOrEmpty(mics)) Microphone.devices = mics.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             Host.Load();
+            Host.Paced = true;
             Host.LoadLevel("Blank Hangar", PlayerAt);
             Host.Frames(2);
             Console.WriteLine(Help);
@@ -72,9 +80,20 @@ namespace StationShipHost
                         return e.ElementName + ": " + Value(e);
                     }
                 case "touch": return Touch(rest);
+                case "lift": return Host.Flip(Part(rest)) ? "lifted" : "put down";
+                case "look": Host.Look(Part(rest)); return "";
+                case "hold":
+                    if (!rest.StartsWith("B ", StringComparison.OrdinalIgnoreCase)) return "! hold B N";
+                    Host.HoldB(int.Parse(rest.Substring(2).Trim())); return "";
                 case "spawn": return Spawn(rest);
+                case "despawn": return Despawn(rest);
+                case "hand": return Hand(rest);
                 case "frames": Host.Frames(int.Parse(rest)); return "";
+                case "level": Host.LoadLevel(rest.Length > 0 ? rest : "Blank Hangar", PlayerAt); Host.Frame(); return "level " + SceneManager.GetActiveScene().name;
                 case "ship": return Ships();
+                case "lobby": return Lobby(rest);
+                case "screen": return ScreenText.Read(Part(rest));
+                case "relay": return Relay(rest);
                 case "help": return Help;
                 default: return "! no command " + cmd + "\n" + Help;
             }
@@ -161,6 +180,18 @@ namespace StationShipHost
             return "! no button " + part + (which != null ? " on " + which : "");
         }
 
+        // Any part of a spawned placeholder by its name ("[ship|tower] NAME").
+        static Transform Part(string rest)
+        {
+            string[] w = rest.Split(' ', 2);
+            string which = null, part = rest;
+            if (w.Length == 2) { which = w[0] == "ship" ? "StationShip_MeridianArk" : w[0] == "tower" ? "StationShip_LaunchTower" : w[0]; part = w[1]; }
+            foreach (Transform root in Spawned(which))
+                foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
+                    if (t.name == part) return t;
+            throw new ArgumentException("no part " + part + (which != null ? " on " + which : ""));
+        }
+
         static string Spawn(string rest)
         {
             string[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -182,6 +213,68 @@ namespace StationShipHost
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+        // Your right hand held at x y z, holding the nearest spawned NAME if one is given (it keeps
+        // holding it until the hand is put back); "hand" alone puts it back at rest and lets go.
+        static string Hand(string rest)
+        {
+            string[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) { Host.HandAt(null); Host.Frame(); return ""; }
+            var at = new Vector3(F(w[0]), F(w[1]), F(w[2]));
+            GameObject item = null;
+            if (w.Length >= 4)
+            {
+                string name = Placeholder.RootName(w[3]);
+                foreach (GameObject g in SceneManager.GetActiveScene().GetRootGameObjects())
+                    if (g.activeInHierarchy && g.name.StartsWith(name, StringComparison.Ordinal)
+                        && (item == null || (g.transform.position - at).sqrMagnitude < (item.transform.position - at).sqrMagnitude)) item = g;
+                if (item == null) return "! no " + name + " spawned";
+            }
+            Host.HandAt(at, item);
+            Host.Frame();
+            return Host.Held != null ? "holding " + Host.Held.name : "";
+        }
+
+        // LabFusion's lobby on a loopback port: open it (player 0), join it, leave it; alone, who is in
+        // it and who runs the ships.
+        static string Lobby(string rest)
+        {
+            string[] w = rest.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string name = w.Length >= 3 ? w[2] : "Player";
+            if (w.Length == 0)
+            {
+                if (!LabFusion.Network.NetworkInfo.HasServer) return "no lobby";
+                var ps = new List<string>();
+                foreach (LabFusion.Player.PlayerID p in LabFusion.Player.PlayerIDManager.PlayerIDs)
+                    ps.Add(p.SmallID + " " + p.Metadata.Nickname.GetValue() + (p.IsMe ? " (you)" : ""));
+                return "lobby: " + string.Join(", ", ps) + "; " + (ArkBus.Core.OwnerId >= 0 ? "player " + ArkBus.Core.OwnerId + " runs the ships" : "nobody runs the ships yet");
+            }
+            if (w[0] == "open" && w.Length >= 2) LabFusion.Network.LocalLobby.Open(int.Parse(w[1]), name);
+            else if (w[0] == "join" && w.Length >= 2) LabFusion.Network.LocalLobby.Join(int.Parse(w[1]), name);
+            else if (w[0] == "leave") LabFusion.Network.LocalLobby.Leave();
+            else return "! lobby open PORT NAME | lobby join PORT NAME | lobby leave | lobby";
+            Host.Frame();
+            return "";
+        }
+
+        // Fusion's relay of an RPCEvent (the pallet's RPC_ holders, the level's RPC_LevelDoor): fired
+        // here as the SDK's wiring does, the lobby carrying it to the others; "in": one coming in from
+        // the lobby, as from a player whose pallet has no code mod.
+        static string Relay(string rest)
+        {
+            bool incoming = rest.StartsWith("in ", StringComparison.Ordinal);
+            if (incoming) rest = rest.Substring(3).Trim();
+            Transform t = null;
+            foreach (GameObject g in SceneManager.GetActiveScene().GetRootGameObjects())
+                if (g.name == rest) t = g.transform;
+            if (t == null) t = Part(rest);
+            var e = t.GetComponent<LabFusion.Marrow.Integration.RPCEvent>();
+            if (e == null) return "! " + t.name + " has no RPCEvent";
+            if (incoming) { LabFusion.Network.RPCEventMessage.OnFoundRPCEvent(e); Host.Frame(); return ""; }
+            bool sent = LabFusion.Network.RPCEventSender.Invoke(e);
+            Host.Frame();
+            return t.name + (sent ? ": relayed to the lobby" : ": not relayed");
+        }
+
         // Each ship: where it is, its state words and the last lines of its log.
         static string Ships()
         {
@@ -189,13 +282,49 @@ namespace StationShipHost
             MethodInfo word = typeof(Station).GetMethod("StateWord", BindingFlags.NonPublic | BindingFlags.Instance);
             MethodInfo shortWord = typeof(Station).GetMethod("StateWordShort", BindingFlags.NonPublic | BindingFlags.Instance);
             FieldInfo lines = typeof(Station).GetField("_lines", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo mission = typeof(Station).GetField("_mission", BindingFlags.NonPublic | BindingFlags.Instance);
             World.Each(s =>
             {
                 sb.Append(s.Root.name).Append(" (ship ").Append(s.Uid).Append(") at ").Append(s.Hull.position.ToString("F1"))
                   .Append(": ").Append(shortWord.Invoke(s, null)).Append(", ").Append(word.Invoke(s, null)).Append('\n');
                 foreach (string l in (List<string>)lines.GetValue(s)) sb.Append("  | ").Append(l).Append('\n');
+                // The wall's mission log (kept while the console's power is on).
+                foreach (string l in (List<string>)mission.GetValue(s)) sb.Append("  mission: ").Append(l).Append('\n');
             });
-            return sb.Length == 0 ? "no ship" : sb.ToString().TrimEnd('\n');
+            if (sb.Length == 0) sb.Append("no ship\n");
+            Towers(sb);
+            return sb.ToString().TrimEnd('\n');
+        }
+
+        // Each tower: its sign, the ship that holds it, and the machine sounds running (their volume).
+        static void Towers(System.Text.StringBuilder sb)
+        {
+            FieldInfo big = typeof(LaunchTower).GetField("_big", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo small = typeof(LaunchTower).GetField("_small", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (Transform root in Spawned("StationShip_LaunchTower"))
+            {
+                LaunchTower tw = World.NearestTower(root.position);
+                sb.Append(root.name);
+                if (tw == null || tw.Root != root) { sb.Append(": not on the mod's list\n"); continue; }
+                sb.Append(" (tower ").Append(tw.Uid).Append(") at ").Append(root.position.ToString("F1"))
+                  .Append(": sign \"").Append(big.GetValue(tw)).Append(" / ").Append(small.GetValue(tw)).Append('"')
+                  .Append(tw.Holder != null ? ", held by ship " + tw.Holder.Uid : ", free");
+                foreach (AudioSource a in root.GetComponentsInChildren<AudioSource>())
+                    if (a.isPlaying) sb.Append(", ").Append(a.name).Append(" at ").Append(a.volume.ToString("0.00", CultureInfo.InvariantCulture));
+                sb.Append('\n');
+            }
+        }
+
+        // The pool takes back the last spawned one of that kind, as the spawn gun's despawn does.
+        static string Despawn(string rest)
+        {
+            string name = Placeholder.RootName(rest);
+            GameObject last = Array.FindLast(SceneManager.GetActiveScene().GetRootGameObjects(),
+                g => g.activeInHierarchy && g.name.StartsWith(name, StringComparison.Ordinal));
+            if (last == null) return "! no " + name + " spawned";
+            last.GetComponent<Il2CppSLZ.Marrow.Pool.Poolee>().Despawn();
+            Host.Frame();
+            return "despawned " + last.name;
         }
     }
 }

@@ -139,9 +139,11 @@ namespace StationShip
         /// </summary>
         public static bool SendOut(IntPtr holder)
         {
-            if (Applying > 0 || !Sends.TryGetValue(holder, out var s)) return true;
+            if (!Sends.TryGetValue(holder, out var s)) return true;
             INetThing t = s.Thing;
-            if (t.Disposed) return true;
+            // A replay runs a ship's Send_ holder as the game wires it, on to its RPC_ holder. A tower's
+            // holders are empty and its buttons local: its send is the bus's however the press was found
+            if ((Applying > 0 && !(t is LaunchTower)) || t.Disposed) return true;
             if (!t.MaySend(s.Name)) return false;
             if (!ArkNet.InLobby) { t.RunSend(s.Name, Me); return false; }
             Core.Press(t.Uid, -1, s.Name, Time.time);                  // index -1: a send, not a button

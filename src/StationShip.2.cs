@@ -198,6 +198,7 @@ internal sealed partial class Station : INetThing
         }
         void eg(AudioSource s)
         {
+            s.clip = t.Clip;
             if (timed)
             {
                 s.PlayScheduled(at);

@@ -1,6 +1,7 @@
 // Stand-in for LabFusion's module messages: a handler class is registered by type; relaying data
 // serializes it to bytes and hands them to the lobby (LocalLobby), which delivers them to the same
-// handler type on the other players' machines as a ReceivedMessage. With no lobby they go nowhere.
+// handler type on the other players' machines as a ReceivedMessage (an RPC event's relay goes the
+// same way, to RPCEventMessage). With no lobby they go nowhere.
 using System;
 using System.Collections.Generic;
 using LabFusion.Network.Serialization;
@@ -101,6 +102,7 @@ namespace LabFusion.SDK.Modules
         // Runs on the main thread (LocalLobby.Pump) with the bytes another player relayed.
         internal static void Deliver(string tag, byte sender, byte[] payload)
         {
+            if (tag == LabFusion.Network.RPCEventSender.Tag) { LabFusion.Network.RPCEventMessage.Found(sender, payload); return; }
             ModuleMessageHandler h;
             lock (Handlers) Handlers.TryGetValue(tag, out h);
             if (h == null)

@@ -92,19 +92,44 @@ namespace UnityEngine
 
     public class AudioListener : Behaviour { }
 
+    // A filter on a source's object: it holds only whether it is on.
+    public class AudioHighPassFilter : Behaviour { }
+
     public static class AudioSettings
     {
         public static int outputSampleRate => 48000;
         public static double dspTime => Time.unscaledTime;     // the audio clock runs with the host's clock
     }
 
-    // There are no recording devices here: nothing to start, nothing recorded.
+    // The recording devices are the ones the host (or a test) names: none unless it does. A device
+    // records silence here: Start gives a clip of lengthSec seconds whose write position runs on with
+    // the clock (round the clip when looping) until End; an unknown device starts nothing.
     public static class Microphone
     {
-        public static string[] devices => new string[0];
-        public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency) => null;
-        public static int GetPosition(string deviceName) => 0;
-        public static void End(string deviceName) { }
+        static readonly Dictionary<string, (AudioClip clip, float from, bool loop)> Recording =
+            new Dictionary<string, (AudioClip, float, bool)>();
+
+        public static string[] devices { get; set; } = new string[0];
+
+        public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
+        {
+            if (deviceName == null || Array.IndexOf(devices, deviceName) < 0 || lengthSec <= 0 || frequency <= 0) return null;
+            AudioClip clip = AudioClip.Create(deviceName, lengthSec * frequency, 1, frequency, false);
+            Recording[deviceName] = (clip, Time.unscaledTime, loop);
+            return clip;
+        }
+
+        public static int GetPosition(string deviceName)
+        {
+            if (deviceName == null || !Recording.TryGetValue(deviceName, out var r)) return 0;
+            int n = (int)((Time.unscaledTime - r.from) * r.clip.frequency);
+            return r.loop ? n % r.clip.samples : Math.Min(n, r.clip.samples);
+        }
+
+        public static void End(string deviceName)
+        {
+            if (deviceName != null) Recording.Remove(deviceName);
+        }
     }
 }
 

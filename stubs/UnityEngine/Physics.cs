@@ -1,4 +1,5 @@
-// Stand-in for Unity's physics: no simulation. Rigidbody and the colliders hold what is set on them;
+// Stand-in for Unity's physics: no simulation. Rigidbody and the colliders hold what is set on them
+// (a MovePosition/MoveRotation is made at the next step, Physics.Simulate);
 // the queries (Raycast, overlaps) test the enabled colliders on active objects of the active scene by
 // their world bounds (an axis-aligned box around each collider), honouring layer masks and triggers.
 using System;
@@ -39,8 +40,20 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
+        // As in the engine, MovePosition/MoveRotation take effect at the next physics step
+        // (Physics.Simulate); until then the body reads where it was.
+        internal static readonly List<Rigidbody> Moves = new List<Rigidbody>();
+        Vector3? _moveTo;
+        Quaternion? _turnTo;
+        public void MovePosition(Vector3 p) { _moveTo = p; if (!Moves.Contains(this)) Moves.Add(this); }
+        public void MoveRotation(Quaternion r) { _turnTo = r; if (!Moves.Contains(this)) Moves.Add(this); }
+
+        internal void Moved()
+        {
+            if (!destroyed && _moveTo.HasValue) position = _moveTo.Value;
+            if (!destroyed && _turnTo.HasValue) rotation = _turnTo.Value;
+            _moveTo = null; _turnTo = null;
+        }
         public void WakeUp() { }
 
         // Velocity of the body's material at a world point: v + w x r.
@@ -169,6 +182,15 @@ namespace UnityEngine
             if (ignore) _ignored.Add(Pair(a, b)); else _ignored.Remove(Pair(a, b));
         }
         public static bool GetIgnoreCollision(Collider a, Collider b) => _ignored.Contains(Pair(a, b));
+
+        // One physics step (the host runs it after the fixed update): the bodies' asked-for moves
+        // are made; nothing else is simulated.
+        public static void Simulate(float step)
+        {
+            Rigidbody[] moves = Rigidbody.Moves.ToArray();
+            Rigidbody.Moves.Clear();
+            foreach (Rigidbody rb in moves) rb.Moved();
+        }
 
         // The colliders a query may see.
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
