@@ -214,7 +214,7 @@ namespace StationShipHost
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         // Your right hand held at x y z, holding the nearest spawned NAME if one is given (it keeps
-        // holding it until the hand is put back); "hand" alone puts it back at rest and lets go.
+        // holding it until the hand is put back); "hand" alone lets go, puts it back at rest and steps back.
         static string Hand(string rest)
         {
             string[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
