@@ -111,6 +111,7 @@ namespace StationShipHost
             Transform head = Part("Head", root, new Vector3(0f, 1.7f, 0f));
             head.gameObject.AddComponent<AudioListener>();
             Player.Head = head;
+            LocalLobby.SetRig(head, root.GetComponent<Player_Health>());
             Player.LeftHand = Hand(body, "Left", -HandRest.x, out Transform _);
             Player.RightHand = Hand(body, "Right", HandRest.x, out Transform tip);
             RightTip = tip;

@@ -2,6 +2,8 @@
 // this machine. One host opens it on a loopback TCP port, others join; each is a player with a small
 // id (the opener is 0) and a name. Relayed module messages travel as length-prefixed frames
 // [route kind][target][sender][handler tag][payload]; joiners send to the opener, who passes them on.
+// Each player's head position goes to the others every Pump (their rig there), and damage sent to a
+// player goes to that player, whose health takes it.
 // Received messages wait in a queue until the host calls LocalLobby.Pump on its main thread.
 // Unreliable messages are carried like reliable ones (TCP).
 using System;
@@ -12,11 +14,14 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Il2CppSLZ.Marrow;
+using LabFusion.Entities;
 using LabFusion.Network.Serialization;
 using LabFusion.Player;
 using LabFusion.RPC;
 using LabFusion.SDK.Modules;
 using MelonLoader;
+using UnityEngine;
 
 namespace LabFusion.Network
 {
@@ -36,6 +41,15 @@ namespace LabFusion.Network
         private static object _session;  // a new one each open/join, so news from an old connection is dropped
         private static TcpListener _listener;
         private static byte _me;
+        private static Transform _head;        // the local player's head, shown to the others
+        private static Health _health;          // what damage sent to us takes from
+
+        // Used by the host: the local player's rig, its head and its health.
+        public static void SetRig(Transform head, Health health)
+        {
+            _head = head;
+            _health = health;
+        }
 
         internal static bool Active { get; private set; }
         internal static bool Hosting { get; private set; }
@@ -143,6 +157,46 @@ namespace LabFusion.Network
                 try { a(); }
                 catch (Exception e) { MelonLogger.Warning("[LabFusion] message handler failed: " + e.Message); }
             }
+            if (!Active || _head == null) return;
+            Vector3 at = _head.position;
+            NetWriter w = new NetWriter();
+            w.SerializeValue(ref at);
+            Frame f = new Frame { Kind = FrameKind.Pose, Sender = _me, Payload = w.ToArray() };
+            List<LobbyWire> to;
+            lock (Gate) to = new List<LobbyWire>(Peers);
+            foreach (LobbyWire x in to) x.Send(f);
+        }
+
+        // Damage for one player: to the opener, who passes it on (or takes it, if it is theirs).
+        internal static void SendDamage(byte target, float damage)
+        {
+            NetWriter w = new NetWriter();
+            w.SerializeValue(ref damage);
+            Frame f = new Frame { Kind = FrameKind.Damage, Target = target, Sender = _me, Payload = w.ToArray() };
+            List<LobbyWire> to = new List<LobbyWire>();
+            lock (Gate)
+            {
+                if (!Active || target == _me) return;
+                foreach (LobbyWire x in Peers)
+                    if (!Hosting || x.Id == target) to.Add(x);
+            }
+            foreach (LobbyWire x in to) x.Send(f);
+        }
+
+        private static void Pose(byte from, byte[] payload)
+        {
+            Vector3 at = default;
+            new NetReader(payload).SerializeValue(ref at);
+            NetworkPlayer.Pose(from, at);
+        }
+
+        private static void Hurt(byte from, byte[] payload)
+        {
+            float d = 0f;
+            new NetReader(payload).SerializeValue(ref d);
+            if (_health == null) return;
+            _health.TAKEDAMAGE(d);
+            MelonLogger.Msg($"[LabFusion] player {from} hurt you: {d:0} damage, health {_health.curr_Health:0} of {_health.max_Health:0}");
         }
 
         internal static void Send(MessageRoute route, string tag, byte[] payload)
@@ -211,6 +265,19 @@ namespace LabFusion.Network
                         MelonLogger.Msg($"[LabFusion] player {wire.Id} ({f.Tag}) joined");
                         continue;
                     }
+                    if (wire.Id != LobbyWire.NoId && (f.Kind == FrameKind.Pose || f.Kind == FrameKind.Damage))
+                    {
+                        Frame m = f;
+                        m.Sender = wire.Id;
+                        List<LobbyWire> on = new List<LobbyWire>();
+                        lock (Gate)
+                            foreach (LobbyWire w in Peers)
+                                if (w != wire && (m.Kind == FrameKind.Pose || w.Id == m.Target)) on.Add(w);
+                        foreach (LobbyWire w in on) w.Send(m);
+                        if (m.Kind == FrameKind.Pose) Post(session, () => Pose(m.Sender, m.Payload));
+                        else if (m.Target == 0) Post(session, () => Hurt(m.Sender, m.Payload));
+                        continue;
+                    }
                     if (wire.Id == LobbyWire.NoId || (f.Kind != FrameKind.ToOthers && f.Kind != FrameKind.ToOne)) continue;
                     f.Sender = wire.Id;
                     List<LobbyWire> to = new List<LobbyWire>();
@@ -253,6 +320,8 @@ namespace LabFusion.Network
                     }
                     else if (m.Kind == FrameKind.ToOthers || m.Kind == FrameKind.ToOne)
                         Post(session, () => ModuleMessageManager.Deliver(m.Tag, m.Sender, m.Payload));
+                    else if (m.Kind == FrameKind.Pose) Post(session, () => Pose(m.Sender, m.Payload));
+                    else if (m.Kind == FrameKind.Damage) Post(session, () => Hurt(m.Sender, m.Payload));
                 }
             }
             catch (Exception) { }
@@ -273,7 +342,9 @@ namespace LabFusion.RPC
         Welcome,    // opener -> joiner, Target = its small id
         Players,    // opener -> joiners, Payload = count, then (id, name) each
         ToOthers,   // a relayed message for everyone but its sender
-        ToOne       // a relayed message for Target only
+        ToOne,      // a relayed message for Target only
+        Pose,       // Sender's head position (a Vector3)
+        Damage      // damage (a float) from Sender for Target
     }
 
     internal sealed class Frame : INetSerializable

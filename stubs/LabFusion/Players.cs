@@ -1,6 +1,6 @@
 // Stand-in for LabFusion's player list: PlayerIDManager holds the lobby's players (none when no lobby
-// is open), each a PlayerID with its small id and its name in Metadata. Damage sent to a player is
-// not carried: the lobby only carries module messages.
+// is open), each a PlayerID with its small id and its name in Metadata. Damage sent to a player goes
+// to that player's game through the lobby, which takes it off their health.
 using System.Collections.Generic;
 using LabFusion.Entities;
 
@@ -74,7 +74,7 @@ namespace LabFusion.Senders
     {
         public static void SendPlayerDamage(byte target, Il2CppSLZ.Marrow.Combat.Attack attack, Il2CppSLZ.Marrow.PlayerDamageReceiver.BodyPart part)
         {
-            // Not carried to the other machine: remote rigs and their health are not shared here.
+            if (attack != null) LabFusion.Network.LocalLobby.SendDamage(target, attack.damage);
         }
     }
 }

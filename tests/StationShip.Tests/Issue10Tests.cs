@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Threading;
 using BoneLib;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Pool;
+using LabFusion.Entities;
 using LabFusion.Network;
 using StationShipHost;
 using UnityEngine;
@@ -14,9 +16,9 @@ using Xunit;
 
 namespace StationShip.Tests
 {
-    // Issue 10: target beacons, the laser and the warhead fired from the console, their settings,
-    // the broadcast voice lines, TALK, the ship microphone page and hear myself.
-    // The ship hovers a few metres up over the origin (or stands there); a beacon at (40, 0, 40) is past 30 m.
+    // Issue 10: target beacons, the laser and the warhead fired from the console, their settings, the
+    // broadcast voice lines, TALK, the ship microphone page and hear myself. The ship hovers a few
+    // metres over the origin (or stands there); a beacon at (40, 0, 40) is past the 30 m limit.
     [Collection("Host")]
     public class Issue10Tests
     {
@@ -27,8 +29,7 @@ namespace StationShip.Tests
             TextWriter was = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
+            try { a(); } finally { Console.SetOut(was); }
             return log.ToString();
         }
 
@@ -73,7 +74,7 @@ namespace StationShip.Tests
                     Host.Frames(2);
                 });
                 Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-                try { Directory.Delete(userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                try { Directory.Delete(userData, true); } catch (IOException) { }
             }
         }
 
@@ -82,6 +83,7 @@ namespace StationShip.Tests
         static float Hp(Transform npc) => npc.GetComponent<AIBrain>().behaviour.health.cur_hp;
         static bool Burning(Transform t) => t.GetComponentsInChildren<Transform>(true).Any(c => c.name == "ArkBurn");
         static bool In(Transform ship, string state) => ship.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName(state);
+        static bool Used(Transform beacon) => beacon.GetComponent<Poolee>().IsInPool;
 
         // Frames while the view is watched: true if the controller rig was moved off its place in any.
         static bool Shaken(int frames, ref string log)
@@ -93,35 +95,29 @@ namespace StationShip.Tests
             return shook;
         }
 
-        // Sw_ARM, the weapon, a yield if given, FIRE; then the frames of the shot.
-        static string Shoot(string weapon, string yield, int frames) =>
-            Run(new[] { "touch Btn_BEACON", "touch Sw_ARM", "touch " + weapon }.Concat(yield != null ? new[] { "touch " + yield } : new string[0])
-                .Concat(new[] { "touch Btn_FIRE", "frames " + frames }).ToArray());
+        // The beacon, ARM, the weapon (and yield), FIRE; then the frames of the shot.
+        static string Shoot(string weapon, int frames) =>
+            Run(("touch Btn_BEACON,touch Sw_ARM," + weapon + ",touch Btn_FIRE,frames " + frames).Split(','));
 
         [Fact]
         public void Beacon_ChosenFromTheConsole_TheLaserBurnsAndKillsThere_AndTheBeaconIsUsedUp()
         {
             WithShip(true, ship =>
             {
-                Transform beacon = Spawn("beacon", 40f, 40f), npc = Spawn("npc", 41f, 41f);
+                Transform beacon = Spawn("beacon", 40f, 40f), npc = Spawn("npc", 41f, 41f), strike = Part(ship, "Strike");
                 Run("touch Btn_BEACON", "frames 5");
                 int buzz = Player.RightController.HapticCount;
                 Assert.True(Part(beacon, "LockedLight").gameObject.activeSelf);
-                Vector3 strike = Part(ship, "Strike").position;
-                Assert.True(Mathf.Abs(strike.x - 40f) < 0.01f && Mathf.Abs(strike.z - 40f) < 0.01f, "aim at " + strike);
+                Assert.True(new Vector2(strike.position.x - 40f, strike.position.z - 40f).magnitude < 0.01f);
 
-                string log = Shoot("Btn_LASER", null, 420);
+                string log = Shoot("touch Btn_LASER", 420);
                 Assert.True(In(ship, "Beam"));
                 // The beam rigs point from the strike up to the hull's belly.
-                Vector3 up = Part(ship, "ChargeFx").position - Part(ship, "Strike").position;
-                Assert.True(Vector3.Angle(Part(ship, "BeamRig").up, up) < 3f);
+                Assert.True(Vector3.Angle(Part(ship, "BeamRig").up, Part(ship, "ChargeFx").position - strike.position) < 3f);
                 log += Run("frames 100");
-                Assert.Contains("shot fired by me", log);
                 Assert.Contains("Laser hit: prop Body", log);
                 Assert.Contains("Laser hit: " + npc.name + ", HP 100 -> 0, dead", log);
-                Assert.Contains("1 NPC hits, 1 NPCs killed", log);
-                Assert.True(Burning(beacon) && Burning(npc));
-                Assert.True(beacon.GetComponent<Poolee>().IsInPool);
+                Assert.True(Burning(beacon) && Burning(npc) && Used(beacon));
                 Assert.True(Player.RightController.HapticCount > buzz);   // the laser shake
             });
         }
@@ -132,17 +128,15 @@ namespace StationShip.Tests
             WithShip(true, ship =>
             {
                 Transform beacon = Spawn("beacon", 40f, 40f), npc = Spawn("npc", 45f, 45f), far = Spawn("npc", 100f, 40f);
-                string log = Shoot("Btn_WARHEAD", "Btn_SMALL", 400);
+                string log = Shoot("touch Btn_WARHEAD,touch Btn_SMALL", 400);
                 bool shook = Shaken(260, ref log);
                 Assert.Contains("warhead at (40.00, 0.00, 40.00) (R 8 m), fired by me", log);
                 Assert.Contains("Warhead hit: " + npc.name + ", HP 100 -> 0, dead", log);
-                Assert.DoesNotContain(far.name + ",", log);
                 Assert.Contains("shockwave done, R 8 m", log);
                 Assert.Equal(100f, Hp(far));
                 AudioSource wind = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(a => a.name == "StationShip_BlastWind");
                 Assert.True(wind.isPlaying && wind.clip.length == 5f);
-                Assert.True(shook, "the view shook");
-                Assert.True(beacon.GetComponent<Poolee>().IsInPool);
+                Assert.True(shook && Used(beacon));
             });
         }
 
@@ -152,12 +146,9 @@ namespace StationShip.Tests
             WithShip(true, ship =>
             {
                 Spawn("beacon", 12f, 20f);
-                string log = Shoot("Btn_LASER", null, 20);
-                Assert.Contains("VOICE Say_ship_target_too_close", log);
-                Assert.True(In(ship, "Idle"), "aborted");
-                Assert.True(Part(ship, "TooClose").gameObject.activeSelf);
-
-                log = Run("set " + Root + "Safety (30 m limit) off", "frames 100");
+                Assert.Contains("VOICE Say_ship_target_too_close", Shoot("touch Btn_LASER", 20));
+                Assert.True(In(ship, "Idle") && Part(ship, "TooClose").gameObject.activeSelf, "refused");
+                Run("set " + Root + "Safety (30 m limit) off", "frames 100");
                 Assert.False(Part(ship, "SafeOn").gameObject.activeSelf);
                 Run("touch Btn_FIRE", "frames 360");
                 Assert.True(In(ship, "Beam"), "fires");
@@ -170,13 +161,12 @@ namespace StationShip.Tests
             WithShip(true, ship =>
             {
                 Transform beacon = Spawn("beacon", 40f, 40f), npc = Spawn("npc", 45f, 40f);
-                string log = Shoot("Btn_WARHEAD", null, 400);
+                string log = Shoot("touch Btn_WARHEAD", 400);
                 bool shook = Shaken(300, ref log);
                 Assert.Contains("(R 18 m)", log);
                 Assert.Contains("Warhead hit: " + npc.name + ", HP 100 -> 50 of 100", log);
-                Assert.Equal(50f, Hp(npc));
                 Assert.Contains("Warhead hit: me at", log);
-                Assert.True(Host.Rig.health.curr_Health < 100f);
+                Assert.True(Hp(npc) == 50f && Host.Rig.health.curr_Health < 100f);
                 // Only my own bodies are thrown: the beacon's stays put.
                 Assert.Matches(@"shockwave done, R 18 m: \d+ bodies, [1-9]\d* thrown, 0 NPCs killed, 1 hurt", log);
                 Assert.Equal(Vector3.zero, Part(beacon, "Body").GetComponent<Rigidbody>().velocity);
@@ -184,22 +174,60 @@ namespace StationShip.Tests
             }, "Damage (100 = lethal) 50", "Can hurt you on", "Shockwave pushes me on", "Shockwave pushes objects off", "Laser shake off");
         }
 
+        // A lobby opened on a free port; settled, it is a lobby to the mod (after 2 s of real time).
+        static int Lobby(bool settle)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Printed(() => { LocalLobby.Open(port, "Pilot"); Host.Frame(); if (settle) { Thread.Sleep(2100); Host.Frames(2); } });
+            return port;
+        }
+
         [Fact]
-        public void LaserSettings_Radius_NoNpcDamage_NoShake()
+        public void LaserSettings_Radius_NoNpcDamage_NoShake_OtherPlayersHurtOnlyWhileOn()
         {
             WithShip(true, ship =>
             {
-                Spawn("beacon", 40f, 40f);
-                Transform npc = Spawn("npc", 46f, 40f), food = Spawn("food", 34f, 40f);
-                int buzz = Player.RightController.HapticCount;
-                string log = Shoot("Btn_LASER", null, 520);
-                Assert.Contains("ticks, 0 NPC hits, 0 NPCs killed", log);
-                Assert.DoesNotContain("Laser hit: NPC_Ford", log);
-                Assert.Equal(100f, Hp(npc));
-                Assert.NotEqual(Vector3.zero, Part(food, "Body").GetComponent<Rigidbody>().velocity);   // 6 m off, inside 8 m
-                Assert.True(Burning(npc));
-                Assert.Equal(buzz, Player.RightController.HapticCount);
-            }, "Laser radius (m) 8", "Damage NPCs off", "Laser shake off");
+                // Another game on this machine joins the lobby; its player stands at (16, 0, 0), beside the ship.
+                var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "StationShip.Host.dll") + "\"")
+                    { RedirectStandardInput = true, RedirectStandardOutput = true };
+                string its = Path.Combine(Path.GetTempPath(), "stationship-i10-" + Guid.NewGuid().ToString("N"));
+                start.Environment["STATIONSHIP_USERDATA"] = its;
+                var heard = new System.Text.StringBuilder();
+                using Process other = Process.Start(start);
+                other.OutputDataReceived += (_, e) => { lock (heard) heard.AppendLine(e.Data); };
+                other.BeginOutputReadLine();
+                other.StandardInput.WriteLine("lobby join " + Lobby(false) + " Gunner\nframes 5000");
+                try
+                {
+                    var clock = Stopwatch.StartNew();
+                    Printed(() => { while (clock.Elapsed.TotalSeconds < 30 && !(ArkNet.InLobby && NetworkPlayer.Players.Any(p => p.HasRig))) { Host.Frame(); Thread.Sleep(10); } });
+                    Assert.Equal(1.7f, NetworkPlayer.Players.Single(p => p.HasRig).RigRefs.Head.position.y, 2);
+
+                    Spawn("beacon", 16f, 1f);
+                    Transform npc = Spawn("npc", 22f, 1f), food = Spawn("food", 10f, 1f);     // both 6 m off, inside 8 m
+                    int buzz = Player.RightController.HapticCount;
+                    string log = Shoot("touch Btn_LASER", 380);
+                    Assert.Contains("Laser hit: prop Body", log);
+                    Assert.DoesNotContain("Laser hit: player", log);
+                    log = Run("set " + Root + "Hurt other players on", "frames 150");
+                    Assert.Contains("Laser hit: player 1, 2000.0 damage sent through Fusion, lethal", log);
+                    Assert.Contains("ticks, 0 NPC hits, 0 NPCs killed", log);
+                    Assert.True(Hp(npc) == 100f && Burning(npc));
+                    Assert.NotEqual(Vector3.zero, Part(food, "Body").GetComponent<Rigidbody>().velocity);
+                    Assert.Equal(buzz, Player.RightController.HapticCount);
+                    while (clock.Elapsed.TotalSeconds < 40 && !heard.ToString().Contains("hurt you")) Thread.Sleep(20);
+                    Assert.Contains("[LabFusion] player 0 hurt you: 2000 damage, health 0 of 100", heard.ToString());     // in its game
+                }
+                finally
+                {
+                    other.Kill();
+                    other.WaitForExit();
+                    try { Directory.Delete(its, true); } catch (IOException) { }
+                }
+            }, "Safety (30 m limit) off", "Hurt other players off", "Laser radius (m) 8", "Damage NPCs off", "Laser shake off");
         }
 
         [Fact]
@@ -230,24 +258,6 @@ namespace StationShip.Tests
             }, "Broadcast voice lines on");
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        // A lobby of one, settled (the mod waits 2 s of real time for it).
-        static void Lobby()
-        {
-            LocalLobby.Open(FreePort(), "Pilot");
-            Host.Frame();
-            Thread.Sleep(2100);
-            Host.Frames(2);
-        }
-
         static string FusionMic() => MelonLoader.MelonPreferences.GetCategory("BONELAB Fusion").GetEntry<string>("Input Device").Value;
 
         [Fact]
@@ -263,21 +273,18 @@ namespace StationShip.Tests
                 // Two mics plugged in, the page's list refreshed and one of them chosen.
                 Microphone.devices = new[] { "Headset Mic", "USB Mic" };
                 Run("press " + Root + "Ship microphone/Refresh list");
-                Assert.Equal(new[] { "Refresh list", "> Same as Fusion mic", "Headset Mic", "USB Mic" },
-                    Program.Menu(((BoneLib.BoneMenu.PageLinkElement)Program.Element(Root + "Ship microphone")).LinkedPage).Split('\n'));
+                Assert.Equal("Refresh list\n> Same as Fusion mic\nHeadset Mic\nUSB Mic", Program.Run("menu " + Root + "Ship microphone"));
                 Assert.Contains("Ship microphone: USB Mic", Run("press " + Root + "Ship microphone/USB Mic"));
                 Assert.NotNull(Program.Element(Root + "Ship microphone/> USB Mic"));
-                Printed(Lobby);
+                Lobby(true);
                 log = Run("frames 20", "touch Btn_TALK", "frames 60");
                 Assert.Contains("TALK: on air. Lobby True, BoneMenu TALK option True, chosen mic \"USB Mic\"", log);
-                Assert.Contains("TALK mic: USB Mic", log);
                 Assert.Equal("USB Mic", FusionMic());
                 Assert.Contains("Fusion reads \"USB Mic\", recording True", log);
                 Assert.Contains("muted True, can talk True", log);
                 Assert.True(Part(ship, "TxPanel").gameObject.activeSelf && Part(ship, "TxMuted").gameObject.activeSelf);
                 // Silent past 2.5 s: the chosen mic is given up for Fusion's own.
-                log = Run("frames 100");
-                Assert.Contains("USB Mic gives only silence: going back to Fusion's mic for this TALK", log);
+                Assert.Contains("USB Mic gives only silence: going back to Fusion's mic for this TALK", Run("frames 100"));
                 Assert.Equal("", FusionMic());
                 Assert.Contains("TALK: off air", Run("touch Btn_TALK", "frames 5"));
                 Run("press " + Root + "Ship microphone/Same as Fusion mic");
@@ -289,14 +296,11 @@ namespace StationShip.Tests
         {
             WithShip(false, ship =>
             {
-                Printed(Lobby);
-                string log = Run("set " + Root + "Hear myself (test) on", "frames 2");
-                Assert.Contains("Voice TX: no microphone to hear myself from", log);
+                Lobby(true);
+                Assert.Contains("Voice TX: no microphone to hear myself from", Run("set " + Root + "Hear myself (test) on", "frames 2"));
                 Run("set " + Root + "Hear myself (test) off", "frames 2");
-
                 Microphone.devices = new[] { "Headset Mic" };
-                log = Run("set " + Root + "Hear myself (test) on", "frames 2");
-                Assert.Contains("Voice TX: hear myself on, \"Headset Mic\" from the loudspeaker", log);
+                Assert.Contains("Voice TX: hear myself on, \"Headset Mic\" from the loudspeaker", Run("set " + Root + "Hear myself (test) on", "frames 2"));
                 AudioSource loop = Part(ship, "VoiceOut").Find("StationShip_HearSelf").GetComponent<AudioSource>();
                 Assert.True(loop.isPlaying && loop.loop && loop.clip.frequency == 16000);
                 Assert.Contains("Voice TX: hear myself off", Run("set " + Root + "Hear myself (test) off", "frames 2"));

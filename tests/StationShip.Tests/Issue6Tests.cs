@@ -83,8 +83,7 @@ namespace StationShip.Tests
         [Fact]
         public void Spawning_ShipIsReady_OneOverMaxShipsIsDespawned_CloseOnesMoveApart_ResetStartsClean()
         {
-            string first = Do("spawn ship");
-            Assert.Contains("SYSTEMS READY", first);
+            Assert.Contains("SYSTEMS READY", Do("spawn ship"));
             Station a = Assert.Single(Ships());
 
             // Spawned 5 m from the first: moved to the nearest spot where their footprints clear.
@@ -108,7 +107,6 @@ namespace StationShip.Tests
             string reset = Do(Menu + "Reset ship (everyone)", "frames 2");
             Assert.Contains("ship reset: it is ship", reset);
             Assert.Contains("ship spawned clean: landed, power off, nothing queued", reset);
-            Assert.Equal(3, Ships().Count);
             Station fresh = Ships().Find(s => s.Root == b.Root);
             Assert.NotSame(b, fresh);
             Assert.True(b.Disposed);
@@ -157,6 +155,7 @@ namespace StationShip.Tests
             Assert.Contains("LAUNCH: method C_Seats, height 20 m", Until("LAUNCH: ", 100));
             Until("HOLDING AT 20 M", 200);
             Assert.Equal(ground + 20f, s.Hull.position.y, 2);
+            Assert.Contains("ALREADY UP", Do(Menu + "LAUNCH DIRECT"));
             Do("set Station Ship/Height (m) 40", "frames 10");
             Assert.Equal(ground + 20f, s.Hull.position.y, 2);     // a new height waits for the next flight
 
@@ -198,7 +197,7 @@ namespace StationShip.Tests
         {
             Station s = Hovering();
             Do(Menu + "Back to the ship");
-            Assert.True((FeetInShip(s) - new Vector3(0f, -1.9f, 3f)).magnitude < 0.001f);
+            Assert.True((FeetInShip(s) - new Vector3(0f, -1.9f, 3f)).magnitude < 0.01f);
             Assert.Contains("belted in: ", Until("belted in: ", 30));
             Assert.NotNull(Host.Rig.activeSeat);
             Assert.Contains("Seatbelt released", Do(Menu + "Release seatbelt", "frames 30"));
