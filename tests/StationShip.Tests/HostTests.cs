@@ -1,38 +1,20 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
-    // Tests that drive the mod through the host share its static state (the loaded mod, the level,
-    // the clock): they run alone, one at a time.
-    [CollectionDefinition("Host", DisableParallelization = true)]
-    public class HostCollection { }
-
     [Collection("Host")]
     public class HostTests
     {
-        // What the mod prints while the action runs.
-        private static string Printed(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
         [Fact]
         public void Host_LoadsTheMod_SpawnsAShipClean_AndItsMenuHoldsTheRootItems()
         {
-            string userData = Path.Combine(Path.GetTempPath(), "stationship-host-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", userData);
+            string userData = NewUserData();
             try
             {
                 Host.Load();
@@ -42,8 +24,7 @@ namespace StationShip.Tests
                 string spawn = Printed(() =>
                 {
                     Host.LoadLevel("Host test", Program.PlayerAt);
-                    Host.Spawn("StationShip_MeridianArk", Vector3.zero);
-                    Host.Frames(10);
+                    SpawnShip();
                 });
                 Assert.Contains("ship spawned clean: landed, power off, nothing queued", spawn);
                 Assert.DoesNotContain("[WARNING]", spawn);
@@ -73,10 +54,7 @@ namespace StationShip.Tests
             }
             finally
             {
-                // An empty level after: the ship leaves the mod's lists and the bus.
-                Printed(() => { Host.LoadLevel("Empty", Program.PlayerAt); Host.Frames(2); });
-                Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-                try { Directory.Delete(userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                Close(userData);
             }
         }
     }

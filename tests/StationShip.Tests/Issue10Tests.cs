@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using BoneLib;
 using Il2CppSLZ.Marrow.AI;
@@ -13,6 +10,7 @@ using LabFusion.Network;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -24,23 +22,13 @@ namespace StationShip.Tests
     {
         const string Root = "Station Ship/";
 
-        static string Printed(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); } finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
         static string Run(params string[] commands) => Printed(() => { foreach (string c in commands) Program.Run(c); });
 
         // A level with the ship (launched and stopped in the air if fly), in a user-data folder of its
         // own; the settings given are made first and put back after, and the microphones unplugged.
         static void WithShip(bool fly, Action<Transform> body, params string[] settings)
         {
-            string userData = Path.Combine(Path.GetTempPath(), "stationship-i10-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", userData);
+            string userData = NewUserData();
             Printed(() => Host.Load());
             var was = settings.Select(s => s.Substring(0, s.LastIndexOf(' '))).ToDictionary(p => p, p => Program.Value(Program.Element(Root + p)));
             try
@@ -49,8 +37,7 @@ namespace StationShip.Tests
                 string log = Printed(() =>
                 {
                     Host.LoadLevel("Issue 10", Program.PlayerAt);
-                    ship = Host.Spawn("StationShip_MeridianArk", Vector3.zero).transform;
-                    Host.Frames(10);
+                    ship = SpawnShip().transform;
                     if (fly)
                     {
                         Program.Run("press " + Root + "LAUNCH DIRECT");
@@ -70,16 +57,12 @@ namespace StationShip.Tests
                     foreach (var kv in was) Program.Run("set " + Root + kv.Key + " " + kv.Value);
                     LocalLobby.Leave();
                     Microphone.devices = new string[0];
-                    Host.LoadLevel("Empty", Program.PlayerAt);
-                    Host.Frames(2);
                 });
-                Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-                try { Directory.Delete(userData, true); } catch (IOException) { }
+                Close(userData);
             }
         }
 
         static Transform Spawn(string name, float x, float z) => Host.Spawn(name, new Vector3(x, 0f, z)).transform;
-        static Transform Part(Transform root, string name) => Placeholder.Deep(root, name);
         static float Hp(Transform npc) => npc.GetComponent<AIBrain>().behaviour.health.cur_hp;
         static bool Burning(Transform t) => t.GetComponentsInChildren<Transform>(true).Any(c => c.name == "ArkBurn");
         static bool In(Transform ship, string state) => ship.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName(state);
@@ -177,10 +160,7 @@ namespace StationShip.Tests
         // A lobby opened on a free port; settled, it is a lobby to the mod (after 2 s of real time).
         static int Lobby(bool settle)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = FreePort();
             Printed(() => { LocalLobby.Open(port, "Pilot"); Host.Frame(); if (settle) { Thread.Sleep(2100); Host.Frames(2); } });
             return port;
         }
@@ -191,14 +171,9 @@ namespace StationShip.Tests
             WithShip(true, ship =>
             {
                 // Another game on this machine joins the lobby; its player stands at (16, 0, 0), beside the ship.
-                var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "StationShip.Host.dll") + "\"")
-                    { RedirectStandardInput = true, RedirectStandardOutput = true };
-                string its = Path.Combine(Path.GetTempPath(), "stationship-i10-" + Guid.NewGuid().ToString("N"));
-                start.Environment["STATIONSHIP_USERDATA"] = its;
+                string its = TempFolder();
                 var heard = new System.Text.StringBuilder();
-                using Process other = Process.Start(start);
-                other.OutputDataReceived += (_, e) => { lock (heard) heard.AppendLine(e.Data); };
-                other.BeginOutputReadLine();
+                using Process other = OtherHost(its, l => { lock (heard) heard.AppendLine(l); });
                 other.StandardInput.WriteLine("lobby join " + Lobby(false) + " Gunner\nframes 5000");
                 try
                 {
@@ -225,7 +200,7 @@ namespace StationShip.Tests
                 {
                     other.Kill();
                     other.WaitForExit();
-                    try { Directory.Delete(its, true); } catch (IOException) { }
+                    Delete(its);
                 }
             }, "Safety (30 m limit) off", "Hurt other players off", "Laser radius (m) 8", "Damage NPCs off", "Laser shake off");
         }

@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using BoneLib.BoneMenu;
 using StationShipHost;
 using UnityEngine;
 using UnityEngine.Video;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -18,18 +18,6 @@ namespace StationShip.Tests
         private const string Music = "Station Ship/Launch music/", Movies = "Station Ship/Movies/",
             Pc = "Station Ship/PC screen/", Eq = "Station Ship/Equalizer/";
 
-        private static string Printed(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
-        private static string Cmd(params string[] lines) => Printed(() => { foreach (string l in lines) Console.WriteLine(Program.Run(l)); });
-
         // Frames, with a little real time for a worker thread, until the mod has printed this.
         private static string Until(string what, string all)
         {
@@ -37,10 +25,6 @@ namespace StationShip.Tests
                 all += Printed(() => { Thread.Sleep(10); Host.Frame(); });
             return all;
         }
-
-        // A page's item by the start of its label (labels that show a value change).
-        private static Element Item(string page, string prefix) =>
-            ((PageLinkElement)Program.Element(page.TrimEnd('/'))).LinkedPage.Elements.First(e => e.ElementName.StartsWith(prefix));
 
         // Presses an item that cycles until it reads this.
         private static void Cycle(string page, string prefix, string want)
@@ -58,8 +42,7 @@ namespace StationShip.Tests
         // A user-data folder (the songs folder setting set to its Music), the mod, a level, a ship.
         private static GameObject Begin(params string[] songs)
         {
-            _ud = Path.Combine(Path.GetTempPath(), "stationship-i11-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", _ud);
+            _ud = NewUserData();
             GameObject ship = null;
             Printed(() =>
             {
@@ -69,8 +52,7 @@ namespace StationShip.Tests
                 Files("Music", songs);
                 Program.Run("press " + Music + "Refresh my songs folder");
                 Host.LoadLevel("Issue 11", Program.PlayerAt);
-                ship = Host.Spawn("StationShip_MeridianArk", Vector3.zero);
-                Host.Frames(10);
+                ship = SpawnShip();
             });
             return ship;
         }
@@ -84,11 +66,8 @@ namespace StationShip.Tests
                 foreach (string l in restore) Program.Run(l);
                 Program.Run("press " + Music + "Refresh my songs folder");
                 StationMod.PrefMusicFolder.Value = _songsWere;
-                Host.LoadLevel("Empty", Program.PlayerAt);
-                Host.Frames(2);
             });
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-            try { Directory.Delete(_ud, true); } catch (IOException) { }
+            Close(_ud);
         }
 
         [Fact]
@@ -98,7 +77,7 @@ namespace StationShip.Tests
             try
             {
                 Files("Music", "Alpha.mp3", "beta.wav", "notes.txt");
-                string refresh = Cmd("press " + Music + "Refresh my songs folder");
+                string refresh = Do("press " + Music + "Refresh my songs folder");
                 Assert.Contains("Music: 4 songs, 2 from the folder", refresh);
                 Assert.Contains("Meridian Ark: 2 songs in " + Folder("Music"), refresh);
                 var seen = new string[4];
@@ -114,10 +93,10 @@ namespace StationShip.Tests
             GameObject ship = Begin();
             try
             {
-                Assert.DoesNotContain("Music: House from", Cmd("press Station Ship/LAUNCH DIRECT", "frames 50", "press Station Ship/ABORT", "frames 50"));
-                Assert.DoesNotContain("Music: House from", Cmd("set " + Music + "Play on LAUNCH DIRECT too on", "set " + Music + "Play at launch off",
+                Assert.DoesNotContain("Music: House from", Do("press Station Ship/LAUNCH DIRECT", "frames 50", "press Station Ship/ABORT", "frames 50"));
+                Assert.DoesNotContain("Music: House from", Do("set " + Music + "Play on LAUNCH DIRECT too on", "set " + Music + "Play at launch off",
                     "press Station Ship/LAUNCH DIRECT", "frames 50", "press Station Ship/ABORT", "frames 50"));
-                string go = Cmd("set " + Music + "Play at launch on", "press Station Ship/LAUNCH DIRECT", "frames 300");
+                string go = Do("set " + Music + "Play at launch on", "press Station Ship/LAUNCH DIRECT", "frames 300");
                 Assert.Contains("House from 11.00 s of 180 s, drop at 16.00 s, 5 speakers, my volume 100, launch", go);
                 Assert.Contains("MUSIC at liftoff: House, song at 16.00 s, drop at 16.00 s", go);
                 // Every speaker (and the jukebox's) plays the song itself.
@@ -134,13 +113,13 @@ namespace StationShip.Tests
             GameObject ship = Begin();
             try
             {
-                string play = Cmd("touch Btn_JUKEPLAY", "set " + Music + "Volume, everyone (%) 50", "set " + Music + "My music volume (%) 40", "frames 100");
+                string play = Do("touch Btn_JUKEPLAY", "set " + Music + "Volume, everyone (%) 50", "set " + Music + "My music volume (%) 40", "frames 100");
                 Assert.Contains("House from 0.00 s of 180 s, drop at 16.00 s, 5 speakers, my volume 100, jukebox", play);
                 float want = MusicTiming.Mix(50f, 40f, 1f, 1f);
                 foreach (AudioSource s in ship.GetComponentsInChildren<AudioSource>().Where(a => a.name == "Music"))
                     Assert.Equal(want, s.volume, 3);
-                Assert.Contains("LIGHTS: RAINBOW", Cmd("touch Btn_JUKELIGHTS"));
-                Assert.Contains("Music: jukebox stop, song House", Cmd("touch Btn_JUKEPLAY"));
+                Assert.Contains("LIGHTS: RAINBOW", Do("touch Btn_JUKELIGHTS"));
+                Assert.Contains("Music: jukebox stop, song House", Do("touch Btn_JUKEPLAY"));
             }
             finally
             {
@@ -158,14 +137,14 @@ namespace StationShip.Tests
                 Transform speakers = ship.transform.Find("Hull/Speakers");
                 var filters = speakers.GetComponentsInChildren<AudioHighPassFilter>();
                 Assert.Equal(8, filters.Length);
-                Cmd("set " + Music + "Speaker effect off");
+                Do("set " + Music + "Speaker effect off");
                 Assert.All(filters, f => Assert.False(f.enabled));
-                Cmd("set " + Music + "Speaker effect on");
+                Do("set " + Music + "Speaker effect on");
                 Assert.All(filters, f => Assert.True(f.enabled));
 
                 Cycle(Music, "Speaker lights", "Speaker lights: SOLID COLOR");
                 Cycle(Music, "Solid color", "Solid color: BLUE");
-                Cmd("frames 5");
+                Do("frames 5");
                 Color blue = SpeakerLight.At(2, 0, 0f, -1f, 0f, 5);
                 for (int i = 0; i < 8; i++)
                     Assert.Equal(blue, speakers.Find("SpkRing" + i).GetComponent<MeshRenderer>().material.GetColor("_BaseColor"));
@@ -184,12 +163,12 @@ namespace StationShip.Tests
             Begin("tiny.wav");
             try
             {
-                string fail = Until("CAN'T READ THAT SONG", Cmd("press " + Music + "Song: HOUSE", "press " + Music + "Song: ORBIT", "touch Btn_JUKEPLAY"));
+                string fail = Until("CAN'T READ THAT SONG", Do("press " + Music + "Song: HOUSE", "press " + Music + "Song: ORBIT", "touch Btn_JUKEPLAY"));
                 Assert.Contains("JUKEBOX: TINY", fail);
                 Assert.Contains("[WARNING] [StationShip] Music: can't read tiny: Unable to load shared library 'ole32.dll'", fail);
                 Assert.Contains("CAN'T READ THAT SONG", fail);
                 Cycle(Music, "Song: ", "Song: HOUSE");
-                Assert.Contains("Music: House from 0.00 s", Cmd("frames 25", "touch Btn_JUKEPLAY"));
+                Assert.Contains("Music: House from 0.00 s", Do("frames 25", "touch Btn_JUKEPLAY"));
             }
             finally { End(); }
         }
@@ -200,13 +179,13 @@ namespace StationShip.Tests
             Begin();
             try
             {
-                Assert.Contains("set: BASS BOOST, BASS +8 LOW-MID +3 MID 0 HIGH-MID 0 TREBLE +1, volume 100%", Cmd("press " + Eq + "Preset: FLAT"));
+                Assert.Contains("set: BASS BOOST, BASS +8 LOW-MID +3 MID 0 HIGH-MID 0 TREBLE +1, volume 100%", Do("press " + Eq + "Preset: FLAT"));
                 Assert.Contains("set: CUSTOM, BASS +6 LOW-MID +2 MID +5 HIGH-MID +2 TREBLE +4, volume 70%",
-                    Cmd("press " + Eq + "Presets/CLUB/HOUSE", "set " + Eq + "MID (dB) 5", "set " + Eq + "VOLUME (%) 70"));
+                    Do("press " + Eq + "Presets/CLUB/HOUSE", "set " + Eq + "MID (dB) 5", "set " + Eq + "VOLUME (%) 70"));
                 string cfg = File.ReadAllText(Path.Combine(_ud, "MelonPreferences.cfg"));
                 Assert.True(cfg.Contains("Eq2 = 5") && cfg.Contains("EqVolume = 70") && cfg.Contains("EqPreset = \"CUSTOM\""));
 
-                Assert.Contains("set: FLAT, BASS 0 LOW-MID 0 MID 0 HIGH-MID 0 TREBLE 0, volume 100%", Cmd("press " + Eq + "RESET (flat, volume 100%)"));
+                Assert.Contains("set: FLAT, BASS 0 LOW-MID 0 MID 0 HIGH-MID 0 TREBLE 0, volume 100%", Do("press " + Eq + "RESET (flat, volume 100%)"));
                 Assert.Contains("EqPreset = \"FLAT\"", File.ReadAllText(Path.Combine(_ud, "MelonPreferences.cfg")));
             }
             finally { End(); }
@@ -218,21 +197,21 @@ namespace StationShip.Tests
             GameObject ship = Begin();
             try
             {
-                Assert.Contains("0 movies in " + Folder("Movies"), Cmd("press " + Movies + "Refresh movies folder"));
+                Assert.Contains("0 movies in " + Folder("Movies"), Do("press " + Movies + "Refresh movies folder"));
                 Assert.True(File.Exists(Path.Combine(Folder("Movies"), "README.txt")));
                 Assert.Equal("(no movies: put files in UserData/MeridianArk/Movies)", Program.Run("menu " + Movies + "Pick a movie"));
 
                 Files("Movies", "Big Film.mp4", "clip.webm", "skip.mkv");
-                Cmd("press " + Movies + "Refresh movies folder");
+                Do("press " + Movies + "Refresh movies folder");
                 Assert.Equal("Big Film.mp4\nclip.webm", Program.Run("menu " + Movies + "Pick a movie"));
-                string run = Cmd("press " + Movies + "Pick a movie/clip.webm", "press " + Movies + "Play / pause", "set " + Movies + "Volume (%) 50",
+                string run = Do("press " + Movies + "Pick a movie/clip.webm", "press " + Movies + "Play / pause", "set " + Movies + "Volume (%) 50",
                     "set " + Movies + "Jump to: hours 1", "set " + Movies + "Jump to: minutes 5", "press " + Movies + "Jump to that time",
                     "press " + Movies + "Screen on / off", "press " + Movies + "Screen on / off", "press " + Movies + "Movie sound: SCREEN ONLY");
                 Assert.Contains("op 9 (0.0): clip.webm, playing, at 0:00, rate 1, volume 80 %, screen on", run);
                 Assert.Contains("op 8 (0.0): clip.webm, paused, at 1:05:00, rate 0, volume 50 %, screen off", run);
 
                 // At the corner the ship's video player opens the file; its sound goes to the speakers.
-                string corner = Cmd("touch Btn_MVPLAY");
+                string corner = Do("touch Btn_MVPLAY");
                 Assert.Contains("movie sound: WHOLE SHIP", corner);
                 Assert.Contains("movie: opening clip.webm", corner);
                 Assert.Equal(Path.Combine(Folder("Movies"), "clip.webm"), ship.GetComponentInChildren<VideoPlayer>().url);
@@ -250,21 +229,21 @@ namespace StationShip.Tests
             GameObject ship = Begin();
             try
             {
-                Assert.Contains("Meridian Ark: PC screen is off", Cmd("press " + Pc + "Is it working?"));
-                Assert.Contains("capture started, 1280x720 at 15 fps", Until("PC SCREEN UNAVAILABLE", Cmd("press " + Pc + "Show: whole desktop")));
-                Assert.Contains("Ark: PC SCREEN UNAVAILABLE: DllNotFoundException: Unable to load shared library 'user32.dll'", Cmd("press " + Pc + "Is it working?"));
+                Assert.Contains("Meridian Ark: PC screen is off", Do("press " + Pc + "Is it working?"));
+                Assert.Contains("capture started, 1280x720 at 15 fps", Until("PC SCREEN UNAVAILABLE", Do("press " + Pc + "Show: whole desktop")));
+                Assert.Contains("Ark: PC SCREEN UNAVAILABLE: DllNotFoundException: Unable to load shared library 'user32.dll'", Do("press " + Pc + "Is it working?"));
 
-                Assert.Contains("capture started, 1920x1080 at 15 fps", Cmd("press " + Pc + "Quality: MEDIUM"));
-                Assert.Contains("capture started, 1920x1080 at 20 fps", Cmd("press " + Pc + "Frames a second: 15"));
-                Assert.Contains("PC SCREEN: couldn't list windows", Cmd("press " + Pc + "Show: pick a window/Refresh the list"));
+                Assert.Contains("capture started, 1920x1080 at 15 fps", Do("press " + Pc + "Quality: MEDIUM"));
+                Assert.Contains("capture started, 1920x1080 at 20 fps", Do("press " + Pc + "Frames a second: 15"));
+                Assert.Contains("PC SCREEN: couldn't list windows", Do("press " + Pc + "Show: pick a window/Refresh the list"));
                 Assert.Equal("Refresh the list", Program.Run("menu " + Pc + "Show: pick a window"));
-                Cmd("press " + Pc + "PC screen: DESKTOP (press to turn off)");
+                Do("press " + Pc + "PC screen: DESKTOP (press to turn off)");
 
                 // The monitor's desktop (PcPanels) with the movie's banner, then without it.
                 var screen = (Texture2D)ship.transform.Find("Hull/GamingPc/ModOverlay_PcMonitor").GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
-                Assert.Contains("gaming PC monitor: DESKTOP (NO MOVIE - BONEMENU > MOVIES)", Cmd("press " + Pc + "Monitor when off: DESKTOP + SHIP STATUS", "frames 20"));
+                Assert.Contains("gaming PC monitor: DESKTOP (NO MOVIE - BONEMENU > MOVIES)", Do("press " + Pc + "Monitor when off: DESKTOP + SHIP STATUS", "frames 20"));
                 Assert.Equal(new Color32(255, 70, 60, 255), screen.GetPixels32()[40 * 320 + 40]);
-                Assert.Contains("gaming PC monitor: DESKTOP" + Environment.NewLine, Cmd("press " + Pc + "Monitor when off: MOVIE", "frames 20"));
+                Assert.Contains("gaming PC monitor: DESKTOP" + Environment.NewLine, Do("press " + Pc + "Monitor when off: MOVIE", "frames 20"));
                 Assert.Equal(new Color32(4, 7, 14, 255), screen.GetPixels32()[40 * 320 + 40]);
             }
             finally

@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using BoneLib;
-using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 using Attack = Il2CppSLZ.Marrow.Combat.Attack;
 
 namespace StationShip.Tests
@@ -18,30 +18,16 @@ namespace StationShip.Tests
     {
         const string Tank = "Station Ship/Piranha tank/";
 
-        static string Printed(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
         // A level with one ship spawned and settled, in a user-data folder of its own.
         static void WithShip(Action<Transform, string> body)
         {
-            string userData = Path.Combine(Path.GetTempPath(), "stationship-i12-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", userData);
+            string userData = Open("Issue 12");
             try
             {
                 Transform ship = null;
                 Printed(() =>
                 {
-                    Host.Load();
-                    Host.LoadLevel("Issue 12", Program.PlayerAt);
-                    ship = Host.Spawn("StationShip_MeridianArk", Vector3.zero).transform;
-                    Host.Frames(10);
+                    ship = SpawnShip().transform;
                     Program.Run("set " + Tank + "Fish 8");
                     Program.Run("set " + Tank + "Piranha damage on");
                     while (Aggression() != "NORMAL") Program.Run("press " + Tank + "Aggression: " + Aggression());
@@ -50,17 +36,12 @@ namespace StationShip.Tests
             }
             finally
             {
-                Printed(() => { Program.Run("hand"); Host.LoadLevel("Empty", Program.PlayerAt); Host.Frames(2); });
-                Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-                try { Directory.Delete(userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                Printed(() => Program.Run("hand"));
+                Close(userData);
             }
         }
 
-        static string Aggression() =>
-            ((PageLinkElement)Program.Element("Station Ship/Piranha tank")).LinkedPage.Elements
-                .Select(e => e.ElementName).First(n => n.StartsWith("Aggression: ")).Substring(12);
-
-        static Transform Part(Transform ship, string name) => Placeholder.Deep(ship, name);
+        static string Aggression() => Item(Tank, "Aggression: ").ElementName.Substring(12);
 
         static Color BaseColor(Transform part) => part.GetComponent<MeshRenderer>().sharedMaterial.GetColor("_BaseColor");
 

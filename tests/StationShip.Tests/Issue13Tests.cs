@@ -4,13 +4,12 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using LabFusion.Network;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -20,7 +19,7 @@ namespace StationShip.Tests
     public class Issue13Tests : IDisposable
     {
         private const string Root = "Station Ship/";
-        private readonly string _userData = Path.Combine(Path.GetTempPath(), "stationship-i13-" + Guid.NewGuid().ToString("N"));
+        private readonly string _userData = NewUserData();
         private readonly int _port = FreePort();
         private readonly TextWriter _was = Console.Out;
         private readonly StringWriter _log = new StringWriter();
@@ -31,21 +30,11 @@ namespace StationShip.Tests
         {
             private readonly Process _p;
             private readonly List<string> _lines = new List<string>();
-            public readonly string UserData = Path.Combine(Path.GetTempPath(), "stationship-i13p-" + Guid.NewGuid().ToString("N"));
+            public readonly string UserData = TempFolder();
 
             public Peer()
             {
-                string dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
-                var si = new ProcessStartInfo(dotnet, "\"" + Path.Combine(AppContext.BaseDirectory, "StationShip.Host.dll") + "\"")
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-                };
-                si.Environment["STATIONSHIP_USERDATA"] = UserData;
-                _p = Process.Start(si);
-                _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-                _p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-                _p.BeginOutputReadLine();
-                _p.BeginErrorReadLine();
+                _p = OtherHost(UserData, l => { lock (_lines) _lines.Add(l); });
             }
 
             // One command; what the peer printed for it, up to its answer to a "help" sent after it.
@@ -79,13 +68,12 @@ namespace StationShip.Tests
                 }
                 catch (InvalidOperationException) { }
                 _p.Dispose();
-                try { Directory.Delete(UserData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                Delete(UserData);
             }
         }
 
         public Issue13Tests()
         {
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", _userData);
             Console.SetOut(TextWriter.Synchronized(_log));
             Host.Load();
             Host.LoadLevel("Issue 13", Program.PlayerAt);
@@ -97,24 +85,12 @@ namespace StationShip.Tests
             _peer?.Dispose();
             LocalLobby.Leave();
             Host.Paced = false;
-            Host.LoadLevel("Empty", Program.PlayerAt);
-            Host.Frames(3);
             Console.SetOut(_was);
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-            try { Directory.Delete(_userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            Close(_userData, 3);
         }
 
         private Peer Other => _peer ??= new Peer();
         private string Mine => _log.ToString();
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         // This player's frames until the condition holds; false once the time is up.
         private static bool Until(Func<bool> ok, double seconds = 15)
@@ -126,13 +102,6 @@ namespace StationShip.Tests
                 Host.Frame();
             }
             return true;
-        }
-
-        private static Station Ship()
-        {
-            Station found = null;
-            World.Each(s => found = s);
-            return found;
         }
 
         private static int Count(string text, string line) => Regex.Matches(text, Regex.Escape(line)).Count;

@@ -6,6 +6,7 @@ using Il2CppSLZ.Marrow.Pool;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -15,12 +16,12 @@ namespace StationShip.Tests
     public class Issue6Tests : IDisposable
     {
         const string Menu = "press Station Ship/";
-        readonly string _userData = Path.Combine(Path.GetTempPath(), "stationship-issue6-" + Guid.NewGuid().ToString("N"));
+        readonly string _userData;
 
         public Issue6Tests()
         {
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", _userData);
-            Do(() => { Host.Load(); Host.LoadLevel("Issue 6", Program.PlayerAt); Host.Frames(2); });
+            _userData = Open("Issue 6");
+            Printed(() => Host.Frames(2));
         }
 
         public void Dispose()
@@ -31,41 +32,7 @@ namespace StationShip.Tests
             StationMod.PrefPadSpeed.Value = 2;
             StationMod.PrefAimStep.Value = 1;
             Time.fixedDeltaTime = 0.02f;
-            Do(() => { Host.LoadLevel("Empty", Program.PlayerAt); Host.Frames(2); });
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-            try { Directory.Delete(_userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-
-        static string Do(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
-        // The host's commands, one a line, and all they printed.
-        static string Do(params string[] lines) => Do(() =>
-        {
-            foreach (string l in lines)
-            {
-                string answer = Program.Run(l);
-                if (answer.Length > 0) Console.WriteLine(answer);
-            }
-        });
-
-        // Frames until the mod prints the line (at most max frames); what it printed.
-        static string Until(string line, int max)
-        {
-            var all = new StringWriter();
-            for (int i = 0; i < max; i++)
-            {
-                all.Write(Do(() => Host.Frame()));
-                if (all.ToString().Contains(line)) return all.ToString();
-            }
-            throw new Xunit.Sdk.XunitException("no \"" + line + "\" in " + max + " frames:\n" + all);
+            Close(_userData);
         }
 
         static List<Station> Ships()
@@ -126,10 +93,10 @@ namespace StationShip.Tests
 
             // The pool takes it back: off the list. The game switches it on again without a spawn
             // event: the once-a-second check finds it and starts it clean.
-            string gone = Do(() => { root.GetComponent<Poolee>().Despawn(); Host.Frames(2); });
+            string gone = Printed(() => { root.GetComponent<Poolee>().Despawn(); Host.Frames(2); });
             Assert.Contains("ship " + s.Uid + " gone", gone);
             Assert.Empty(Ships());
-            string back = Do(() => { root.gameObject.SetActive(true); Host.Frames(60); });
+            string back = Printed(() => { root.gameObject.SetActive(true); Host.Frames(60); });
             Assert.Contains("SELF-HEAL: ship " + root.name + " was missing from the list (found by the once-a-second check): found again, starting clean", back);
             Assert.Equal(root, Assert.Single(Ships()).Root);
 

@@ -1,10 +1,10 @@
 using System;
-using System.IO;
 using System.Reflection;
 using BoneLib;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -14,17 +14,12 @@ namespace StationShip.Tests
     public class Issue7Tests : IDisposable
     {
         const string Menu = "press Station Ship/";
-        readonly string _userData = Path.Combine(Path.GetTempPath(), "stationship-issue7-" + Guid.NewGuid().ToString("N"));
+        readonly string _userData;
 
         public Issue7Tests()
         {
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", _userData);
-            Do(() =>
-            {
-                Host.Load();
-                Host.LoadLevel("Issue 7", Program.PlayerAt);
-                Host.Frames(2);
-            });
+            _userData = Open("Issue 7");
+            Printed(() => Host.Frames(2));
         }
 
         public void Dispose()
@@ -32,53 +27,11 @@ namespace StationShip.Tests
             // The settings are the process's: back to their defaults for the tests after.
             Do("set Station Ship/Crane speed 1", "set Station Ship/Machine sounds (%) 40", "set Station Ship/Height (m) 480");
             Time.fixedDeltaTime = 0.02f;
-            Do(() => { Host.LoadLevel("Empty", Program.PlayerAt); Host.Frames(2); });
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-            try { Directory.Delete(_userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-
-        static string Do(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
-        // The host's commands, one a line, and all they printed.
-        static string Do(params string[] lines) => Do(() =>
-        {
-            foreach (string l in lines)
-            {
-                string answer = Program.Run(l);
-                if (answer.Length > 0) Console.WriteLine(answer);
-            }
-        });
-
-        // Frames until the mod prints the line (at most max frames); what it printed.
-        static string Until(string line, int max)
-        {
-            var all = new StringWriter();
-            for (int i = 0; i < max; i++)
-            {
-                all.Write(Do(() => Host.Frame()));
-                if (all.ToString().Contains(line)) return all.ToString();
-            }
-            throw new Xunit.Sdk.XunitException("no \"" + line + "\" in " + max + " frames:\n" + all);
+            Close(_userData);
         }
 
         // A crane run is minutes of game time: the host steps the game 0.1 s a frame for it.
         static void Coarse() => Time.fixedDeltaTime = 0.1f;
-
-        // The ship spawned last (the host numbers each kind's copies in the process: "[2]", "[3]", ...).
-        static Station Ship()
-        {
-            Station found = null;
-            World.Each(s => found = s);
-            return found;
-        }
 
         static string RunOf(Station s) =>
             typeof(Station).GetField("_run", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s).ToString();
@@ -214,7 +167,7 @@ namespace StationShip.Tests
             // fingertip watch finds the press and replays it into the trigger.
             Transform cap = World.Deep(TowerRoot, "Btn_LOAD").Find("Cap");
             Transform hand = Player.RightHand.transform;
-            string press = Do(() =>
+            string press = Printed(() =>
             {
                 Host.Rig.Teleport(cap.position + new Vector3(0f, -1.15f, -0.45f), true);
                 Host.Frame();

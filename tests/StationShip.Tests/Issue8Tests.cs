@@ -1,10 +1,10 @@
 using System;
-using System.IO;
 using Il2CppSLZ.Marrow;
 using StationShipHost;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -14,67 +14,16 @@ namespace StationShip.Tests
     public class Issue8Tests : IDisposable
     {
         const string Menu = "press Station Ship/";
-        readonly string _userData = Path.Combine(Path.GetTempPath(), "stationship-issue8-" + Guid.NewGuid().ToString("N"));
+        readonly string _userData;
         Transform _ship;
 
         public Issue8Tests()
         {
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", _userData);
-            Do(() =>
-            {
-                Host.Load();
-                Host.LoadLevel("Issue 8", Program.PlayerAt);
-                _ship = World.Deep(Host.Spawn("StationShip_MeridianArk", Vector3.zero).transform, "Hull");
-                Host.Frames(10);
-            });
+            _userData = Open("Issue 8");
+            Printed(() => _ship = World.Deep(SpawnShip().transform, "Hull"));
         }
 
-        public void Dispose()
-        {
-            Do(() => { Host.LoadLevel("Empty", Program.PlayerAt); Host.Frames(2); });
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-            try { Directory.Delete(_userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-
-        static string Do(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); }
-            finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
-        // The host's commands, one a line, and all they printed.
-        static string Do(params string[] lines) => Do(() =>
-        {
-            foreach (string l in lines)
-            {
-                string answer = Program.Run(l);
-                if (answer.Length > 0) Console.WriteLine(answer);
-            }
-        });
-
-        // Frames until the mod prints the line (at most max frames); what it printed.
-        static string Until(string line, int max)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            var all = log.GetStringBuilder();
-            Console.SetOut(log);
-            try
-            {
-                for (int i = 0; i < max; i++)
-                {
-                    int from = all.Length;
-                    Host.Frame();
-                    if (all.ToString(from, all.Length - from).Contains(line)) return all.ToString();
-                }
-            }
-            finally { Console.SetOut(was); }
-            throw new Xunit.Sdk.XunitException("no \"" + line + "\" in " + max + " frames:\n" + all.ToString(Math.Max(0, all.Length - 3000), Math.Min(all.Length, 3000)));
-        }
+        public void Dispose() => Close(_userData);
 
         Transform P(string name) => World.Deep(_ship.root, name);
         float Z(string name) => P(name).localPosition.z;

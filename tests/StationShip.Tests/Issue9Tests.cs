@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using BoneLib.BoneMenu;
 using HarmonyLib;
 using StationShipHost;
 using UnityEngine;
 using Xunit;
+using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
@@ -19,24 +19,9 @@ namespace StationShip.Tests
         private const string OnSpawn = "set " + Lock + "Lock on spawn (off = unlocked) ", Needs = "set " + Lock + "Owner needs code too ";
         private static string _begun;     // what the mod printed in Begin
 
-        private static string Printed(Action a)
-        {
-            TextWriter was = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { a(); } finally { Console.SetOut(was); }
-            return log.ToString();
-        }
-
-        // Host commands; what the mod printed and the host answered.
-        private static string Cmd(params string[] lines) => Printed(() => { foreach (string l in lines) Console.WriteLine(Program.Run(l)); });
-
         private static string Notified(string text) => "[NOTIFY Information] Meridian Ark: " + text + Environment.NewLine;
 
-        private static Element Item(string page, string prefix) =>
-            ((PageLinkElement)Program.Element(page)).LinkedPage.Elements.First(e => e.ElementName.StartsWith(prefix, StringComparison.Ordinal));
-
-        private static Element Trap => Item(Lock.TrimEnd('/'), "Shock trap");
+        private static Element Trap => Item(Lock, "Shock trap");
 
         // Touches the code's digits and ENT on a keypad of the ship, then waits a little as a person would.
         private static string Type(GameObject ship, int pad, string code)
@@ -48,16 +33,12 @@ namespace StationShip.Tests
         // A user-data folder, the mod loaded, a level, the commands given, and a ship at the origin.
         private static GameObject Begin(out string userData, params string[] before)
         {
-            userData = Path.Combine(Path.GetTempPath(), "stationship-i9-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", userData);
+            userData = Open("Issue 9");
             GameObject ship = null;
             _begun = Printed(() =>
             {
-                Host.Load();
-                Host.LoadLevel("Issue 9", Program.PlayerAt);
                 foreach (string l in before) Program.Run(l);
-                ship = Host.Spawn("StationShip_MeridianArk", Vector3.zero);
-                Host.Frames(10);
+                ship = SpawnShip();
             });
             return ship;
         }
@@ -67,15 +48,12 @@ namespace StationShip.Tests
         {
             Printed(() =>
             {
-                Cmd($"set {Lock}Code digit 1 1", $"set {Lock}Code digit 2 2", $"set {Lock}Code digit 3 3", $"set {Lock}Code digit 4 4", OnSpawn + "off", Needs + "off");
+                Do($"set {Lock}Code digit 1 1", $"set {Lock}Code digit 2 2", $"set {Lock}Code digit 3 3", $"set {Lock}Code digit 4 4", OnSpawn + "off", Needs + "off");
                 while (Trap.ElementName != "Shock trap: Hurt") Trap.Press();
-                Element lights = Item(Lock.TrimEnd('/'), "Panel lights");
+                Element lights = Item(Lock, "Panel lights");
                 while (lights.ElementName != "Panel lights: Rainbow") lights.Press();
-                Host.LoadLevel("Empty", Program.PlayerAt);
-                Host.Frames(2);
             });
-            Environment.SetEnvironmentVariable("STATIONSHIP_USERDATA", null);
-            try { Directory.Delete(userData, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            Close(userData);
         }
 
         [Fact]
@@ -86,7 +64,7 @@ namespace StationShip.Tests
             {
                 GameObject second = null;
                 Printed(() => { second = Host.Spawn("StationShip_MeridianArk", new Vector3(80f, 0f, 0f)); Host.Frames(10); });
-                string set = Cmd($"set {Lock}Code digit 1 5", $"set {Lock}Code digit 4 9", $"press {Lock}My ship code: 5239");
+                string set = Do($"set {Lock}Code digit 1 5", $"set {Lock}Code digit 4 9", $"press {Lock}My ship code: 5239");
                 Assert.Contains("Code digit 4: 9", set);
                 Assert.Contains(Notified("Your code is 5239. Change a digit below"), set);
                 Assert.Contains("ShipCode = \"5239\"", File.ReadAllText(Path.Combine(userData, "MelonPreferences.cfg")));
@@ -104,17 +82,16 @@ namespace StationShip.Tests
             Begin(out string userData);
             try
             {
-                Assert.Contains(Notified("LOCK OFF"), Cmd(State));
-                string locked = Cmd(LockIt, State);
+                Assert.Contains(Notified("LOCK OFF"), Do(State));
+                string locked = Do(LockIt, State);
                 Assert.Contains(Notified("Ship locked: everyone needs the code now, the owner too"), locked);
                 Assert.Contains("KEYPAD: LOCK by player 0: sealed, access list empty", locked);
                 Assert.Contains(Notified("LOCKED"), locked);
                 // Only the player who spawned the ship may unlock it.
-                Station ship = null;
-                World.Each(s => ship = s);
+                Station ship = Ship();
                 Assert.Contains("KEYPAD: player 1 may not use Unlock my ship: no access", Printed(() => ship.AskIn("KeyUnlock", null, 1)));
-                Assert.Contains(Notified("LOCKED"), Cmd(State));
-                string unlocked = Cmd($"press {Lock}Unlock my ship", State);
+                Assert.Contains(Notified("LOCKED"), Do(State));
+                string unlocked = Do($"press {Lock}Unlock my ship", State);
                 Assert.Contains(Notified("Ship unlocked by its owner: everyone may use it"), unlocked);
                 Assert.Contains(Notified("LOCK OFF"), unlocked);
             }
@@ -128,11 +105,11 @@ namespace StationShip.Tests
             try
             {
                 Assert.Contains("keypad lock: 3 keypads, locked at spawn, owner player 0", _begun);
-                Assert.Contains(Notified("LOCKED, YOU HAVE ACCESS"), Cmd(State));
-                string needs = Cmd(Needs + "on", State, "press Station Ship/LAUNCH DIRECT");
+                Assert.Contains(Notified("LOCKED, YOU HAVE ACCESS"), Do(State));
+                string needs = Do(Needs + "on", State, "press Station Ship/LAUNCH DIRECT");
                 Assert.Contains(Notified("LOCKED"), needs);
                 Assert.Contains("KEYPAD: player 0 may not use Launch: no access", needs);
-                Assert.Contains("LAUNCH IN 5 S", Type(ship, 1, "1234") + Cmd("press Station Ship/LAUNCH DIRECT"));
+                Assert.Contains("LAUNCH IN 5 S", Type(ship, 1, "1234") + Do("press Station Ship/LAUNCH DIRECT"));
             }
             finally { End(userData); }
         }
@@ -143,13 +120,13 @@ namespace StationShip.Tests
             GameObject ship = Begin(out string userData);
             try
             {
-                Cmd(LockIt);
+                Do(LockIt);
                 Assert.Contains("KEYPAD: player 0 at keypad 0: Wrong, 2 tries left", Type(ship, 0, "9876"));
                 Assert.Contains("KEYPAD: player 0 at keypad 0: Wrong, 1 tries left", Type(ship, 0, "9876"));
                 string right = Type(ship, 0, "1234");
                 Assert.Contains("KEYPAD: player 0 at keypad 0: Granted", right);
                 Assert.Contains(Notified("Access granted: the ship's controls are yours to use"), right);
-                Assert.Contains(Notified("LOCKED, YOU HAVE ACCESS"), Cmd(State));
+                Assert.Contains(Notified("LOCKED, YOU HAVE ACCESS"), Do(State));
             }
             finally { End(userData); }
         }
@@ -162,8 +139,8 @@ namespace StationShip.Tests
                 GameObject ship = Begin(out string userData);
                 try
                 {
-                    while (Trap.ElementName != "Shock trap: " + trap) Cmd($"press {Lock}{Trap.ElementName}");
-                    Cmd(LockIt);
+                    while (Trap.ElementName != "Shock trap: " + trap) Do($"press {Lock}{Trap.ElementName}");
+                    Do(LockIt);
                     string tripped = Type(ship, 1, "9876") + Type(ship, 1, "9876") + Type(ship, 1, "9876");
                     Assert.Contains("KEYPAD: player 0 at keypad 1: Tripped", tripped);
                     Assert.Contains("KEYPAD: SHOCK TRAP at keypad 1 on player 0: " + (trap == "OFF" ? "Off" : trap), tripped);
@@ -174,7 +151,7 @@ namespace StationShip.Tests
                     if (trap == "Hurt")
                     {
                         // Locked out: the right code isn't taken.
-                        string during = Type(ship, 1, "1234") + Cmd(State);
+                        string during = Type(ship, 1, "1234") + Do(State);
                         Assert.DoesNotContain("Granted", during);
                         Assert.Contains(Notified("LOCKED"), during);
                     }
@@ -195,18 +172,17 @@ namespace StationShip.Tests
             var harmony = new Harmony("issue9.sendto");
             try
             {
-                Cmd(LockIt);
+                Do(LockIt);
                 foreach (var (item, ask) in new[] { ("LAUNCH DIRECT", "Launch"), ("LAUNCH TOWER", "TowerGo"), ("LOAD (crane only)", "TowerLoad"),
                     ("LAND", "Land"), ("STOP (hover here)", "Stop"), ("Airlock: EJECT", "AirEject"), ("Escape pod: LAUNCH", "PodLaunch"),
                     ("Escape pod: return to ship", "PodReturn") })
-                    Assert.Contains($"KEYPAD: player 0 may not use {ask}: no access", Cmd("press Station Ship/" + item));
+                    Assert.Contains($"KEYPAD: player 0 may not use {ask}: no access", Do("press Station Ship/" + item));
                 // A request outside the locked list still runs.
-                Assert.DoesNotContain("no access", Cmd("press Station Ship/Airlock: inner door open/close"));
+                Assert.DoesNotContain("no access", Do("press Station Ship/Airlock: inner door open/close"));
 
                 // Player 1's ask: the host's answer to them is caught here, not sent to a lobby, and
                 // comes in on their machine for the same ship.
-                Station ship = null;
-                World.Each(s => ship = s);
+                Station ship = Ship();
                 Sent.Clear();
                 harmony.Patch(AccessTools.Method(typeof(ArkNet), nameof(ArkNet.SendTo)), prefix: new HarmonyMethod(typeof(Issue9Tests), nameof(Catch)));
                 Assert.Contains("KEYPAD: player 1 may not use Launch: no access", Printed(() => ship.AskIn("Launch", null, 1)));
@@ -228,15 +204,15 @@ namespace StationShip.Tests
         {
             GameObject ship = Begin(out string userData);
             const string Page = Lock + "Players with access";
-            string Shown() => Cmd("menu " + Page).Trim().Replace(Environment.NewLine, "|");
+            string Shown() => Do("menu " + Page).Trim().Replace(Environment.NewLine, "|");
             try
             {
-                Cmd(LockIt, $"press {Page}/Refresh this list");
+                Do(LockIt, $"press {Page}/Refresh this list");
                 Assert.Equal("Refresh this list|(nobody but the owner)", Shown());
                 Type(ship, 1, "1234");
-                Cmd($"press {Page}/Refresh this list");
+                Do($"press {Page}/Refresh this list");
                 Assert.Equal("Refresh this list|Remove P0", Shown());
-                string removed = Cmd($"press {Page}/Remove P0", State);
+                string removed = Do($"press {Page}/Remove P0", State);
                 Assert.Contains("KEYPAD: the owner removed player 0's access", removed);
                 Assert.Equal("Refresh this list|(nobody but the owner)", Shown());
                 Assert.Contains(Notified("LOCKED"), removed);
@@ -250,7 +226,7 @@ namespace StationShip.Tests
             GameObject ship = Begin(out string userData);
             int id = Shader.PropertyToID("_BaseColor");
             Color Light(int i) => ship.transform.Find("Hull/KpRgb1/Rgb" + i).GetComponent<MeshRenderer>().sharedMaterial.GetColor(id);
-            void Next(string now) { Cmd($"press {Lock}Panel lights: {now}"); Host.Frames(3); }
+            void Next(string now) { Do($"press {Lock}Panel lights: {now}"); Host.Frames(3); }
             Element speakers() => Item("Station Ship/Launch music", "Speaker lights: ");
             string was = speakers().ElementName;
             try
@@ -260,12 +236,12 @@ namespace StationShip.Tests
                 Assert.True(Light(0).maxColorComponent > 1f);
                 Next("Rainbow");
                 Assert.Equal(new Color(0.2f, 1.2f, 0.35f), Light(0));          // status only: green, the lock is off
-                Cmd(LockIt);
+                Do(LockIt);
                 Host.Frames(3);
                 Assert.Equal(new Color(1.2f, 0.1f, 0.07f), Light(0));          // red: no access
                 Next("Status only");
                 // Sync with speakers: the speakers' colour, here their solid one.
-                while (speakers().ElementName != "Speaker lights: SOLID COLOR") Cmd("press Station Ship/Launch music/" + speakers().ElementName);
+                while (speakers().ElementName != "Speaker lights: SOLID COLOR") Do("press Station Ship/Launch music/" + speakers().ElementName);
                 Host.Frames(3);
                 for (int i = 0; i < 6; i++) Assert.Equal(SpeakerLight.At(2, i, 0f, -1f, 0f, StationMod.PrefLightColor.Value) * 1.2f, Light(i));
                 Next("Sync with speakers");
@@ -274,7 +250,7 @@ namespace StationShip.Tests
             }
             finally
             {
-                while (speakers().ElementName != was) Cmd("press Station Ship/Launch music/" + speakers().ElementName);
+                while (speakers().ElementName != was) Do("press Station Ship/Launch music/" + speakers().ElementName);
                 End(userData);
             }
         }
