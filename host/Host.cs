@@ -161,13 +161,7 @@ namespace StationShipHost
             Transform cap = button.Find("Cap") ?? button;
             Transform contact = button.Find("Contact") ?? button;
             TriggerEvents3D te = contact.GetComponent<TriggerEvents3D>();
-            if (Rig.activeSeat == null)
-            {
-                Rig.Teleport(cap.position + new Vector3(0f, -1.15f, -0.45f), true);
-                Frame();
-            }
-            else if ((cap.position - Player.Head.position).magnitude > Reach)
-                throw new InvalidOperationException(button.name + " is out of reach from your seat (Release seatbelt is in BoneMenu)");
+            StepUpTo(cap.position, button.name);
             TipTo(cap.position + new Vector3(0f, 0f, -0.06f));
             Frame();
             TipTo(cap.position + new Vector3(0f, 0f, -0.05f));
@@ -183,6 +177,19 @@ namespace StationShipHost
 
         static readonly Vector3 HandRest = new Vector3(0.25f, 1.2f, 0.3f);
         const float Reach = 1.5f;     // how far from the head a seated player's finger gets
+
+        // Standing, the player steps up to a place (head 40 cm over it and 45 cm before it) and a
+        // frame runs; belted into a seat, it must be within reach.
+        static void StepUpTo(Vector3 at, string what)
+        {
+            if (Rig.activeSeat == null)
+            {
+                Rig.Teleport(at + new Vector3(0f, -1.15f, -0.45f), true);
+                Frame();
+            }
+            else if ((at - Player.Head.position).magnitude > Reach)
+                throw new InvalidOperationException(what + " is out of reach from your seat (Release seatbelt is in BoneMenu)");
+        }
 
         static void TipTo(Vector3 at)
         {
@@ -231,13 +238,7 @@ namespace StationShipHost
         // down to where it rests. True: it is up now.
         public static bool Flip(Transform cover)
         {
-            if (Rig.activeSeat == null)
-            {
-                Rig.Teleport(cover.position + new Vector3(0f, -1.15f, -0.45f), true);
-                Frame();
-            }
-            else if ((cover.position - Player.Head.position).magnitude > Reach)
-                throw new InvalidOperationException(cover.name + " is out of reach from your seat (Release seatbelt is in BoneMenu)");
+            StepUpTo(cover.position, cover.name);
             if (!CoverRest.TryGetValue(cover, out Quaternion rest)) CoverRest[cover] = rest = cover.localRotation;
             bool up = Quaternion.Angle(cover.localRotation, rest) < 35f;
             cover.localRotation = up ? rest * Quaternion.Euler(-100f, 0f, 0f) : rest;

@@ -119,12 +119,7 @@ namespace StationShipHost
             return at;
         }
 
-        public static Transform Deep(Transform root, string name)
-        {
-            foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-                if (t.name == name) return t;
-            throw new ArgumentException("placeholder " + root.name + " has no part " + name);
-        }
+        public static Transform Deep(Transform root, string name) => StationShip.World.Deep(root, name);
 
         static readonly Dictionary<string, int> Made = new Dictionary<string, int>();
 

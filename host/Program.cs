@@ -165,11 +165,18 @@ namespace StationShipHost
             return all;
         }
 
-        static string Touch(string rest)
+        // "[ship|tower] NAME": the root name to look under (null for any), and the part's name.
+        static string Which(string rest, out string part)
         {
             string[] w = rest.Split(' ', 2);
-            string which = null, part = rest;
-            if (w.Length == 2) { which = w[0] == "ship" ? "StationShip_MeridianArk" : w[0] == "tower" ? "StationShip_LaunchTower" : w[0]; part = w[1]; }
+            part = w.Length == 2 ? w[1] : rest;
+            if (w.Length < 2) return null;
+            return w[0] == "ship" ? "StationShip_MeridianArk" : w[0] == "tower" ? "StationShip_LaunchTower" : w[0];
+        }
+
+        static string Touch(string rest)
+        {
+            string which = Which(rest, out string part);
             foreach (Transform root in Spawned(which))
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
                     if (t.name == part && ((t.Find("Contact") ?? t).GetComponent<TriggerEvents3D>() != null || t.Find("Cap") != null))
@@ -183,9 +190,7 @@ namespace StationShipHost
         // Any part of a spawned placeholder by its name ("[ship|tower] NAME").
         static Transform Part(string rest)
         {
-            string[] w = rest.Split(' ', 2);
-            string which = null, part = rest;
-            if (w.Length == 2) { which = w[0] == "ship" ? "StationShip_MeridianArk" : w[0] == "tower" ? "StationShip_LaunchTower" : w[0]; part = w[1]; }
+            string which = Which(rest, out string part);
             foreach (Transform root in Spawned(which))
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
                     if (t.name == part) return t;

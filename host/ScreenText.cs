@@ -1,6 +1,6 @@
-// Stands in for the player's eyes on a screen: reads the words a canvas shows, from the pixels of
-// the texture on its renderer, by the mod's own 5x7 font (Glyphs). Text at scale 1 only; marks that
-// aren't letters read as '?'.
+// Stands in for the mod loader and the game: the player's eyes on a screen. Reads the words a
+// canvas shows, from the pixels of the texture on its renderer, by the mod's own 5x7 font (Glyphs).
+// Text at scale 1 only; marks that aren't letters read as '?'.
 using System.Collections.Generic;
 using System.Text;
 using StationShip;
@@ -65,8 +65,7 @@ namespace StationShipHost
                         }
                     line.Append(' ', System.Math.Max(line.Length > 0 ? 1 : 0, minX / 6 - line.Length)).Append(best.Trim());
                 }
-                string best1 = line.ToString();
-                lines.Add(best1.TrimEnd());
+                lines.Add(line.ToString().TrimEnd());
             }
             return lines.Count == 0 ? "(" + part.name + " is blank)" : string.Join("\n", lines);
 

@@ -63,13 +63,7 @@ namespace StationShip
         /// <summary>This machine's real time: the shared clock on the host, and what the clock is measured against everywhere else.</summary>
         public static float NetNow => Time.realtimeSinceStartup;
 
-        public static LaunchTower Tower(ushort uid)
-        {
-            if (uid == 0) return null;
-            foreach (INetThing t in Things)
-                if (t.Uid == uid && !t.Disposed && t is LaunchTower tw) return tw;
-            return null;
-        }
+        public static LaunchTower Tower(ushort uid) => Find(uid) as LaunchTower;
 
         private static INetThing Find(ushort uid)
         {

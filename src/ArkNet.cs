@@ -81,19 +81,18 @@ namespace StationShip
         }
 
         /// <summary>A run message for the ship on this root, reliably: music, lights, fish events.</summary>
-        public static void SendRun(Transform root, byte stage, float clock, Vector3 pivot, float yaw, float height)
-        {
-            ushort uid = UidOf(root);
-            if (uid == 0) return;
-            try { Run(uid, stage, clock, pivot, yaw, height, false); } catch (Exception e) { SendFailed("stage " + stage, e); }
-        }
+        public static void SendRun(Transform root, byte stage, float clock, Vector3 pivot, float yaw, float height) =>
+            SendStage(root, stage, clock, pivot, yaw, height, false);
 
         /// <summary>The same, unreliably: frequent updates where a lost one does not matter.</summary>
-        public static void SendQuick(Transform root, byte stage, float clock, Vector3 pivot, float yaw, float height)
+        public static void SendQuick(Transform root, byte stage, float clock, Vector3 pivot, float yaw, float height) =>
+            SendStage(root, stage, clock, pivot, yaw, height, true);
+
+        private static void SendStage(Transform root, byte stage, float clock, Vector3 pivot, float yaw, float height, bool quick)
         {
             ushort uid = UidOf(root);
             if (uid == 0) return;
-            try { Run(uid, stage, clock, pivot, yaw, height, true); } catch (Exception e) { SendFailed("stage " + stage, e); }
+            try { Run(uid, stage, clock, pivot, yaw, height, quick); } catch (Exception e) { SendFailed("stage " + stage, e); }
         }
 
         /// <summary>Everyone in the lobby, this player too; empty alone.</summary>

@@ -15,9 +15,6 @@ internal sealed class TowerRig
     public const float ArmSwing = 90f;          // degrees from swung off to at the ship
     public const float LegFold = 80f;           // degrees a ship's leg turns folding away
 
-    // The part names, found anywhere under the tower's root.
-    public static readonly string[] Parts = { "Jib", "Trolley", "HookCable", "HookBlock", "SlingL", "SlingR", "ClampL", "ClampR", "CrewArm" };
-
     readonly Transform _jib, _trolley, _cable, _hook, _slingL, _slingR, _clampL, _clampR, _arm;
     readonly Quaternion _clampLOpen, _clampROpen, _armOff;
 

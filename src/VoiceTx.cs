@@ -37,7 +37,6 @@ namespace StationShip
         private static string _device;           // what the capture runs on; null while none
         private static AudioClip _clip;
         private static Il2CppStructArray<float> _buf;
-        private static int _bufLen;
         private static int _readAt;              // where the last Read stopped in the ring
         private static float _lastRead = -100f;
         private static readonly Dictionary<Transform, GameObject> Loops = new Dictionary<Transform, GameObject>();  // per ship: its hear-myself speaker
@@ -198,7 +197,7 @@ namespace StationShip
         private static float Peak(int at, int n, int len)
         {
             if (n <= 0 || len <= 0) return 0f;
-            if (_buf == null || _bufLen != len) { _buf = new Il2CppStructArray<float>(len); _bufLen = len; }
+            if (_buf == null || _buf.Length != len) _buf = new Il2CppStructArray<float>(len);
             _clip.GetData(_buf, 0);
             float peak = 0f;
             for (int i = 0; i < n; i++)

@@ -74,21 +74,16 @@ namespace BoneLib.BoneMenu
     public class IntElement : Element
     {
         readonly Action<int> _callback;
-        readonly int _increment, _min, _max;
+        readonly int _min, _max;
         public int Value { get; set; }
 
         public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
         {
             Value = value;
-            _increment = increment;
             _min = min;
             _max = max;
             _callback = callback;
         }
-
-        // For the host: one step up or down, as the menu's arrows.
-        public void Increment() { Change(Value + _increment); }
-        public void Decrement() { Change(Value - _increment); }
 
         public override bool Set(string text)
         {
@@ -108,21 +103,16 @@ namespace BoneLib.BoneMenu
     public class FloatElement : Element
     {
         readonly Action<float> _callback;
-        readonly float _increment, _min, _max;
+        readonly float _min, _max;
         public float Value { get; set; }
 
         public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
         {
             Value = value;
-            _increment = increment;
             _min = min;
             _max = max;
             _callback = callback;
         }
-
-        // For the host: one step up or down, as the menu's arrows.
-        public void Increment() { Change(Value + _increment); }
-        public void Decrement() { Change(Value - _increment); }
 
         public override bool Set(string text)
         {

@@ -8,17 +8,11 @@ namespace BoneLib.BoneMenu
 {
     public class Page
     {
-        public static Page Root { get; } = new Page("BoneMenu", Color.white);
+        public static Page Root { get; } = new Page();
 
-        public string Name { get; }
-        public Color Color { get; }
         readonly List<Element> _elements = new List<Element>();
 
-        Page(string name, Color color)
-        {
-            Name = name;
-            Color = color;
-        }
+        Page() { }
 
         // For the host: this page's elements, in the order they were created.
         public IReadOnlyList<Element> Elements { get { return _elements; } }
@@ -27,7 +21,7 @@ namespace BoneLib.BoneMenu
         // nothing here. createLink puts a link to the new page on this one.
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            var page = new Page(name, color);
+            var page = new Page();
             if (createLink) _elements.Add(new PageLinkElement(name, color, page));
             return page;
         }

@@ -12,7 +12,7 @@ namespace LabFusion.Entities
 {
     public sealed class NetworkEntity
     {
-        public ushort ID { get; internal set; }
+        public ushort ID { get; }
         public PlayerID OwnerID { get; internal set; }
         public bool HasOwner => OwnerID != null;
         public bool IsOwner => OwnerID != null && OwnerID.IsMe;

@@ -9,14 +9,12 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
         public string Author { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
-            Version = version;
             Author = author;
         }
     }

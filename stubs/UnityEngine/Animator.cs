@@ -22,17 +22,11 @@ namespace UnityEngine
             public string Start;
             public readonly List<Move> Moves = new List<Move>();
             public readonly Dictionary<string, float> Lengths = new Dictionary<string, float>();   // seconds; 1 if not given
-
-            public Layer On(string from, string when, string to)
-            {
-                Moves.Add(new Move { From = from, When = when, To = to });
-                return this;
-            }
         }
 
         public readonly List<Layer> Layers = new List<Layer>();
 
-        // For the host: AddLayer("Doors", "Closed").On("Closed", "OpenDoor", "Open").On("Open", "CloseDoor", "Closed").
+        // For the host: a layer and its starting state; its moves go in Moves.
         public Layer AddLayer(string name, string start)
         {
             var l = new Layer { Name = name, Start = start };

@@ -5,9 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
+    // Enums keep only the values the mod names, with the engine's numbers.
+    public enum AudioRolloffMode { Linear = 1 }
+    public enum AudioDataLoadState { Loaded = 2 }
+    public enum FFTWindow { BlackmanHarris = 5 }
 
     public class AudioClip : Object
     {

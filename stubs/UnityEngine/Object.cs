@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
     public class Object
     {

@@ -7,17 +7,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    // Enums keep only the values the mod names, with the engine's numbers.
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum ForceMode { VelocityChange = 2 }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { Discrete }
     [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
+    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
@@ -60,21 +56,9 @@ namespace UnityEngine
         public Vector3 GetPointVelocity(Vector3 worldPoint) =>
             velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
-        // Changes the held velocity as one physics step of the force would.
-        public void AddForce(Vector3 f, ForceMode mode) => velocity += Change(f, mode);
-        public void AddTorque(Vector3 t, ForceMode mode) => angularVelocity += Change(t, mode);
-
-        Vector3 Change(Vector3 f, ForceMode mode)
-        {
-            float m = mass > 0f ? mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.VelocityChange: return f;
-                case ForceMode.Impulse: return f / m;
-                case ForceMode.Acceleration: return f * Time.fixedDeltaTime;
-                default: return f * (Time.fixedDeltaTime / m);
-            }
-        }
+        // A velocity change (the one mode the mod uses) is added to the held velocity at once.
+        public void AddForce(Vector3 f, ForceMode mode) => velocity += f;
+        public void AddTorque(Vector3 t, ForceMode mode) => angularVelocity += t;
     }
 
     public class Collider : Component
@@ -160,7 +144,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
@@ -211,8 +194,8 @@ namespace UnityEngine
             dir = dir.normalized;
             if (dir.sqrMagnitude == 0f) return hits;
             foreach (Collider c in Candidates(layerMask, q))
-                if (c.bounds.IntersectRay(origin, dir, out float d, out Vector3 n) && d <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + (dir * d), normal = n, distance = d, collider = c });
+                if (c.bounds.IntersectRay(origin, dir, out float d) && d <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + (dir * d), distance = d, collider = c });
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
         }

@@ -7,21 +7,19 @@ using System.Runtime.InteropServices;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4, BGRA32 = 14 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
-        static readonly List<string> Names = new List<string>();
 
         // One number per property name, the same for the whole run.
         public static int PropertyToID(string name)
         {
-            if (!Ids.TryGetValue(name, out int id)) { id = Names.Count + 1; Ids[name] = id; Names.Add(name); }
+            if (!Ids.TryGetValue(name, out int id)) { id = Ids.Count + 1; Ids[name] = id; }
             return id;
         }
-        internal static string NameOf(int id) => id > 0 && id <= Names.Count ? Names[id - 1] : "#" + id;
 
         public static Shader Find(string name) => new Shader { name = name };
     }
@@ -74,7 +72,7 @@ namespace UnityEngine
             get => _mats.Length > 0 ? _mats[0] : null;
             set { if (_mats.Length == 0) _mats = new Material[1]; _mats[0] = value; }
         }
-        public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set => _mats = (Material[])(value ?? new Material[0]).Clone(); }
+        public Material[] sharedMaterials => (Material[])_mats.Clone();
 
         // This renderer's own copy, made the first time it is asked for (as Unity does).
         public Material material
@@ -87,7 +85,6 @@ namespace UnityEngine
                 sharedMaterial = _own;
                 return _own;
             }
-            set => sharedMaterial = value;
         }
 
         internal override Object CloneShallow()

@@ -1,4 +1,4 @@
-// Stand-in for Unity's VideoPlayer: holds its url, time and play state. There is no decoder here, so a
+// Stand-in for Unity's VideoPlayer: holds its url and time. There is no decoder here, so a
 // video is never prepared (the mod's "didn't open" path reports it).
 namespace UnityEngine.Video
 {
@@ -9,10 +9,9 @@ namespace UnityEngine.Video
         public double length => 0d;
         public bool isPrepared => false;
         public bool canSetTime => true;
-        public bool isPlaying { get; private set; }
 
         public void Prepare() { }
-        public void Play() => isPlaying = true;
-        public void Pause() => isPlaying = false;
+        public void Play() { }
+        public void Pause() { }
     }
 }
