@@ -25,7 +25,15 @@ namespace UnityEngine
         public int layer { get; set; }    // 0..31, for the physics queries' layer masks
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _active = value;
+        // As in the engine, a source set to play on awake starts when its object comes on.
+        public void SetActive(bool value)
+        {
+            bool was = activeInHierarchy;
+            _active = value;
+            if (was || !activeInHierarchy) return;
+            foreach (AudioSource a in GetComponentsInChildren<AudioSource>())
+                if (a.playOnAwake && a.enabled && a.gameObject.activeInHierarchy) a.Play();
+        }
 
         void Attach(Component c)
         {

@@ -229,7 +229,7 @@ namespace StationShip.Tests
 
                 Run("set " + Root + "Broadcast voice lines on", "frames 250");     // and the laser cools
                 Assert.True(Part(ship, "Bc_WATCHED").gameObject.activeInHierarchy);
-                Assert.Contains("VOICE Say_ship_laser_firing: DID NOT START", Fire());
+                Assert.Contains("VOICE Say_ship_laser_firing: playing", Fire());
             }, "Broadcast voice lines on");
         }
 
