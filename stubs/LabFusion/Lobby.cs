@@ -162,9 +162,7 @@ namespace LabFusion.Network
             NetWriter w = new NetWriter();
             w.SerializeValue(ref at);
             Frame f = new Frame { Kind = FrameKind.Pose, Sender = _me, Payload = w.ToArray() };
-            List<LobbyWire> to;
-            lock (Gate) to = new List<LobbyWire>(Peers);
-            foreach (LobbyWire x in to) x.Send(f);
+            SendWhere(f, x => true);
         }
 
         // Damage for one player: to the opener, who passes it on (or takes it, if it is theirs).
@@ -173,14 +171,8 @@ namespace LabFusion.Network
             NetWriter w = new NetWriter();
             w.SerializeValue(ref damage);
             Frame f = new Frame { Kind = FrameKind.Damage, Target = target, Sender = _me, Payload = w.ToArray() };
-            List<LobbyWire> to = new List<LobbyWire>();
-            lock (Gate)
-            {
-                if (!Active || target == _me) return;
-                foreach (LobbyWire x in Peers)
-                    if (!Hosting || x.Id == target) to.Add(x);
-            }
-            foreach (LobbyWire x in to) x.Send(f);
+            lock (Gate) if (!Active || target == _me) return;
+            SendWhere(f, x => !Hosting || x.Id == target);
         }
 
         private static void Pose(byte from, byte[] payload)
@@ -206,13 +198,15 @@ namespace LabFusion.Network
                 Kind = route.ToOne ? FrameKind.ToOne : FrameKind.ToOthers,
                 Target = route.Target, Sender = _me, Tag = tag, Payload = payload
             };
+            lock (Gate) if (!Active || (route.ToOne && route.Target == _me)) return;
+            SendWhere(f, w => !Hosting || !route.ToOne || w.Id == route.Target);
+        }
+
+        // The peers that pass the test are picked under the lock, and sent to outside it.
+        private static void SendWhere(Frame f, Func<LobbyWire, bool> which)
+        {
             List<LobbyWire> to = new List<LobbyWire>();
-            lock (Gate)
-            {
-                if (!Active || (route.ToOne && route.Target == _me)) return;
-                foreach (LobbyWire w in Peers)
-                    if (!Hosting || !route.ToOne || w.Id == route.Target) to.Add(w);
-            }
+            lock (Gate) foreach (LobbyWire w in Peers) if (which(w)) to.Add(w);
             foreach (LobbyWire w in to) w.Send(f);
         }
 
@@ -269,22 +263,14 @@ namespace LabFusion.Network
                     {
                         Frame m = f;
                         m.Sender = wire.Id;
-                        List<LobbyWire> on = new List<LobbyWire>();
-                        lock (Gate)
-                            foreach (LobbyWire w in Peers)
-                                if (w != wire && (m.Kind == FrameKind.Pose || w.Id == m.Target)) on.Add(w);
-                        foreach (LobbyWire w in on) w.Send(m);
+                        SendWhere(m, w => w != wire && (m.Kind == FrameKind.Pose || w.Id == m.Target));
                         if (m.Kind == FrameKind.Pose) Post(session, () => Pose(m.Sender, m.Payload));
                         else if (m.Target == 0) Post(session, () => Hurt(m.Sender, m.Payload));
                         continue;
                     }
                     if (wire.Id == LobbyWire.NoId || (f.Kind != FrameKind.ToOthers && f.Kind != FrameKind.ToOne)) continue;
                     f.Sender = wire.Id;
-                    List<LobbyWire> to = new List<LobbyWire>();
-                    lock (Gate)
-                        foreach (LobbyWire w in Peers)
-                            if (w != wire && (f.Kind == FrameKind.ToOthers || w.Id == f.Target)) to.Add(w);
-                    foreach (LobbyWire w in to) w.Send(f);
+                    SendWhere(f, w => w != wire && (f.Kind == FrameKind.ToOthers || w.Id == f.Target));
                     if (f.Kind == FrameKind.ToOthers || f.Target == 0)
                     {
                         Frame m = f;
