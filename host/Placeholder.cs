@@ -180,6 +180,7 @@ namespace StationShipHost
         static void Line(string[] w, Transform root, RuntimeAnimatorController ctl, List<After> afters, List<string[]> wires, Dictionary<Transform, int> laid)
         {
             if (w[0] == "name") return;
+            if (w[0] == "mixer") { foreach (string p in w[2].Split(',')) Group(w[1]).audioMixer.Exposed[p] = 0f; return; }
             if (w[0] == "wire" || w[0] == "follow" || w[0] == "while") { wires.Add(w); return; }
             if (w[0] == "layer")
             {
@@ -338,7 +339,7 @@ namespace StationShipHost
 
         static readonly List<After> Afters = new List<After>();
 
-        // "follow PART TARGET [if P=N]": PART's world x and z go to TARGET's each frame (while int P is N);
+        // "follow PART TARGET AXIS [if P=N]": PART slides along its local x or z to TARGET's each frame (while int P is N);
         // "while LAYER STATE[,STATE...] show PART": PART is on while the layer is in one of those states.
         sealed class Rule
         {
@@ -346,7 +347,7 @@ namespace StationShipHost
             public int Layer;
             public string[] States;
             public Transform Part, Target;
-            public string If;
+            public string If, Axis;
             public int Value;
         }
 
@@ -356,8 +357,8 @@ namespace StationShipHost
         {
             if (w[0] == "follow")
             {
-                string[] cond = w.Length > 4 ? w[4].Split('=') : null;
-                return new Rule { A = anim, Part = Deep(root, w[1]), Target = Deep(root, w[2]), If = cond?[0],
+                string[] cond = w.Length > 5 ? w[5].Split('=') : null;
+                return new Rule { A = anim, Part = Deep(root, w[1]), Target = Deep(root, w[2]), Axis = w[3], If = cond?[0],
                     Value = cond != null ? int.Parse(cond[1], CultureInfo.InvariantCulture) : 0 };
             }
             return new Rule { A = anim, Layer = anim.GetLayerIndex(w[1]), States = w[2].Split(','), Part = Deep(root, w[4]) };
@@ -371,10 +372,9 @@ namespace StationShipHost
                 if (r.Target != null)
                 {
                     if (r.If != null && r.A.GetInteger(r.If) != r.Value) continue;
-                    Vector3 p = r.Part.position;
-                    p.x = r.Target.position.x;
-                    p.z = r.Target.position.z;
-                    r.Part.position = p;
+                    Vector3 p = r.Part.localPosition, t = r.Part.parent.InverseTransformPoint(r.Target.position);
+                    if (r.Axis == "x") p.x = t.x; else p.z = t.z;
+                    r.Part.localPosition = p;
                     continue;
                 }
                 AnimatorStateInfo st = r.A.GetCurrentAnimatorStateInfo(r.Layer);

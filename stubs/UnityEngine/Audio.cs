@@ -138,8 +138,16 @@ namespace UnityEngine.Audio
 {
     public class AudioMixer : Object
     {
-        readonly Dictionary<string, float> _values = new Dictionary<string, float>();
-        public bool SetFloat(string name, float value) { _values[name] = value; return true; }
+        // The parameters the mixer asset exposes, with their values (the host's placeholder names them);
+        // a name it doesn't expose is refused.
+        public readonly Dictionary<string, float> Exposed = new Dictionary<string, float>();
+
+        public bool SetFloat(string name, float value)
+        {
+            if (!Exposed.ContainsKey(name)) return false;
+            Exposed[name] = value;
+            return true;
+        }
     }
 
     public class AudioMixerGroup : Object

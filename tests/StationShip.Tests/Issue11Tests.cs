@@ -176,7 +176,7 @@ namespace StationShip.Tests
         [Fact]
         public void Equalizer_PresetsBandsAndVolume_AreKeptInThePrefs_AndResetGoesFlat()
         {
-            Begin();
+            GameObject ship = Begin();
             try
             {
                 Assert.Contains("set: BASS BOOST, BASS +8 LOW-MID +3 MID 0 HIGH-MID 0 TREBLE +1, volume 100%", Do("press " + Eq + "Preset: FLAT"));
@@ -187,6 +187,12 @@ namespace StationShip.Tests
 
                 Assert.Contains("set: FLAT, BASS 0 LOW-MID 0 MID 0 HIGH-MID 0 TREBLE 0, volume 100%", Do("press " + Eq + "RESET (flat, volume 100%)"));
                 Assert.Contains("EqPreset = \"FLAT\"", File.ReadAllText(Path.Combine(_ud, "MelonPreferences.cfg")));
+
+                // A mixer without the volume parameter refuses it, and the mod says so.
+                var mixer = Part(ship.transform, "Music").GetComponent<AudioSource>().outputAudioMixerGroup.audioMixer;
+                mixer.Exposed.Remove("EqVol");
+                try { Assert.Contains("equalizer NOT set (the mixer refused a value): FLAT", Do("press " + Eq + "RESET (flat, volume 100%)")); }
+                finally { mixer.Exposed["EqVol"] = 0f; }
             }
             finally { End(); }
         }

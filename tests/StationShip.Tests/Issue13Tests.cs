@@ -152,10 +152,8 @@ namespace StationShip.Tests
             Assert.Equal(1, Count(Mine, "LAUNCH IN 5 S"));
             Assert.Contains("LAUNCH IN 5 S", there);
 
-            // Through the countdown here at full speed, then a second of the climb on both at the game's pace.
-            Host.Paced = false;
-            Host.Frames(450);
-            Host.Paced = true;
+            // Through the countdown and a second of the climb, on both at the game's pace.
+            Other.Do("frames 400");
             Other.Do("frames 50");
             there = Other.Do("ship");
             Assert.Contains("CLIMBING", there);
@@ -198,9 +196,7 @@ namespace StationShip.Tests
             Host.Spawn("StationShip_MeridianArk", Vector3.zero);
             Assert.True(Until(() => ArkBus.Core.IsOwner && Ship().Uid != 0));
             Program.Run("press " + Root + "LAUNCH DIRECT");
-            Host.Paced = false;
             Host.Frames(300);
-            Host.Paced = true;
             Program.Run("press " + Root + "Ship lock (keypad)/Lock my ship");
 
             Other.Do("lobby join " + _port + " Carol");
