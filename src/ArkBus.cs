@@ -87,7 +87,7 @@ namespace StationShip
 
         private static void Note(string s)
         {
-            // The netlog starts with the first lobby event; solo lines before it stay in the console
+            // The netlog starts with the first lobby event; solo lines before it are dropped
             if (NetLog.Path.Length > 0 || Core.Lobby || ArkNet.InLobby) NetLog.Write(s);
         }
 

@@ -255,7 +255,7 @@ internal sealed class LaunchTower : INetThing
 
     public bool HostMay(int index, string name, byte who)
     {
-        // A button of the tower's own list is judged by its name, as a ship's outside panel is.
+        // A button of the tower's own list is judged by its name, as a button inside the ship is.
         Station s = World.ShipOfTower(this);
         return s == null || s.HostMay(index >= 0 ? -3 : index, name, who);
     }

@@ -32,7 +32,7 @@ namespace StationShip
                 }
                 catch (Exception e)
                 {
-                    // One warning, then the lines go to the console only.
+                    // One warning, then the lines are dropped for the rest of the session.
                     _failed = true;
                     MelonLogger.Warning("[StationShip] NET: can't write the netlog: " + e.Message);
                 }

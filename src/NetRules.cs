@@ -1,8 +1,5 @@
 using System;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("StationShip.Tests")]
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("StationShip.Host")]
-
 namespace StationShip
 {
     /// <summary>The small timing and ordering rules that lobby sync shares between its parts.</summary>

@@ -19,7 +19,7 @@ namespace StationShip
         {
             public float Level;       // the loudest sample since the last read, 0 to 1
             public bool Sending;      // loud enough to go out, and allowed to
-            public bool Muted;        // samples come, and every one is silent: the mic is muted at its end
+            public bool Muted;        // nothing can be heard: no mic, or every sample is silent (the mic is muted at its end)
             public bool CanTalk;      // a lobby, and the TALK option on
         }
 

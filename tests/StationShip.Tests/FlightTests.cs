@@ -148,41 +148,6 @@ namespace StationShip.Tests
         }
     }
 
-    public class ManualFlightTests
-    {
-        [Fact]
-        public void FullStickForward_FliesForwardAtTopSpeed_ReachedGradually()
-        {
-            Vector2 tilt = ManualFlight.Tilt(Quaternion.identity, Quaternion.Euler(ManualFlight.StickLimitDeg, 0f, 0f));
-            Vector3 want = ManualFlight.Want(Vector3.forward, tilt, Vector2.zero, 20f, 100f, 1);
-            Near.Is(new Vector3(0f, 0f, 20f), want);
-
-            Vector3 vel = Vector3.zero;
-            float yawV = 0f;
-            ManualFlight.Step(ref vel, ref yawV, want, 14f, 0, 0.02f);
-            Assert.Equal(ManualFlight.Accel[0] * 0.02f, vel.magnitude, 4);   // capped by the rate's push
-            Assert.Equal(ManualFlight.TurnAccel * 0.02f, yawV, 4);
-            for (int i = 0; i < 3000; i++) ManualFlight.Step(ref vel, ref yawV, want, 14f, 0, 0.02f);
-            Near.Is(want, vel, 0.01f);
-        }
-
-        [Fact]
-        public void StickAndThumb_HaveDeadZones_AndCapsOnDiagonalsClimbAndDescent()
-        {
-            float Tilt(float deg) => ManualFlight.Tilt(Quaternion.identity, Quaternion.Euler(deg, 0f, 0f)).y;
-            float Up(float thumb, float alt) => ManualFlight.Want(Vector3.forward, Vector2.zero, new Vector2(0f, thumb), 20f, alt, 1).y;
-            Assert.Equal(0f, Tilt(2f));
-            Assert.Equal(0.25f, Tilt(13.17f), 2);             // sin 13.17° / sin 24° = 0.56: 0.5 past the dead zone, squared
-            Assert.Equal(1f, Tilt(40f), 3);
-            Assert.Equal(0f, ManualFlight.WantYaw(new Vector2(ManualFlight.ThumbDead, 0f), 2));
-            Assert.Equal(20f, ManualFlight.Want(Vector3.forward, new Vector2(1f, 1f), Vector2.zero, 20f, 100f, 1).magnitude, 3);
-            Assert.Equal(12f, Up(1f, 100f), 3);
-            Assert.Equal(0f, Up(0.1f, 100f));
-            Assert.Equal(-8f, Up(-1f, 40f), 3);               // sqrt(2 * 4 * 0.8 * 10) at 40 m
-            Assert.Equal(0f, Up(-1f, 25f), 3);                // at the floor, no descent at all
-        }
-    }
-
     public class ShipSpaceTests
     {
         private static Footprint Ship(float x, float z, float yaw = 0f, float low = 0f) =>

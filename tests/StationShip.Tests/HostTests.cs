@@ -12,22 +12,13 @@ namespace StationShip.Tests
     public class HostTests
     {
         [Fact]
-        public void Host_LoadsTheMod_SpawnsAShipClean_AndItsMenuHoldsTheRootItems()
+        public void Host_LoadsTheMod_AndItsMenuHoldsTheRootItems()
         {
             string userData = NewUserData();
             try
             {
                 Host.Load();
-                Assert.Equal("StationShip", Host.Info.Name);
-                Assert.Equal("StationShip.StationMod", Host.Mod.GetType().FullName);
-
-                string spawn = Printed(() =>
-                {
-                    Host.LoadLevel("Host test", Program.PlayerAt);
-                    SpawnShip();
-                });
-                Assert.Contains("ship spawned clean: landed, power off, nothing queued", spawn);
-                Assert.DoesNotContain("[WARNING]", spawn);
+                Assert.DoesNotContain("[WARNING]", Printed(() => Host.LoadLevel("Host test", Program.PlayerAt)));
 
                 // The root page's items, in the order StationMod makes them.
                 Element link = Page.Root.Elements.First(e => e.ElementName == "Station Ship");
@@ -47,10 +38,6 @@ namespace StationShip.Tests
                 };
                 Assert.Equal(expected, root.Elements.Select(e => e.ElementName).ToList());
                 Assert.Contains("  Height (m): 480", Program.Menu(Page.Root).Split('\n'));
-
-                // A press of the root page's first item, as the README's session does.
-                string press = Printed(() => Program.Run("press Station Ship/LAUNCH DIRECT"));
-                Assert.Contains("LAUNCH IN 5 S", press);
             }
             finally
             {

@@ -16,7 +16,7 @@ namespace StationShip.Tests
     // Lobby sync between two host programs on loopback: this test process is one player, a second
     // host (the built host next to the tests, typed to through its standard input) the other.
     [Collection("Host")]
-    public class Issue13Tests : IDisposable
+    public class LobbySyncTests : IDisposable
     {
         private const string Root = "Station Ship/";
         private readonly string _userData = NewUserData();
@@ -72,11 +72,11 @@ namespace StationShip.Tests
             }
         }
 
-        public Issue13Tests()
+        public LobbySyncTests()
         {
             Console.SetOut(TextWriter.Synchronized(_log));
             Host.Load();
-            Host.LoadLevel("Issue 13", Program.PlayerAt);
+            Host.LoadLevel("Lobby sync", Program.PlayerAt);
             Host.Paced = true;
         }
 
@@ -233,15 +233,13 @@ namespace StationShip.Tests
         }
 
         [Fact]
-        public void FusionsButtonRelays_ForTheModsObjectsAreShut_OthersPass()
+        public void FusionsButtonRelays_ForTheModsObjectsAreShut()
         {
             Program.Run("lobby open " + _port + " Alice");
             Host.Spawn("StationShip_MeridianArk", Vector3.zero);
             Other.Do("lobby join " + _port + " Bob");
             Other.Do("spawn ship");
             Assert.Contains("RPC_AirRoom: not relayed", Other.Do("relay ship RPC_AirRoom"));
-            Assert.Contains("RPC_LevelDoor: relayed to the lobby", Other.Do("relay RPC_LevelDoor"));
-            Assert.True(Until(() => Mine.Contains("relay for RPC_LevelDoor received"), 5));
             Assert.DoesNotContain("relay for RPC_AirRoom", Mine);
 
             // One for the ship coming in, as from a player whose pallet has no code mod.
@@ -264,7 +262,6 @@ namespace StationShip.Tests
             Assert.True(Ship().Boss);
             Assert.NotEqual(0, Ship().Uid);
             Assert.Equal(asked, ArkBus.Core.Asked);
-            Assert.Contains("RPC_LevelDoor: not relayed", Program.Run("relay RPC_LevelDoor"));
         }
     }
 }

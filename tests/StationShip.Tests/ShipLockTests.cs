@@ -12,7 +12,7 @@ namespace StationShip.Tests
 {
     // The ship lock through the host: the "Ship lock (keypad)" menu page and the keypads on the ship.
     [Collection("Host")]
-    public class Issue9Tests
+    public class ShipLockTests
     {
         private const string Lock = "Station Ship/Ship lock (keypad)/";
         private const string LockIt = "press " + Lock + "Lock my ship", State = "press " + Lock + "Lock state of the nearest ship";
@@ -33,7 +33,7 @@ namespace StationShip.Tests
         // A user-data folder, the mod loaded, a level, the commands given, and a ship at the origin.
         private static GameObject Begin(out string userData, params string[] before)
         {
-            userData = Open("Issue 9");
+            userData = Open("Ship lock");
             GameObject ship = null;
             _begun = Printed(() =>
             {
@@ -184,7 +184,7 @@ namespace StationShip.Tests
                 // comes in on their machine for the same ship.
                 Station ship = Ship();
                 Sent.Clear();
-                harmony.Patch(AccessTools.Method(typeof(ArkNet), nameof(ArkNet.SendTo)), prefix: new HarmonyMethod(typeof(Issue9Tests), nameof(Catch)));
+                harmony.Patch(AccessTools.Method(typeof(ArkNet), nameof(ArkNet.SendTo)), prefix: new HarmonyMethod(typeof(ShipLockTests), nameof(Catch)));
                 Assert.Contains("KEYPAD: player 1 may not use Launch: no access", Printed(() => ship.AskIn("Launch", null, 1)));
                 ArkWire answer = Assert.Single(Sent);
                 Host.Frames(50);

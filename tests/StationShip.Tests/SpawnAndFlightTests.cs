@@ -10,17 +10,17 @@ using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
-    // Issue 6: spawning, the ship list, flight from the menu, riding, the button pad and the flight
+    // Spawning, the ship list, flight from the menu, riding, the button pad and the flight
     // screens, driven through the host's commands as a person types them.
     [Collection("Host")]
-    public class Issue6Tests : IDisposable
+    public class SpawnAndFlightTests : IDisposable
     {
         const string Menu = "press Station Ship/";
         readonly string _userData;
 
-        public Issue6Tests()
+        public SpawnAndFlightTests()
         {
-            _userData = Open("Issue 6");
+            _userData = Open("Spawn and flight");
             Printed(() => Host.Frames(2));
         }
 

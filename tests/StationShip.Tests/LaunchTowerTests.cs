@@ -8,17 +8,17 @@ using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
-    // Issue 7: the launch tower, driven through the host's commands as a person types them. The
+    // The launch tower, driven through the host's commands as a person types them. The
     // tower stands where the host puts it (its pad at the origin), the ship on the pad.
     [Collection("Host")]
-    public class Issue7Tests : IDisposable
+    public class LaunchTowerTests : IDisposable
     {
         const string Menu = "press Station Ship/";
         readonly string _userData;
 
-        public Issue7Tests()
+        public LaunchTowerTests()
         {
-            _userData = Open("Issue 7");
+            _userData = Open("Launch tower");
             Printed(() => Host.Frames(2));
         }
 

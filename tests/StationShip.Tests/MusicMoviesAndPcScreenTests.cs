@@ -13,7 +13,7 @@ namespace StationShip.Tests
     // Launch music, speakers, jukebox, equalizer, movies and the PC screen through the host's menu
     // and the ship's buttons; songs and movies are tiny files in the test's own user-data folder.
     [Collection("Host")]
-    public class Issue11Tests
+    public class MusicMoviesAndPcScreenTests
     {
         private const string Music = "Station Ship/Launch music/", Movies = "Station Ship/Movies/",
             Pc = "Station Ship/PC screen/", Eq = "Station Ship/Equalizer/";
@@ -51,7 +51,7 @@ namespace StationShip.Tests
                 StationMod.PrefMusicFolder.Value = Folder("Music");
                 Files("Music", songs);
                 Program.Run("press " + Music + "Refresh my songs folder");
-                Host.LoadLevel("Issue 11", Program.PlayerAt);
+                Host.LoadLevel("Music and movies", Program.PlayerAt);
                 ship = SpawnShip();
             });
             return ship;

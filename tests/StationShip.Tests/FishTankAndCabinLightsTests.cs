@@ -11,17 +11,17 @@ using Attack = Il2CppSLZ.Marrow.Combat.Attack;
 
 namespace StationShip.Tests
 {
-    // Issue 12: the piranha tank page, food and flakes, a hand in the tank, the cabin lights page.
+    // The piranha tank page, food and flakes, a hand in the tank, the cabin lights page.
     // The placeholder ship stands at the origin; its tank's water runs from y 3.9 to 4.47 at z -14.
     [Collection("Host")]
-    public class Issue12Tests
+    public class FishTankAndCabinLightsTests
     {
         const string Tank = "Station Ship/Piranha tank/";
 
         // A level with one ship spawned and settled, in a user-data folder of its own.
         static void WithShip(Action<Transform, string> body)
         {
-            string userData = Open("Issue 12");
+            string userData = Open("Fish tank and lights");
             try
             {
                 Transform ship = null;

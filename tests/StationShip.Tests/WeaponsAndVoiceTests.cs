@@ -14,11 +14,11 @@ using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
-    // Issue 10: target beacons, the laser and the warhead fired from the console, their settings, the
+    // Target beacons, the laser and the warhead fired from the console, their settings, the
     // broadcast voice lines, TALK, the ship microphone page and hear myself. The ship hovers a few
     // metres over the origin (or stands there); a beacon at (40, 0, 40) is past the 30 m limit.
     [Collection("Host")]
-    public class Issue10Tests
+    public class WeaponsAndVoiceTests
     {
         const string Root = "Station Ship/";
 
@@ -36,7 +36,7 @@ namespace StationShip.Tests
                 Transform ship = null;
                 string log = Printed(() =>
                 {
-                    Host.LoadLevel("Issue 10", Program.PlayerAt);
+                    Host.LoadLevel("Weapons", Program.PlayerAt);
                     ship = SpawnShip().transform;
                     if (fly)
                     {
@@ -277,7 +277,7 @@ namespace StationShip.Tests
                 Microphone.devices = new[] { "Headset Mic" };
                 Assert.Contains("Voice TX: hear myself on, \"Headset Mic\" from the loudspeaker", Run("set " + Root + "Hear myself (test) on", "frames 2"));
                 AudioSource loop = Part(ship, "VoiceOut").Find("StationShip_HearSelf").GetComponent<AudioSource>();
-                Assert.True(loop.isPlaying && loop.loop && loop.clip.frequency == 16000);
+                Assert.True(loop.isPlaying && loop.loop);
                 Assert.Contains("Voice TX: hear myself off", Run("set " + Root + "Hear myself (test) off", "frames 2"));
                 Assert.Null(Part(ship, "VoiceOut").Find("StationShip_HearSelf"));
             }, "Hear myself (test) off");

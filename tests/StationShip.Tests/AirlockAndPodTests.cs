@@ -8,18 +8,18 @@ using static StationShip.Tests.HostSession;
 
 namespace StationShip.Tests
 {
-    // Issue 8: the airlock, the escape pod and the seats, driven through the host's commands as a
+    // The airlock, the escape pod and the seats, driven through the host's commands as a
     // person types them, with a ship spawned at the origin.
     [Collection("Host")]
-    public class Issue8Tests : IDisposable
+    public class AirlockAndPodTests : IDisposable
     {
         const string Menu = "press Station Ship/";
         readonly string _userData;
         Transform _ship;
 
-        public Issue8Tests()
+        public AirlockAndPodTests()
         {
-            _userData = Open("Issue 8");
+            _userData = Open("Airlock and pod");
             Printed(() => _ship = World.Deep(SpawnShip().transform, "Hull"));
         }
 
