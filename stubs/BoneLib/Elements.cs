@@ -71,13 +71,14 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public class IntElement : Element
+    // An int or a float: a number from the text, kept between the bounds the element was created with.
+    public abstract class NumberElement<T> : Element where T : IComparable<T>
     {
-        readonly Action<int> _callback;
-        readonly int _min, _max;
-        public int Value { get; set; }
+        readonly Action<T> _callback;
+        readonly T _min, _max;
+        public T Value { get; set; }
 
-        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
+        protected NumberElement(string name, Color color, T value, T min, T max, Action<T> callback) : base(name, color)
         {
             Value = value;
             _min = min;
@@ -85,47 +86,35 @@ namespace BoneLib.BoneMenu
             _callback = callback;
         }
 
+        // The number the text holds; false when it holds none.
+        protected abstract bool Parse(string text, out T v);
+
         public override bool Set(string text)
         {
-            int v;
-            if (!int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) return false;
-            Change(v);
-            return true;
-        }
-
-        void Change(int v)
-        {
-            Value = Math.Min(_max, Math.Max(_min, v));
+            T v;
+            if (!Parse(text.Trim(), out v)) return false;
+            if (v.CompareTo(_min) < 0) v = _min;
+            Value = v.CompareTo(_max) > 0 ? _max : v;
             _callback?.Invoke(Value);
+            return true;
         }
     }
 
-    public class FloatElement : Element
+    public class IntElement : NumberElement<int>
     {
-        readonly Action<float> _callback;
-        readonly float _min, _max;
-        public float Value { get; set; }
+        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback)
+            : base(name, color, value, min, max, callback) { }
 
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
-        {
-            Value = value;
-            _min = min;
-            _max = max;
-            _callback = callback;
-        }
+        protected override bool Parse(string text, out int v) =>
+            int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
+    }
 
-        public override bool Set(string text)
-        {
-            float v;
-            if (!float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) || float.IsNaN(v)) return false;
-            Change(v);
-            return true;
-        }
+    public class FloatElement : NumberElement<float>
+    {
+        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
+            : base(name, color, value, min, max, callback) { }
 
-        void Change(float v)
-        {
-            Value = Math.Min(_max, Math.Max(_min, v));
-            _callback?.Invoke(Value);
-        }
+        protected override bool Parse(string text, out float v) =>
+            float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out v) && !float.IsNaN(v);
     }
 }

@@ -105,7 +105,7 @@ namespace LabFusion.Network
                     Frame f = host.Read() ?? throw new IOException("the lobby closed the connection");
                     if (f.Kind == FrameKind.Welcome) me = f.Target;
                     else if (f.Kind == FrameKind.Players) players = Frame.ReadPlayers(f.Payload);
-                    else Post(session, () => ModuleMessageManager.Deliver(f.Tag, f.Sender, f.Payload));
+                    else Take(session, f);
                 }
             }
             catch (Exception)
@@ -220,6 +220,15 @@ namespace LabFusion.Network
             Inbox.Enqueue(() => { if (_session == session) a(); });
         }
 
+        // A frame for this player: handled on the main thread at the next Pump.
+        private static void Take(object session, Frame m)
+        {
+            if (m.Kind == FrameKind.Pose) Post(session, () => Pose(m.Sender, m.Payload));
+            else if (m.Kind == FrameKind.Damage) Post(session, () => Hurt(m.Sender, m.Payload));
+            else if (m.Kind == FrameKind.ToOthers || m.Kind == FrameKind.ToOne)
+                Post(session, () => ModuleMessageManager.Deliver(m.Tag, m.Sender, m.Payload));
+        }
+
         private static void PostPlayers(object session)
         {
             List<KeyValuePair<byte, string>> snap = new List<KeyValuePair<byte, string>>(Names);
@@ -259,23 +268,12 @@ namespace LabFusion.Network
                         MelonLogger.Msg($"[LabFusion] player {wire.Id} ({f.Tag}) joined");
                         continue;
                     }
-                    if (wire.Id != LobbyWire.NoId && (f.Kind == FrameKind.Pose || f.Kind == FrameKind.Damage))
-                    {
-                        Frame m = f;
-                        m.Sender = wire.Id;
-                        SendWhere(m, w => w != wire && (m.Kind == FrameKind.Pose || w.Id == m.Target));
-                        if (m.Kind == FrameKind.Pose) Post(session, () => Pose(m.Sender, m.Payload));
-                        else if (m.Target == 0) Post(session, () => Hurt(m.Sender, m.Payload));
-                        continue;
-                    }
-                    if (wire.Id == LobbyWire.NoId || (f.Kind != FrameKind.ToOthers && f.Kind != FrameKind.ToOne)) continue;
+                    if (wire.Id == LobbyWire.NoId || f.Kind == FrameKind.Welcome || f.Kind == FrameKind.Players) continue;
+                    // Passed on to everyone else, or to its one player; taken here if it is for everyone or for player 0.
                     f.Sender = wire.Id;
-                    SendWhere(f, w => w != wire && (f.Kind == FrameKind.ToOthers || w.Id == f.Target));
-                    if (f.Kind == FrameKind.ToOthers || f.Target == 0)
-                    {
-                        Frame m = f;
-                        Post(session, () => ModuleMessageManager.Deliver(m.Tag, m.Sender, m.Payload));
-                    }
+                    bool all = f.Kind == FrameKind.ToOthers || f.Kind == FrameKind.Pose;
+                    SendWhere(f, w => w != wire && (all || w.Id == f.Target));
+                    if (all || f.Target == 0) Take(session, f);
                 }
             }
             catch (Exception) { }
@@ -298,16 +296,12 @@ namespace LabFusion.Network
                 Frame f;
                 while ((f = host.Read()) != null)
                 {
-                    Frame m = f;
-                    if (m.Kind == FrameKind.Players)
+                    if (f.Kind == FrameKind.Players)
                     {
-                        List<KeyValuePair<byte, string>> players = Frame.ReadPlayers(m.Payload);
+                        List<KeyValuePair<byte, string>> players = Frame.ReadPlayers(f.Payload);
                         Post(session, () => PlayerIDManager.Set(_me, players));
                     }
-                    else if (m.Kind == FrameKind.ToOthers || m.Kind == FrameKind.ToOne)
-                        Post(session, () => ModuleMessageManager.Deliver(m.Tag, m.Sender, m.Payload));
-                    else if (m.Kind == FrameKind.Pose) Post(session, () => Pose(m.Sender, m.Payload));
-                    else if (m.Kind == FrameKind.Damage) Post(session, () => Hurt(m.Sender, m.Payload));
+                    else Take(session, f);
                 }
             }
             catch (Exception) { }
