@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using MelonLoader;
 using UnityEngine;
@@ -50,9 +49,7 @@ namespace StationShip
         /// </summary>
         public static void Init(HarmonyLib.Harmony harmony)
         {
-            _fusion = false;
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-                if (a.GetName().Name == "LabFusion") _fusion = true;
+            _fusion = FusionPlayers.Present();
             if (!_fusion)
             {
                 MelonLogger.Msg("[StationShip] NET: LabFusion is not loaded: no lobby sync, the ships run on this machine alone");

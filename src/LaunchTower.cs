@@ -212,7 +212,7 @@ internal sealed class LaunchTower : INetThing
     public bool Touched(ButtonGate.Entry e, Collider who)
     {
         Vector3 at = e.Part.position;
-        float near = Mathf.Min(Dist(Player.LeftHand, at), Dist(Player.RightHand, at));
+        float near = Mathf.Min(Station.Dist(Player.LeftHand, at), Station.Dist(Player.RightHand, at));
         // Another player's hand nearer than either of ours: the touch is theirs.
         if (ArkNet.InLobby)
             foreach (Vector3 other in FusionPlayers.Hands())
@@ -227,7 +227,7 @@ internal sealed class LaunchTower : INetThing
         else
         {
             ok = TouchRule.Button(near, who != null && who.transform.IsChildOf(e.Part),
-                who != null && (OfHand(Player.LeftHand, who) || OfHand(Player.RightHand, who)), false);
+                who != null && (Station.OfHand(Player.LeftHand, who) || Station.OfHand(Player.RightHand, who)), false);
         }
         if (!ok && Time.time >= e.NextLog)
         {
@@ -236,9 +236,6 @@ internal sealed class LaunchTower : INetThing
         }
         return ok;
     }
-
-    static float Dist(Hand h, Vector3 at) => h == null ? float.MaxValue : (h.transform.position - at).magnitude;
-    static bool OfHand(Hand h, Collider c) => h != null && c.transform.IsChildOf(h.transform);
 
     // The tower's buttons drive a ship: that ship's lock says who may press them.
     public bool MayPress(ButtonGate.Entry e)

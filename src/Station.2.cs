@@ -565,14 +565,14 @@ namespace StationShip
             }
         }
 
-        private static float Dist(Hand h, Vector3 at)
+        internal static float Dist(Hand h, Vector3 at)
         {
             // A missing hand gets an infinite distance, so it is never taken as the nearer hand.
             if (h == null) return float.MaxValue;
             return (h.transform.position - at).magnitude;
         }
 
-        private static bool OfHand(Hand h, Collider c)
+        internal static bool OfHand(Hand h, Collider c)
         {
             return h != null && c.transform.IsChildOf(h.transform);
         }

@@ -404,9 +404,15 @@ namespace StationShip
         {
             // Checks the loaded assemblies once; the answer is cached after that.
             if (_loaded != null) return;
-            _loaded = false;
+            _loaded = Present();
+        }
+
+        /// <summary>LabFusion is loaded: an assembly of that name is here.</summary>
+        public static bool Present()
+        {
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-                if (a.GetName().Name == "LabFusion") _loaded = true;
+                if (a.GetName().Name == "LabFusion") return true;
+            return false;
         }
 
         /// <summary>Every player's head position.</summary>

@@ -106,11 +106,7 @@ public sealed class TowerPath
     }
 
     /// <summary>Smooth start and stop over 0..1.</summary>
-    public static float Ease(float x)
-    {
-        x = Mathf.Clamp01(x);
-        return x * x * (3f - 2f * x);
-    }
+    public static float Ease(float x) => Mathf.SmoothStep(0f, 1f, x);
 
     /// <summary>The hull's turn against the tower: heading, then nose up.</summary>
     public static Quaternion Turn(float yaw, float pitch)

@@ -60,11 +60,7 @@ namespace StationShip
         public static bool HearSelf(Transform root, GameObject voiceOut, bool on)
         {
             if (root == null) return false;
-            if (Loops.TryGetValue(root, out GameObject old))
-            {
-                Loops.Remove(root);
-                if (old != null) UnityEngine.Object.Destroy(old);
-            }
+            StopLoop(root);
             if (!on)
             {
                 MelonLogger.Msg("[StationShip] Voice TX: hear myself off");
@@ -138,15 +134,18 @@ namespace StationShip
                 var gone = new List<Transform>();
                 foreach (var kv in Loops)
                     if (kv.Key == null || !kv.Key.gameObject.activeInHierarchy || kv.Value == null) gone.Add(kv.Key);
-                foreach (Transform r in gone)
-                {
-                    GameObject go = Loops[r];
-                    Loops.Remove(r);
-                    if (go != null) UnityEngine.Object.Destroy(go);
-                }
+                foreach (Transform r in gone) StopLoop(r);
             }
             // Two seconds unread and nobody hearing it: Fusion gets its mic back to itself
             if (_device != null && Loops.Count == 0 && Time.realtimeSinceStartup - _lastRead > 2f) Release();
+        }
+
+        // A ship's hear-myself speaker, if it has one, goes
+        private static void StopLoop(Transform root)
+        {
+            if (!Loops.TryGetValue(root, out GameObject go)) return;
+            Loops.Remove(root);
+            if (go != null) UnityEngine.Object.Destroy(go);
         }
 
         // The device Fusion reads: its Input Device setting when that names a mic here, else the first mic
