@@ -24,10 +24,16 @@ namespace StationShipHost
         public static List<string[]> Names()
         {
             var all = new List<string[]>();
+            foreach (var (_, w) in NameLines()) all.Add(w[1..]);
+            return all;
+        }
+
+        // Each list's file and its name line.
+        static IEnumerable<(string File, string[] Words)> NameLines()
+        {
             foreach (string file in Directory.GetFiles(Folder, "*.txt"))
                 foreach (string[] w in Lines(file))
-                    if (w[0] == "name") { all.Add(w[1..]); break; }
-            return all;
+                    if (w[0] == "name") { yield return (file, w); break; }
         }
 
         // The root's name of the list of this name or short word.
@@ -39,14 +45,9 @@ namespace StationShipHost
 
         static string ListOf(string name, out string root)
         {
-            foreach (string file in Directory.GetFiles(Folder, "*.txt"))
-                foreach (string[] w in Lines(file))
-                {
-                    if (w[0] != "name") continue;
-                    for (int i = 1; i < w.Length; i++)
-                        if (string.Equals(w[i], name, StringComparison.OrdinalIgnoreCase)) { root = w[1]; return file; }
-                    break;
-                }
+            foreach (var (file, w) in NameLines())
+                for (int i = 1; i < w.Length; i++)
+                    if (string.Equals(w[i], name, StringComparison.OrdinalIgnoreCase)) { root = w[1]; return file; }
             throw new ArgumentException("no placeholder list for " + name);
         }
 
@@ -194,9 +195,9 @@ namespace StationShipHost
             }
             if (w[0] == "move" && w[3] == "after")
             {
-                string[] cond = w.Length > 6 ? w[6].Split('=') : null;
-                afters.Add(new After { Layer = ctl.Layers.FindIndex(x => x.Name == w[1]), From = w[2], To = w[4],
-                    If = cond?[0], Value = cond != null ? int.Parse(cond[1], CultureInfo.InvariantCulture) : 0 });
+                var x = new After { Layer = ctl.Layers.FindIndex(l => l.Name == w[1]), From = w[2], To = w[4] };
+                If(w, 6, out x.If, out x.Value);
+                afters.Add(x);
                 return;
             }
             if (w[0] == "move")
@@ -339,6 +340,14 @@ namespace StationShipHost
 
         static readonly List<After> Afters = new List<After>();
 
+        // The "P=N" of a line's "if P=N", at w[at]: P and N; a line without one gives a null P.
+        static void If(string[] w, int at, out string p, out int n)
+        {
+            string[] cond = w.Length > at ? w[at].Split('=') : null;
+            p = cond?[0];
+            n = cond != null ? int.Parse(cond[1], CultureInfo.InvariantCulture) : 0;
+        }
+
         // "follow PART TARGET AXIS [if P=N]": PART slides along its local x or z to TARGET's each frame (while int P is N);
         // "while LAYER STATE[,STATE...] show PART": PART is on while the layer is in one of those states.
         sealed class Rule
@@ -357,9 +366,9 @@ namespace StationShipHost
         {
             if (w[0] == "follow")
             {
-                string[] cond = w.Length > 5 ? w[5].Split('=') : null;
-                return new Rule { A = anim, Part = Deep(root, w[1]), Target = Deep(root, w[2]), Axis = w[3], If = cond?[0],
-                    Value = cond != null ? int.Parse(cond[1], CultureInfo.InvariantCulture) : 0 };
+                var r = new Rule { A = anim, Part = Deep(root, w[1]), Target = Deep(root, w[2]), Axis = w[3] };
+                If(w, 5, out r.If, out r.Value);
+                return r;
             }
             return new Rule { A = anim, Layer = anim.GetLayerIndex(w[1]), States = w[2].Split(','), Part = Deep(root, w[4]) };
         }

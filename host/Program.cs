@@ -176,25 +176,20 @@ namespace StationShipHost
 
         static string Touch(string rest)
         {
-            string which = Which(rest, out string part);
-            foreach (Transform root in Spawned(which))
-                foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-                    if (t.name == part && ((t.Find("Contact") ?? t).GetComponent<TriggerEvents3D>() != null || t.Find("Cap") != null))
-                    {
-                        Host.Touch(t);
-                        return "";
-                    }
-            return "! no button " + part + (which != null ? " on " + which : "");
+            Transform button = Part(rest, t => (t.Find("Contact") ?? t).GetComponent<TriggerEvents3D>() != null || t.Find("Cap") != null, "button");
+            Host.Touch(button);
+            return "";
         }
 
-        // Any part of a spawned placeholder by its name ("[ship|tower] NAME").
-        static Transform Part(string rest)
+        // Any part of a spawned placeholder by its name ("[ship|tower] NAME"), the first that is
+        // such a part if a test is given.
+        static Transform Part(string rest, Func<Transform, bool> such = null, string kind = "part")
         {
             string which = Which(rest, out string part);
             foreach (Transform root in Spawned(which))
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-                    if (t.name == part) return t;
-            throw new ArgumentException("no part " + part + (which != null ? " on " + which : ""));
+                    if (t.name == part && (such == null || such(t))) return t;
+            throw new ArgumentException("no " + kind + " " + part + (which != null ? " on " + which : ""));
         }
 
         static string Spawn(string rest)
