@@ -235,10 +235,7 @@ namespace StationShip.Tests
         [Fact]
         public void FusionsButtonRelays_ForTheModsObjectsAreShut()
         {
-            Program.Run("lobby open " + _port + " Alice");
-            Host.Spawn("StationShip_MeridianArk", Vector3.zero);
-            Other.Do("lobby join " + _port + " Bob");
-            Other.Do("spawn ship");
+            OpenWithPeer();
             Assert.Contains("RPC_AirRoom: not relayed", Other.Do("relay ship RPC_AirRoom"));
             Assert.DoesNotContain("relay for RPC_AirRoom", Mine);
 
