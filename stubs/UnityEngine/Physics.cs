@@ -208,13 +208,8 @@ namespace UnityEngine
         }
 
         // Hits nearest first, as many as fit.
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 dir, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q)
-        {
-            List<RaycastHit> hits = Cast(origin, dir, maxDistance, layerMask, q);
-            int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = hits[i];
-            return n;
-        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 dir, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
+            Fill(Cast(origin, dir, maxDistance, layerMask, q), results);
 
         static List<Collider> Overlap(Func<Bounds, bool> touches, int layerMask, QueryTriggerInteraction q)
         {
@@ -249,7 +244,8 @@ namespace UnityEngine
             return true;
         }
 
-        static int Fill(List<Collider> found, Collider[] results)
+        // As many as fit, in order; how many.
+        static int Fill<T>(List<T> found, T[] results)
         {
             int n = Math.Min(found.Count, results.Length);
             for (int i = 0; i < n; i++) results[i] = found[i];
