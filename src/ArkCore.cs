@@ -175,7 +175,7 @@ namespace StationShip
             // Example: players 2 and 5 run the mod, and 0 has not answered yet. Player 2 claims
             // nothing for six seconds after joining, which gives player 0's Hello time to arrive.
             // Player 0 never waits.
-            if (owner == Me && Me != 0 && now - _joined < 6f) owner = -1;    // nobody speaks first for the first few seconds: the host announces when it is really there
+            if (owner == Me && Me != 0 && OwnerId != Me && now - _joined < 6f) owner = -1;    // nobody speaks first for the first few seconds: the host announces when it is really there
             // Nothing below runs unless the owner actually changed, so SayShips and Demoted fire
             // once per change.
             if (owner == OwnerId) return;

@@ -138,6 +138,11 @@ namespace StationShip.Tests
             two.Players(new byte[0], 20f);                    // the host left: the next one runs the ships
             Assert.True(two.IsOwner);
             Assert.Equal(2, said);
+
+            two.Loaded(21f);                                  // a new level: the host keeps the ships
+            two.Tick(21f);
+            Assert.True(two.IsOwner);
+            Assert.Equal(1, demoted);
         }
 
         [Fact]
