@@ -85,12 +85,14 @@ public sealed class ShipSim
         if (s.Kind == 1)
         {
             var p = new ShipPath { From = s.From, To = s.To, Start = s.Start, Time = s.Time, Ramp = s.Ramp, Top = s.Top };
+            _path = p;
             Pos = p.Pos(clock); Vel = p.Vel(clock);
         }
         else if (s.Kind == 2)
         {
             // The brake curve is the one Step uses. Time is clamped to its span, and Max guards a
             // zero time. Other kinds change the phase only.
+            _brakeFrom = s.From; _brakeVel = s.Vel; _brakeStart = s.Start; _brakeTime = s.Time;
             float t = Mathf.Clamp(clock - s.Start, 0f, s.Time);
             float w = Mathf.PI / Mathf.Max(s.Time, 0.0001f);
             Pos = s.From + s.Vel * (t + Mathf.Sin(w * t) / w) / 2f;

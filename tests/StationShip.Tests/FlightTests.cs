@@ -138,6 +138,7 @@ namespace StationShip.Tests
             follower.Play(host.Phase, host.Seg, host.Clock, host.Home);
             Near.Is(host.Pos, follower.Pos);
             Near.Is(host.Vel, follower.Vel);
+            Near.Is(host.Step(1f), follower.Step(1f));       // a follower that goes on by itself flies the same curve
 
             host.Stop();
             host.Step(1f);
@@ -145,6 +146,7 @@ namespace StationShip.Tests
             Assert.Equal(ShipPhase.Brake, follower.Phase);
             Near.Is(host.Pos, follower.Pos);
             Near.Is(host.Vel, follower.Vel);
+            Near.Is(host.Step(1f), follower.Step(1f));
         }
     }
 
