@@ -73,11 +73,11 @@ namespace StationShip
                     _cargo.Add(body);
                 }
             }
-            // Held objects count as cargo even when they hang outside the cabin box, so they
-            // travel with the hand that holds them.
+            // While the rider is aboard, held objects count as cargo even when they hang outside
+            // the cabin box, so they travel with the hand that holds them.
             foreach (Il2CppSLZ.Marrow.Hand hand in new Il2CppSLZ.Marrow.Hand[] { BoneLib.Player.LeftHand, BoneLib.Player.RightHand })
             {
-                GameObject held = hand != null ? BoneLib.Player.GetObjectInHand(hand) : null;
+                GameObject held = hand != null && Aboard() ? BoneLib.Player.GetObjectInHand(hand) : null;
                 if (held == null)
                 {
                     continue;
