@@ -376,7 +376,7 @@ namespace StationShip
             On("DimDown", () => DimSet(Mathf.Max(0.1f, Mathf.Round(_dimWant * 10f) / 10f - 0.1f), false, true));
             On("DimUp", () => DimSet(Mathf.Min(1f, Mathf.Round(_dimWant * 10f) / 10f + 0.1f), false, true));
             On("Dim100", () => DimSet(1f, false, true));
-            On("Dim60", () => DimSet(ZoomRepeat, false, true));
+            On("Dim60", () => DimSet(0.6f, false, true));
             On("Dim30", () => DimSet(0.3f, false, true));
             On("DimNight", () => DimSet(0.25f, true, true));
         }
