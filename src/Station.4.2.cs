@@ -615,7 +615,7 @@ sealed partial class Station : INetThing
             s.volume = 0f;      // every update says what the volume is
             s.loop = false;     // a song is the length of it, never looping
             s.spatialBlend = 0f;
-            s.bypassEffects = true;
+            s.bypassEffects = false;
             s.bypassReverbZones = true;
             s.maxDistance = 200f;
             if (timed) s.PlayScheduled(at);
