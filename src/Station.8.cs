@@ -36,10 +36,10 @@ internal sealed partial class Station
             if (_cargoSeen.Add(rb.Pointer)) { _cargo.Add(rb) ; }                                          // the set keeps a body once, wherever it was hit
         }
 
-        // and what's in his hands, which may be held clear of the cabin
+        // and, while he's aboard, what's in his hands, which may be held clear of the cabin
         foreach (Hand h in new Hand[] { Player.LeftHand, Player.RightHand })
         {
-            GameObject held = h != null ? Player.GetObjectInHand(h) : null;
+            GameObject held = h != null && Aboard() ? Player.GetObjectInHand(h) : null;
             if (held == null) { continue ; }
             Rigidbody rb = held.GetComponentInParent<Rigidbody>();
             if (rb == null) { continue ; }
