@@ -298,7 +298,7 @@ public sealed class ArkCore
         // A machine that has only just arrived gets the benefit of the doubt:
         // a short wait for the others' Hello, so the ships are not taken and
         // then given to somebody else a second later.
-        if (lowest == Me && Me != 0 && now - _joined < 6f) lowest = -1;
+        if (lowest == Me && Me != 0 && OwnerId != Me && now - _joined < 6f) lowest = -1;
         if (lowest == OwnerId) return;
 
         bool wasMe = OwnerId == Me;
