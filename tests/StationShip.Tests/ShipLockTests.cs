@@ -169,7 +169,7 @@ namespace StationShip.Tests
         public void LockedShip_RefusesItsLockedRequests_WithTheDenyLine_HereAndOnAnotherPlayersMachine()
         {
             Begin(out string userData);
-            var harmony = new Harmony("issue9.sendto");
+            var harmony = new Harmony("shiplock.sendto");
             try
             {
                 Do(LockIt);
@@ -194,7 +194,7 @@ namespace StationShip.Tests
             }
             finally
             {
-                harmony.UnpatchAll("issue9.sendto");
+                harmony.UnpatchAll("shiplock.sendto");
                 End(userData);
             }
         }
