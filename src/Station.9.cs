@@ -520,8 +520,8 @@ internal sealed partial class Station : INetThing {
         // 15-16 the segment kind. Values wider than their field are masked, so run 8 would read as
         // 0. Example: run 2, phase 3, pending 1 and flying give 2 + 24 + 64 + 256 = 346.
         uint f = (byte)_run & 7u;
-        f |= ((uint)(int)Sim.Phase & 7u) << 3;
-        f |= ((uint)(int)_pending & 3u) << 6;
+        f |= ((uint)Sim.Phase & 7u) << 3;
+        f |= ((uint)_pending & 3u) << 6;
         if (_flying) f |= 1 << 8;
         if (_frozen) f |= 1 << 9;
         if (_doorFree.activeSelf) f |= 1 << 10;

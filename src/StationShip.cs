@@ -207,7 +207,7 @@ namespace StationShip
             float dPcMv = PcMovieDist(head);
             bool near = dWing < 225f || dPod < Reach || dPcMv < Reach;
             // The Movie sound whole-ship option: on while you are aboard, in the pod or in the tunnel.
-            bool whole = (object)StationMod.PrefMovieSound != null && StationMod.PrefMovieSound.Value == 1;
+            bool whole = StationMod.PrefMovieSound != null && StationMod.PrefMovieSound.Value == 1;
             bool inPod = whole && _pmScreen != null && _pmVidR != null && MeInPod();
             bool aboard = whole && (inPod || Aboard() || MeInTunnel());
             bool run = near || aboard;

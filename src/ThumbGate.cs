@@ -56,7 +56,7 @@ namespace StationShip
                 BaseController left = BoneLib.Player.LeftController;
                 // Controllers are matched by native pointer; anything not the left controller is
                 // taken as the right.
-                bool isLeft = left != null && ((Il2CppObjectBase)__instance).Pointer == ((Il2CppObjectBase)left).Pointer;
+                bool isLeft = left != null && __instance.Pointer == left.Pointer;
                 if (!(isLeft ? _left : _right)) return;
                 // The raw value is saved before zeroing, so Read still sees the real stick.
                 if (isLeft) _rawLeft = __instance._thumbstickAxis; else _rawRight = __instance._thumbstickAxis;

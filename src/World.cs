@@ -86,8 +86,8 @@ namespace StationShip
         public static void RigGone(RigManager r)
         {
             // Rigs are compared by native pointer, with IntPtr.Zero standing for no rig.
-            IntPtr mine = BoneLib.Player.RigManager != null ? ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)BoneLib.Player.RigManager).Pointer : IntPtr.Zero;
-            if (!NetRules.LevelEnded(r != null ? ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)r).Pointer : IntPtr.Zero, mine))
+            IntPtr mine = BoneLib.Player.RigManager != null ? BoneLib.Player.RigManager.Pointer : IntPtr.Zero;
+            if (!NetRules.LevelEnded(r != null ? r.Pointer : IntPtr.Zero, mine))
             {
                 // Ships and towers are kept: only the local rig's loss clears anything.
                 ArkBus.Line("another player's rig was destroyed: " + Stations.Count + " ship(s) and " + Towers.Count + " tower(s) stay as they are");
