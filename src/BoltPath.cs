@@ -31,10 +31,9 @@ public static class BoltPath
         var p = new Vector3[n + 1];
 
         var axis = len > 1e-4f ? d / len : Vector3.up;
-        var seed = axis;
         // The helper axis switches to right when the bolt is near vertical, so the cross product
         // does not vanish.
-        var u = Vector3.Cross(seed, Mathf.Abs(seed.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+        var u = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
         var s = Vector3.Cross(axis, u);
 
         // Jitter grows with length but is capped: a 4 m bolt with 0.16 gives 0.64, capped to 0.35.

@@ -49,8 +49,7 @@ public static class SpeakerLight
         Color warm = UnityEngine.Color.HSVToRGB(
             Mathf.Repeat(Mathf.Lerp(0.62f, 0.02f, heat) + 0.06f * Mathf.Sin(clock * 0.8f + (float)step / Steps * Mathf.PI * 2f), 1f), 1f, 1f);
         // Brightness runs from 0.3 in silence to 1.3 at full, and flash 1 gives white at 2.5.
-        Color ring = Color.Lerp(warm * (0.3f + 1.0f * heat), Color.white * 2.5f, flash);   // whites out on the beat
-        return ring;
+        return Color.Lerp(warm * (0.3f + 1.0f * heat), Color.white * 2.5f, flash);   // whites out on the beat
     }
 }
 

@@ -460,7 +460,7 @@ namespace StationShip
         private List<string> NetLines()
         {
             var c = ArkBus.Core;
-            var ls = new List<string>
+            return new List<string>
             {
                 "NET " + (ArkNet.InLobby ? "LOBBY" : "SOLO") + " V1.6.2",
                 $"SHIP {Uid}  " + (Boss ? "I RUN IT" : "HOST P" + c.OwnerId),
@@ -470,7 +470,6 @@ namespace StationShip
                 $"PHASE {Sim.Phase} " + (_flying ? "MANUAL" : ""),
                 Boss ? "CLOCK: MINE" : "PING " + (c.Clock.Rtt >= 0f ? (c.Clock.Rtt * 1000f).ToString("F0") + " MS" : "..."),
             };
-            return ls;
         }
 
         private List<(string, bool)> PlayerLines() { return ArkBus.Core.Lines(Time.time); }

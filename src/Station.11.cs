@@ -520,8 +520,7 @@ internal sealed partial class Station : INetThing
     // place moved to where the player stands.
     private void Strap(RigManager rig, Seat pick = null)
     {
-        var rp = rig.physicsRig;
-        Vector3 feet = rp.rbFeet.position;
+        Vector3 feet = rig.physicsRig.rbFeet.position;
         Seat best = pick, stand = null; float bd = float.MaxValue;
         if (pick == null)
         foreach (Seat s in _seats)

@@ -60,8 +60,7 @@ internal sealed partial class Station
                     {
                         var b = r.transform.parent.parent;
                         var e = b.name.Length > 7 ? b.name.Substring(7) : "?";
-                        var own = Own(r);
-                        p.KeyMat[e] = own;
+                        p.KeyMat[e] = Own(r);
                         p.Caps.Add((r.transform.parent, e));
                     }
                     else if (r.name == "KpBar") { p.Bar = Own(r); }

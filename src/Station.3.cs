@@ -14,8 +14,7 @@ internal sealed partial class Station
         if (Time.time < _noTakeOver) { return; }
         var p = Sim.Phase;
         if (_pending != Go.Land && p != ShipPhase.Descend && p != ShipPhase.Cross && p != ShipPhase.Brake && p != ShipPhase.Side) { return; }
-        var any = PadRules.Any(PadFlyBits(out _));
-        if (!any) { return; }
+        if (!PadRules.Any(PadFlyBits(out _))) { return; }
 
         _pending = Go.None;
         _flyVel = Sim.Vel;

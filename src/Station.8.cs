@@ -406,8 +406,7 @@ internal sealed partial class Station
             ValueTuple.Create("MUSIC", $"{Panels.Fit(MusicWord.ToUpperInvariant(), 8)} {pct}%", _launchOn ? Green : White),
         };
         Panels.DrawData(_data.Page, rows, pct, _dbg1, _dbg2);
-        LaunchTower momt = World.NearestTower(Hull.position);
-        momt?.Music(MusicWord, pct);
+        World.NearestTower(Hull.position)?.Music(MusicWord, pct);
         _data.Show();
 
         _logScreen.Clear();

@@ -542,9 +542,8 @@ namespace StationShip
                 _moviePick.CreateFunction("(no movies: put files in UserData/MeridianArk/Movies)", Color.gray, () => { });
                 return;
             }
-            foreach (string nm in MovieFiles.Names)
+            foreach (string name in MovieFiles.Names)
             {
-                string name = nm;
                 _moviePick.CreateFunction(name, Color.white, () => World.Do(s => s.AskMovie(name)));
             }
         }

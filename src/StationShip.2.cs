@@ -697,8 +697,7 @@ internal sealed partial class Station : INetThing
         try
         {
             Transform pad = null;
-            Il2CppArrayBase<Transform> ts = Root.GetComponentsInChildren<Transform>(true);
-            foreach (Transform t in ts)
+            foreach (Transform t in Root.GetComponentsInChildren<Transform>(true))
             {
                 if (t.name == "FlightPad")
                 {
