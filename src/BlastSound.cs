@@ -135,7 +135,7 @@ internal static class BlastSound
         public float Run(float x, float hz)
         {
             // One-pole filter coefficient from cutoff in Hz, at 44.1 kHz.
-            float k = 1f - (float)System.Math.Exp(-2 * Math.PI * hz / 44100);
+            float k = 1f - (float)System.Math.Exp(-2 * Math.PI * hz / Rate);
             _s += k * (x - _s);
             return _s;
         }

@@ -52,10 +52,10 @@ public static class BoltPath
     public static void Both(Vector3 keypad, Vector3 chest, Vector3 head, Func<float> rnd,
                              out Vector3[] near, out Vector3[] sky)
     {
-        near = Jag(keypad, chest, 8, rnd, 0.16f, 0.35f);
+        near = Jag(keypad, chest, KeypadSegs, rnd, 0.16f, 0.35f);
         sky = Jag(
             head + Vector3.up * SkyHeight + new Vector3(rnd() - 0.5f, 0f, rnd() - 0.5f) * 1.5f,
-            head, 8, rnd, 0.12f, 0.7f);
+            head, SkySegs, rnd, 0.12f, 0.7f);
     }
 
     public static void ForkAt(Vector3[] pts, Func<float> rnd, out Vector3 from, out Vector3 to)

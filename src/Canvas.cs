@@ -223,8 +223,8 @@ public sealed class ShipCarry
         var rangeLast = _moveLast + Vector3.Cross(_tLast, d - v * _dt - _moveLast);
         var change = (rangeNext + rangeLast) / _dt;
         var pVel = v + rangeLast / _dt;
-        // 64 is 8 m/s squared, the same as OwnSpeedMax; faster bodies get no turn correction.
-        if (pVel.sqrMagnitude < 64f) change += Swing(_qNext, _wNext, pVel);
+        // Faster bodies than OwnSpeedMax get no turn correction.
+        if (pVel.sqrMagnitude < OwnSpeedMax * OwnSpeedMax) change += Swing(_qNext, _wNext, pVel);
         if (drag > 0f)
         {
             // f is capped at 0.5, so the factor f/(1-f) is at most 1. Example: drag 10 at 1/72 s

@@ -93,8 +93,8 @@ namespace StationShip
         /// The bits follow the key indexes. E minus W gives x, UP minus DN gives y, and N minus S
         /// gives z. Opposite keys held together cancel to 0.
         /// </summary>
-        public static Vector3 Move(int bits) => new Vector3(B(bits, 3) - B(bits, 2), B(bits, 4) - B(bits, 5), B(bits, 0) - B(bits, 1));
-        public static float Turn(int bits) => B(bits, 7) - B(bits, 6);
+        public static Vector3 Move(int bits) => new Vector3(B(bits, E) - B(bits, W), B(bits, Up) - B(bits, Dn), B(bits, N) - B(bits, S));
+        public static float Turn(int bits) => B(bits, TR) - B(bits, TL);
         /// <summary>
         /// Only bits 0..7 count as movement, so the speed and STOP keys (bits 8..10) do not.
         /// </summary>

@@ -102,14 +102,14 @@ namespace StationShip
                     World.Notify(w.Text);
                     break;
                 default:
-                    // Events 7-10 are matched by raw index here, so they are reached only while no
+                    // Events 7-10 are matched by index here, so they are reached only while no
                     // named case above uses the same number.
-                    if (w.Index == 7) { AirIn(w); }
-                    else if (w.Index == 8) { PodIn(w); }
+                    if (w.Index == (int)AirNet.Phase) { AirIn(w); }
+                    else if (w.Index == (int)PodNet.Phase) { PodIn(w); }
                     else if (w.Index == MovieNetEv) { MovieIn(w); }
                     else if (w.Index == SeatNetEv) { SeatIn(w); }
-                    else if (w.Index == 9) { KeyStateIn(w); }
-                    else if (w.Index == 10)
+                    else if (w.Index == (int)KeyNetEv.State) { KeyStateIn(w); }
+                    else if (w.Index == (int)KeyNetEv.Alarm)
                     {
                         // Flags packs the key in bits 0-3 and the ShockMode in bits 4-5. For
                         // example, 0x23 gives key 3 and mode 2.

@@ -703,8 +703,8 @@ internal sealed partial class Station : INetThing
         // Ship messages count only from the player who owns the ships.
         if (from != ArkBus.Core.OwnerId) { ArkBus.Log($"ignored stage {stage} for ship {Uid} from player {from}: player {ArkBus.Core.OwnerId} owns the ships"); return; }
         // Only messages from the owner of the ships get this far.
-        if (stage == 98) { MusicMessage(clock, pivot, yaw, height); return; }
+        if (stage == MusicStage) { MusicMessage(clock, pivot, yaw, height); return; }
         // The dim level comes from clock (0..1), and yaw above 0.5 means night.
-        if (stage == 95) { _dimWant = Mathf.Clamp01(clock); _nightWant = yaw > 0.5f ? 1f : 0f; StationMod.SetCabin(_dimWant * 100f, _nightWant == 1f); return; }
+        if (stage == DimStage) { _dimWant = Mathf.Clamp01(clock); _nightWant = yaw > 0.5f ? 1f : 0f; StationMod.SetCabin(_dimWant * 100f, _nightWant == 1f); return; }
     }
 }

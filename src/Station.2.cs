@@ -17,7 +17,7 @@ namespace StationShip
 
         void AirPush(float dt)
         {
-            if (_air == null || _airPhase != AirPhase.Vent || AirT < 0.3f) return;
+            if (_air == null || _airPhase != AirPhase.Vent || AirT < AirPushFrom) return;
             // The box is shifted 0.45 m towards -x and widened 0.45 m on x, so its +x face stays
             // on the room's edge and its -x face reaches 0.9 m past the room.
             Vector3 c = HullT.TransformPoint((AirRoomMin + AirRoomMax) / 2f + new Vector3(-0.45f, 0, 0));
@@ -86,7 +86,7 @@ namespace StationShip
             string big;
             // This counts down from 3 s and never shows less than 1: t=0.2 gives 3, t=2.5 gives 1,
             // t=3.4 gives 1.
-            int sec = Mathf.Max(1, Mathf.CeilToInt(3f - t));
+            int sec = Mathf.Max(1, Mathf.CeilToInt(AirCount - t));
             Color32 lamp;
             switch (_airPhase)
             {
@@ -356,7 +356,7 @@ namespace StationShip
             // Nothing is sent when share is false or outside a lobby. The lobby's boss broadcasts
             // the change, and others ask for it.
             if (!share || !ArkNet.InLobby) return;
-            if (Boss) ArkNet.SendRun(Root, 95, _dimWant, Vector3.zero, night ? 1f : 0f, 0f);
+            if (Boss) ArkNet.SendRun(Root, DimStage, _dimWant, Vector3.zero, night ? 1f : 0f, 0f);
             else Ask("Dim", _dimWant, night ? 1f : 0f, 0f, 0f, 0f);
         }
 

@@ -83,7 +83,7 @@ internal sealed partial class Station : INetThing {
 		}
 		else if (_podPhase == PodPhase.Landed) nums.AddRange(new float[] { _podLandPos.x, _podLandPos.y, _podLandPos.z, _podLandYaw });
 		else if (_podPhase == PodPhase.Return && _podReturn != null) nums.AddRange(new float[] { _podReturn.Start.x, _podReturn.Start.y, _podReturn.Start.z, _podReturn.Yaw, _podReturn.Fly });
-		ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = 8, Flags = (uint)_podPhase | (_podHatchOpen ? 16u : 0u), Nums = nums.ToArray() }, now);
+		ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = (int)PodNet.Phase, Flags = (uint)_podPhase | (_podHatchOpen ? 16u : 0u), Nums = nums.ToArray() }, now);
 	}
 
 	// A late joiner's snapshot: the flight path and age, where it landed, or the way back.

@@ -57,7 +57,7 @@ internal sealed partial class Station : INetThing
             // With the belt or pod pin on, the sign shows with p = -1 and the hold timer has no
             // effect.
             if (buckled) { Hint(up, "SEATBELT", "SIGN IS ON", -1f); return; }
-            float pu = (Time.time - _bAt) / 1f;
+            float pu = (Time.time - _bAt) / SitHold;
             Hint(up, "HOLD B", "TO STAND", pu);
             if (pu >= 1f) { _bNeedRelease = true; StandUp(strapped); Hint(null); }
             return;
@@ -73,7 +73,7 @@ internal sealed partial class Station : INetThing
         // The timer restarts whenever the looked-at seat changes, so the full second must be spent
         // on one seat.
         if (!_bHeld || _bTarget != seat) { _bHeld = true; _bAt = Time.time; _bTarget = seat; }
-        float p = (Time.time - _bAt) / 1f;
+        float p = (Time.time - _bAt) / SitHold;
         Hint(anchor, "HOLD B", "TO SIT", p);
         if (p >= 1f) { _bNeedRelease = true; SitDown(seat, rig); Hint(null); }
     }

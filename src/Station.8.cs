@@ -219,7 +219,7 @@ internal sealed partial class Station
 
         // Feet height above the deck at local y -2, less the foot ball. For example, feet at
         // 101.3, radius 0.3 and deck at 101.0 give 0.
-        float under = feet.y - physics.footballRadius - HullT.TransformPoint(new Vector3(0f, -2f, 0f)).y;
+        float under = feet.y - physics.footballRadius - HullT.TransformPoint(new Vector3(0f, DeckY, 0f)).y;
         if (under > _worstAbove) { _worstAbove = under ; }
         if (under < _worstBelow) { _worstBelow = under ; }
     }
@@ -699,7 +699,7 @@ internal sealed partial class Station
         // The local z is clamped to the hull's span, so a point beside the hull measures sideways
         // only and one past an end measures from that end. For example, (3, y, -26) gives 5.
         // Height is ignored.
-        return new Vector2(l.x, l.z - Mathf.Clamp(l.z, -22f, ShipHalf)).magnitude;
+        return new Vector2(l.x, l.z - Mathf.Clamp(l.z, -ShipHalf, ShipHalf)).magnitude;
     }
 
     Transform Pick(bool next)

@@ -461,7 +461,7 @@ internal sealed partial class Station : INetThing {
         switch (what) {
             case "Land": PressLand(); break;
             case "Stop": PressStop(); break;
-            case "MusicState": MusicMessage(-2, new Vector3(N(0), N(1), N(2)), N(3), N(4)); MusicShare(); break;
+            case "MusicState": MusicMessage(StateOnly, new Vector3(N(0), N(1), N(2)), N(3), N(4)); MusicShare(); break;
             case "Dim": DimSet(N(0), N(1) > 0.5f, true); break;
             case "ResetShip": World.Restart(this, 0); break;
             case "AirRoom": case "AirEject":

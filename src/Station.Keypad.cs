@@ -155,7 +155,7 @@ internal sealed partial class Station
         // list from index 2.
         var nums = new List<float> { ArkBus.NetNow, _lock.Owner };
         foreach (byte id in _lock.Access) nums.Add(id);
-        ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = 9, Flags = _lock.Flags, Nums = nums.ToArray() }, true);
+        ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = (int)KeyNetEv.State, Flags = _lock.Flags, Nums = nums.ToArray() }, true);
     }
 
     void KeyStateIn(ArkWire w)
@@ -189,7 +189,7 @@ internal sealed partial class Station
         // The pad number takes the low four bits of Flags and the mode starts at bit 4. A negative
         // pad is sent as 0.
         if (ArkNet.InLobby && Boss && Uid != 0)
-            ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = 10, Who = who, Flags = (uint)Mathf.Max(0, pad) | ((uint)mode << 4) }, true);
+            ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = (int)KeyNetEv.Alarm, Who = who, Flags = (uint)Mathf.Max(0, pad) | ((uint)mode << 4) }, true);
     }
 
     void KeyAlarmHere(int pad, byte who, ShockMode mode)

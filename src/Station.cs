@@ -462,7 +462,7 @@ namespace StationShip
             // Sends the start time rather than the age. At net time 100 with the phase 1.5 s old
             // this sends 98.5.
             float at = ArkBus.NetNow - AirT;
-            ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = 7,
+            ArkNet.SendWire(new ArkWire { Kind = ArkKind.Event, Uid = Uid, Index = (int)AirNet.Phase,
                 Flags = (uint)_airPhase, Nums = new[] { at } }, now);
         }
 

@@ -175,7 +175,7 @@ internal sealed partial class Station : INetThing
             _farMusicPos = clock;
             _farMusicAt = Now;
         }
-        else if (clock == -1)
+        else if (clock == NotPlaying)
         {
             _farWant = false;
         }
@@ -354,7 +354,7 @@ internal sealed partial class Station : INetThing
             {
                 // A position of -1 tells guests to stop, which MusicMessage reads as clock == -1.
                 // Any other negative clock leaves a guest's state as it was.
-                ArkNet.SendRun(Root, 98, want ? pos : -1, LightWord, ChoiceId, _sharedVol);
+                ArkNet.SendRun(Root, MusicStage, want ? pos : NotPlaying, LightWord, ChoiceId, _sharedVol);
             }
         }
         _wantWas = want;

@@ -230,7 +230,7 @@ namespace StationShip
             // The rooms are a cylinder of radius 4.35 (4.35² = 18.9225) round the hull's local z
             // axis. It is cut between RoomAft and RoomFore and stops below -2.4 in local y.
             return l.z > RoomAft && l.z < RoomFore && l.y > -2.4f
-                && l.x * l.x + l.y * l.y < 18.922499f;
+                && l.x * l.x + l.y * l.y < RoomR * RoomR;
         }
 
         private void RideStep()

@@ -205,7 +205,7 @@ namespace StationShip
             float dPod = head != null && _pmScreen != null && _pmVidR != null
                 ? (head.position - _pmScreen.position).sqrMagnitude : float.MaxValue;
             float dPcMv = PcMovieDist(head);
-            bool near = dWing < 225f || dPod < Reach || dPcMv < Reach;
+            bool near = dWing < MovieNear * MovieNear || dPod < PodMovieNear * PodMovieNear || dPcMv < PodMovieNear * PodMovieNear;
             // The Movie sound whole-ship option: on while you are aboard, in the pod or in the tunnel.
             bool whole = StationMod.PrefMovieSound != null && StationMod.PrefMovieSound.Value == 1;
             bool inPod = whole && _pmScreen != null && _pmVidR != null && MeInPod();
@@ -243,7 +243,7 @@ namespace StationShip
             {
                 _mvWholeWas = whole;
                 _mvSpkWas = "";
-                _mvAudio.spatialBlend = whole ? 0.3f : ScreenBlend;
+                _mvAudio.spatialBlend = whole ? WholeBlend : ScreenBlend;
                 _mvAudio.transform.localPosition = _mvAudioHome;
                 _mvAudioInPod = false;
                 MelonLogger.Msg("[StationShip] movie sound: " + (whole
@@ -716,7 +716,7 @@ namespace StationShip
         {
             if (!ArkNet.InLobby) return;
             // The host broadcasts the state; a guest asks the host with the same values.
-            if (Boss) ArkNet.SendRun(Root, 98, -2f, LightWord, ChoiceId, _sharedVol);
+            if (Boss) ArkNet.SendRun(Root, MusicStage, StateOnly, LightWord, ChoiceId, _sharedVol);
             else { var lw = LightWord; Ask("MusicState", lw.x, lw.y, lw.z, ChoiceId, _sharedVol); }
         }
 
