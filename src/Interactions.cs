@@ -147,14 +147,14 @@ namespace StationShip
         public static void End()
         {
             if (_using == null) return;
-            string now = _using;
+            string device = _using;
             // Cleared before the restore, so even a failed switch-back is not tried again.
             _using = null;                                          // Active drops first
             try
             {
                 MelonPreferences_Entry<string> e = Entry();
                 if (e == null) return;
-                UnityEngine.Microphone.End(now);
+                UnityEngine.Microphone.End(device);
                 e.Value = _restore;                                   // straight back to their own setting, whatever it was
                 MelonLogger.Msg("[StationShip] TALK mic: back to Fusion's mic");
             }

@@ -124,10 +124,10 @@ public static class ShipSpace
                     if (System.Math.Max(System.Math.Abs(i), System.Math.Abs(j)) != r) continue;
                     // i steps along the ship's side axis and j along its flight axis. The two sums
                     // are the world x and z offsets.
-                    float fwd = sx * i * stepX + ax * j * stepZ;
-                    float side = sz * i * stepX + az * j * stepZ;
+                    float dx = sx * i * stepX + ax * j * stepZ;
+                    float dz = sz * i * stepX + az * j * stepZ;
                     // Candidates keep the ship's own height.
-                    cand.Add(new Vector3(me.Centre.x + fwd, me.Centre.y, me.Centre.z + side));
+                    cand.Add(new Vector3(me.Centre.x + dx, me.Centre.y, me.Centre.z + dz));
                 }
         // List.Sort is not stable, so ring order does not decide between spots at the same
         // distance.
@@ -175,8 +175,8 @@ public static class ShipSpace
                 any = true;
                 // j ranks ahead when born earlier, or born at the same time with a lower index. Of
                 // two equal births only the later index moves, never both.
-                bool younger = born[j] < born[i] || (born[j] == born[i] && j < i);
-                if (!still[j] || !younger) ok = false;
+                bool older = born[j] < born[i] || (born[j] == born[i] && j < i);
+                if (!still[j] || !older) ok = false;
             }
             // A ship that overlaps nothing is not a mover.
             fly[i] = any && ok;

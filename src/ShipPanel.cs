@@ -231,9 +231,9 @@ internal static class Panels
         }
     }
 
-    /// <summary>The data panel: label/value rows, a volume bar and two debug lines.</summary>
+    /// <summary>The data panel: label/value rows, a volume bar and, in flight, the pad and speed lines.</summary>
     public static void DrawData(PixelPage p, List<(string Label, string Value, Color32 C)> rows,
-        int vol, string dbg1, string dbg2)
+        int vol, string padLine, string speedLine)
     {
         p.Clear();
         var y = 96;
@@ -248,11 +248,11 @@ internal static class Panels
         // The inner width is 54 × vol / 100 in integer maths, so 50 gives 27 px.
         p.Fill(151, y + 13, 54 * Mathf.Clamp(vol, 0, 100) / 100, 6, Green);
 
-        // dbg2 is shown only when dbg1 is non-empty.
-        if (dbg1.Length > 0)
+        // speedLine is shown only when padLine is non-empty.
+        if (padLine.Length > 0)
         {
-            p.Text(Fit(dbg1, 33), 8, 15, Amber);
-            p.Text(Fit(dbg2, 33), 8, 7, Amber);
+            p.Text(Fit(padLine, 33), 8, 15, Amber);
+            p.Text(Fit(speedLine, 33), 8, 7, Amber);
         }
     }
 

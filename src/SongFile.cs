@@ -128,8 +128,8 @@ internal static class SongFile
         float peak = 0.001f;
 
         // One-pole low-pass smoothing: 942.4777... is 2π·150, so the cutoff is near 150 Hz. At
-        // 48000 Hz, hp ≈ 0.0195.
-        float hp = 1f - (float)Math.Exp(-942.4777960769379 / s.Rate);
+        // 48000 Hz, k ≈ 0.0195.
+        float k = 1f - (float)Math.Exp(-942.4777960769379 / s.Rate);
         float lp = 0f;
         for (int n = 0; n < slots; n++)
         {
@@ -140,7 +140,7 @@ internal static class SongFile
                 for (int c = 0; c < s.Channels; c++) v += s.Data[((n * window + i) * s.Channels) + c];
                 // Channels are averaged to mono before filtering; lp carries over between windows
                 // so the filter has no seam.
-                lp += (v / s.Channels - lp) * hp;
+                lp += (v / s.Channels - lp) * k;
                 sum += lp * lp;
             }
             rms[n] = (float)Math.Sqrt(sum / window);

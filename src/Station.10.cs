@@ -127,7 +127,7 @@ namespace StationShip
             _auto = s.Auto;
             _flatDone = s.FlatDone;
             _rate = s.Rate;
-            _height2 = s.Height;
+            _towerHeight = s.Height;
             if (run != _run)
             {
                 ArkBus.Log($"ship {Uid}: the host says run {run}, phase {ph}");
@@ -775,10 +775,10 @@ namespace StationShip
                     if (src.clip == null || src.gameObject.name == "SndHang") { continue; }
                     if (src.clip.loadState != AudioDataLoadState.Loaded) { src.clip.LoadAudioData(); }
                     // Lines under Speaker are marked far.
-                    _lines2.Add(new Line { Name = src.gameObject.name, Go = src.gameObject, Source = src, Far = groupName == "Speaker" });
+                    _voiceLines.Add(new Line { Name = src.gameObject.name, Go = src.gameObject, Source = src, Far = groupName == "Speaker" });
                 }
             }
-            MelonLogger.Msg($"[StationShip] {_lines2.Count} voice lines ready");
+            MelonLogger.Msg($"[StationShip] {_voiceLines.Count} voice lines ready");
         }
 
         /// Every real transition on a line is reported; the queue and the one-PA
@@ -793,7 +793,7 @@ namespace StationShip
                 _sayNext.RemoveAt(0);
                 PlayLine(next);
             }
-            foreach (var l in _lines2)
+            foreach (var l in _voiceLines)
             {
                 bool on = l.Go.activeInHierarchy;
                 // A line is checked on the frame it turns on. The forced line is checked even if

@@ -19,12 +19,12 @@ internal sealed partial class Station : INetThing
     {
         try
         {
-            int guards = 0, talk = 0;
+            int buttons = 0, knobStops = 0;
 
             // Knob_ lamps on the hull, matched below to their Stop triggers.
-            var hullStates = new List<Transform>();
+            var knobLamps = new List<Transform>();
             foreach (Transform t in HullT.GetComponentsInChildren<Transform>(true))
-                if (t.name.StartsWith("Knob_")) hullStates.Add(t);
+                if (t.name.StartsWith("Knob_")) knobLamps.Add(t);
             foreach (TriggerEvents3D te in Root.GetComponentsInChildren<TriggerEvents3D>(true))
             {
                 Transform contact = te.transform;
@@ -38,14 +38,14 @@ internal sealed partial class Station : INetThing
                         EntryIndex(te));
                     if (keypad) { entry.Keypad = n[6] - '0'; entry.Key = n.Substring(7); }
                     entry.Outside = _outsidePanelT != null && contact.IsChildOf(_outsidePanelT);
-                    guards++;
+                    buttons++;
                     continue;
                 }
                 if (contact.name.StartsWith("Stop"))
                 {
                     // The nearest state lamp under the same parent.
                     Transform knob = null; float best = float.MaxValue;
-                    foreach (Transform k in hullStates)
+                    foreach (Transform k in knobLamps)
                     {
                         float d = (k.position - contact.position).sqrMagnitude;
                         // Only lamps sharing the Stop trigger's parent count. A Stop with no such
@@ -56,7 +56,7 @@ internal sealed partial class Station : INetThing
                     {
                         ButtonGate.Add(this, te, knob, knob.name + " " + contact.name, true,
                             false, EntryIndex(te));
-                        talk++;
+                        knobStops++;
                     }
                 }
             }
@@ -66,7 +66,7 @@ internal sealed partial class Station : INetThing
                 if (snd.name == "SndClick" || snd.name == "SndTick" || snd.name == "SndClunk"
                     || snd.name == "SndAbort" || snd.name == "SndTalk")
                     _clicks.Add((snd, -1f));
-            MelonLogger.Msg($"[StationShip] touch gate on {guards} buttons and {talk} knob stops, " +
+            MelonLogger.Msg($"[StationShip] touch gate on {buttons} buttons and {knobStops} knob stops, " +
                 $"watching {_clicks.Count} console sounds");
         }
         catch (Exception e) { MelonLogger.Warning("[StationShip] couldn't gate the buttons: " + e.Message); }
@@ -83,7 +83,7 @@ internal sealed partial class Station : INetThing
             // An immediate line clears the queue and hides any Say_ line already playing, so two
             // lines never overlap.
             _sayNext.Clear();
-            foreach (Line l in _lines2)
+            foreach (Line l in _voiceLines)
                 if (l.Name.StartsWith("Say_") && l.Go.activeSelf) l.Go.SetActive(false);
             PlayLine(name);
             return;
@@ -251,10 +251,10 @@ internal sealed partial class Station : INetThing
         }
         // For example, with height 300 and the nearest hit at 150 m, the climb is 140 m. With no
         // hit, freeUp stays 2000 and the set height is used whenever it is below that.
-        _height2 = freeUp < want ? freeUp - 10f : want;
+        _towerHeight = freeUp < want ? freeUp - 10f : want;
         // The run is set back to InStand before refusing, so the ship stays clamped and Launch can
         // be pressed again.
-        if (_height2 < 40f) { _run = Run.InStand; Refuse("SKY BLOCKED", null); return; }
+        if (_towerHeight < 40f) { _run = Run.InStand; Refuse("SKY BLOCKED", null); return; }
         Speak("launch_countdown", true);
         Tell("COUNTDOWN");
     }
@@ -340,12 +340,12 @@ internal sealed partial class Station : INetThing
                 {
                     _tw.Silence();
                     _run = Run.Climb; _climbT = 0; _flatDone = false;
-                    _climb = TowerPath.Climb(_lastPos, _height2);
+                    _climb = TowerPath.Climb(_lastPos, _towerHeight);
                     SoundAll(_sndLaunch, "launch");
                     Speak("launch_liftoff");
                     _pitchSaid = false;
                     Tell("LIFT OFF");
-                    MelonLogger.Msg($"[StationShip] LIFT OFF: height {_height2:F0} m, belted {_strapped != null}");
+                    MelonLogger.Msg($"[StationShip] LIFT OFF: height {_towerHeight:F0} m, belted {_strapped != null}");
                 }
                 break;
 

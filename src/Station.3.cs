@@ -91,11 +91,11 @@ internal sealed partial class Station
             if (_rateSaid >= 0) { SayHere($"SPEED {PadRules.SpeedNames[rate]} {TopSpeed:F0} M/S"); }
             _rateSaid = rate;
         }
-        if (!fly) { _dbg1 = _dbg2 = ""; return; }
+        if (!fly) { _padLine = _speedLine = ""; return; }
 
         var bits = PadFlyBits(out _);
-        _dbg1 = "PAD " + PadWords(bits);
-        _dbg2 = $"{_flyVel.magnitude:F1}/{TopSpeed:F0} M/S {StateWord()}";
+        _padLine = "PAD " + PadWords(bits);
+        _speedLine = $"{_flyVel.magnitude:F1}/{TopSpeed:F0} M/S {StateWord()}";
         var busy = bits != 0 || _flying;
         if (Time.time < _nextFlyLog) { return; }
         _nextFlyLog = Time.time + (busy ? 1f : 5f);

@@ -206,13 +206,12 @@ internal sealed partial class Station : INetThing {
 	private bool PodHoldStep(bool flying) {
 		bool any = flying || _podPhase == PodPhase.Redock || (_podPhase == PodPhase.Landed && PodT < 2f)
 			|| (_podPhase == PodPhase.Docked && (_frozen || _jammed || _run != Run.None || Moving || _podFromReturn));
-		// Note the name: spring true means the parts are held kinematic, not free on their
-		// springs. The single | evaluates both sides.
-		bool spring = Fingertip.Known | any;
-		if (spring != _podCapsHeld) {
-			_podCapsHeld = spring;
-			foreach (var c in _pod.Contacts) if (c) c.enabled = !spring;
-			string msg = !spring
+		// The single | evaluates both sides.
+		bool held = Fingertip.Known | any;
+		if (held != _podCapsHeld) {
+			_podCapsHeld = held;
+			foreach (var c in _pod.Contacts) if (c) c.enabled = !held;
+			string msg = !held
 				? "[StationShip] escape pod: caps free on their springs, contacts on (this avatar has no finger bones and the pod is still)"
 				: $"[StationShip] escape pod: {_pod.Held.Length} caps/keys fixed to the pod, {_pod.Contacts.Length} contacts off, fingertip presses only ({(any ? "it moves" : "fingertips known")})";
 			MelonLogger.Msg(msg);
@@ -221,10 +220,10 @@ internal sealed partial class Station : INetThing {
 			if (!h.B) continue;
 			// A cover is held only while the pod moves and no hand is at it; fingertips don't
 			// matter.
-			bool on = h.Cover ? any && !PodCoverTouched(h) : spring;
+			bool on = h.Cover ? any && !PodCoverTouched(h) : held;
 			if (on != h.On) PodHold(h, on);
 		}
-		return spring;
+		return held;
 	}
 
 	private void PodHold(HeldPart h, bool on) {

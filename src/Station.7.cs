@@ -32,8 +32,8 @@ internal sealed partial class Station : INetThing
     private readonly float[] _eqLvl = new float[5];
     private float _binHz = -1f;
     private int _rateSaid = -1;
-    private string _dbg1 = "";
-    private string _dbg2 = "";
+    private string _padLine = "";
+    private string _speedLine = "";
     private readonly List<(AudioSource, float)> _clicks = new List<(AudioSource, float)>();
     private string _lastTouch = "none yet";
     private readonly List<Material> _pcRgb = new List<Material>();
@@ -129,7 +129,7 @@ internal sealed partial class Station : INetThing
     private bool _wasBoss = true;
     private int _farStep = 2;
     private int _farAimStep = 1;
-    private readonly List<Line> _lines2 = new List<Line>();
+    private readonly List<Line> _voiceLines = new List<Line>();
     private readonly List<string> _sayNext = new List<string>();
     private float _rate = 1f;
     private readonly Transform[] _legs = new Transform[12];

@@ -405,7 +405,7 @@ internal sealed partial class Station
             ValueTuple.Create("LZ", _hasLz ? $"SET {Vector3.Distance(new Vector3(_lz.x, 0f, _lz.z), new Vector3(Hull.position.x, 0f, Hull.position.z)):F0} M" : "LAUNCH SPOT", _hasLz ? Green : White),     // distance to it on the ground, not in 3-D
             ValueTuple.Create("MUSIC", $"{Panels.Fit(MusicWord.ToUpperInvariant(), 8)} {pct}%", _launchOn ? Green : White),
         };
-        Panels.DrawData(_data.Page, rows, pct, _dbg1, _dbg2);
+        Panels.DrawData(_data.Page, rows, pct, _padLine, _speedLine);
         World.NearestTower(Hull.position)?.Music(MusicWord, pct);
         _data.Show();
 
@@ -664,10 +664,10 @@ internal sealed partial class Station
             List<ValueTuple<string, bool>> plc = ArkNet.InLobby ? PlayerLines() : null;
             string names = plc == null ? "" : string.Join("|", plc.ConvertAll(x => x.Item1));
             // The concatenated text stands in for every value the wall board shows.
-            if (li + rs + _dbg1 + _dbg2 + RateNow.ToString() + names != _wallSaid)   // redrawn only when something on it changed
+            if (li + rs + _padLine + _speedLine + RateNow.ToString() + names != _wallSaid)   // redrawn only when something on it changed
             {
-                _wallSaid = li + rs + _dbg1 + _dbg2 + RateNow.ToString() + names;
-                Panels.DrawWall(_wall.Page, _lastAlt, _p.Distance, _p.Speed, _dbg1.Length > 0, $"{PadRules.SpeedShort[RateNow]} {TopSpeed:F0}", _dbg1, StateWord(), plc);
+                _wallSaid = li + rs + _padLine + _speedLine + RateNow.ToString() + names;
+                Panels.DrawWall(_wall.Page, _lastAlt, _p.Distance, _p.Speed, _padLine.Length > 0, $"{PadRules.SpeedShort[RateNow]} {TopSpeed:F0}", _padLine, StateWord(), plc);
                 _wall.Show();
             }
         }

@@ -505,7 +505,7 @@ internal sealed partial class Station : INetThing {
             Frozen = _frozen, DoorFree = _doorFree.activeSelf, Flames = _flames.activeSelf,
             Belts = _belts, Auto = _auto, FlatDone = _flatDone, HostTime = ArkBus.NetNow,
             Clock = _run == Run.Load ? _tt : _run == Run.Count ? _cnt : _climbT,
-            Rate = _rate, Yaw = _flatYaw, Height = _height2, LegU = _legU,
+            Rate = _rate, Yaw = _flatYaw, Height = _towerHeight, LegU = _legU,
             Crane = StationMod.CraneSpeed, RootYaw = Root.eulerAngles.y,
             SimClock = Sim.Clock, HullPos = Hull.position, HullEuler = Hull.rotation.eulerAngles,
             RootPos = Root.position,

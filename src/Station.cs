@@ -270,7 +270,7 @@ namespace StationShip
         private Station.Run _run;
         private LaunchTower _tw;
         private TowerPath _path;
-        private float _tt, _cnt, _climbT, _height2, _nextHum, _runSpeed, _nextSync, _nextBelt, _legU, _beltLog;
+        private float _tt, _cnt, _climbT, _towerHeight, _nextHum, _runSpeed, _nextSync, _nextBelt, _legU, _beltLog;
         private bool _auto, _abortClimb, _wasHooked, _wasLocked, _flatDone, _belts, _beltFree;
         private Vector3 _padHull, _flatPivot, _lastPos;
         private float _flatYaw;

@@ -196,7 +196,7 @@ internal sealed partial class Station : INetThing
         {
             // No audio system yet, play at once.
         }
-        void eg(AudioSource s)
+        void StartOn(AudioSource s)
         {
             s.clip = t.Clip;
             if (timed)
@@ -213,10 +213,10 @@ internal sealed partial class Station : INetThing
         }
         // MusicStep compares against this time to avoid restarting within a second.
         _startedAt = Now;
-        eg(_big);
+        StartOn(_big);
         foreach (AudioSource s in _spkMusic)
         {
-            eg(s);
+            StartOn(s);
         }
     }
 

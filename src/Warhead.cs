@@ -14,7 +14,7 @@ internal sealed class Blast
 
     private readonly Vector3 _pos;
     private readonly float _r, _speed, _max, _killR, _hurtR, _playerDist;
-    private readonly bool _world;
+    private readonly bool _mine;
     private float _t, _radius;
     private bool _playerHit, _rumbled, _reported;
     private int _bodies, _thrown, _killed, _hurt;
@@ -39,7 +39,7 @@ internal sealed class Blast
         // Distance is taken once at creation, so rumble timing uses where the head was at impact;
         // 9999 keeps rumble from firing when there is no head.
         _playerDist = Player.Head != null ? Vector3.Distance(Player.Head.position, pos) : 9999f;
-        _world = mine;
+        _mine = mine;
     }
 
     public static void Start(Vector3 pos, float r, bool mine)
@@ -105,7 +105,7 @@ internal sealed class Blast
         // Only the firing client sends damage to other players, so each player is hit once across
         // the lobby; the wave radius is capped at the hurt radius since nobody further out is
         // damaged.
-        if (_world && StationMod.PrefBlastHurtOthers.Value && BlastNet.InLobby)
+        if (_mine && StationMod.PrefBlastHurtOthers.Value && BlastNet.InLobby)
             BlastNet.HurtPlayers(_pos, Mathf.Min(_radius, _hurtR), _killR, _hurtR,
                 StationMod.PrefDamage.Value / 100f, _players, ref _otherHit, ref _otherBlocked);
 
@@ -151,7 +151,7 @@ internal sealed class Blast
                     if (rm == Player.RigManager && me && !World.Riding)
                         Affect(rb, false, true);
                 }
-                else if (_world && (push || kill))
+                else if (_mine && (push || kill))
                 {
                     // In a lobby, forces on a networked body only stick for its owner, so
                     // ownership is requested first and the push is deferred.
@@ -247,7 +247,7 @@ internal sealed class Blast
     {
         // Only the client that fired can hurt its own player, so a remote warhead never damages
         // the local player twice.
-        if (!_world || !StationMod.PrefBlastHurtMe.Value || d > _hurtR) return;
+        if (!_mine || !StationMod.PrefBlastHurtMe.Value || d > _hurtR) return;
         try
         {
             var rm = Player.RigManager;
