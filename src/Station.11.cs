@@ -488,7 +488,7 @@ internal sealed partial class Station : INetThing
         Vector3 back = HullT.TransformPoint(new Vector3(2.2f, -1.8f, Mathf.Clamp(local.z, -5f, 12f)));
         MelonLogger.Warning($"[StationShip] RIDER CAUGHT at {Sim.Height:F1} m: feet {local.ToString("F1")} " +
             $"from the ship's middle, put back on the deck");
-        try { rig.Teleport(back, true); ButtonGate.Settle("put back on the deck", ZoomRepeat); } catch (Exception e) { MelonLogger.Warning("[StationShip] couldn't put the rider back: " + e.Message); }
+        try { rig.Teleport(back, true); ButtonGate.Settle("put back on the deck"); } catch (Exception e) { MelonLogger.Warning("[StationShip] couldn't put the rider back: " + e.Message); }
     }
 
     // Plays the crane's line when due, and belts in a player who is inside the ship.
@@ -558,7 +558,7 @@ internal sealed partial class Station : INetThing
             // A failed teleport is logged, and ingress is still tried.
             try { warped = seat.TeleportRigToSeat(rig); } catch (Exception e) { MelonLogger.Warning("[StationShip] TeleportRigToSeat: " + e.Message); }
             seat.IngressRig(rig);
-            ButtonGate.Settle("belted into a seat", ZoomRepeat);
+            ButtonGate.Settle("belted into a seat");
             // Check that the seat actually took the rig.
             bool won = seat.rigManager == rig;
             _strapped = won ? seat : null;
@@ -597,7 +597,7 @@ internal sealed partial class Station : INetThing
             }
         }
         catch (Exception e) { MelonLogger.Warning("[StationShip] stand-up spot: " + e.Message); }
-        ButtonGate.Settle("out of a seat", ZoomRepeat);
+        ButtonGate.Settle("out of a seat");
         UnIgnore();
         MelonLogger.Msg("[StationShip] seatbelt released");
     }

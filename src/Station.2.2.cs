@@ -220,7 +220,7 @@ internal sealed partial class Station
 
     public bool KeyPress(ButtonGate.Entry e)
     {
-        if (!NetRules.Debounce(ref e.NextPress, Time.time, AirOutDoorZ)) { return false; }
+        if (!NetRules.Debounce(ref e.NextPress, Time.time, ButtonGate.KeyRefireGap)) { return false; }
         var p = _pads.Find(x => x.N == e.Keypad);
         if (p == null) { return true; }
         NoteInput();

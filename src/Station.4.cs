@@ -164,7 +164,7 @@ internal sealed partial class Station : INetThing
         // bits & 15 covers keys 0 to 3, the arrows; in fly mode the hub also lights while the ship
         // is flying with no key held.
         Color hub = (fly ? _flying || PadRules.Any(bits) : (bits & 15) != 0)
-                        ? new Color(0.5f, 2.2f, 1.2f) : new Color(0.3f, 0.85f, AirInMove) * ZoomRepeat;
+                        ? new Color(0.5f, 2.2f, 1.2f) : new Color(0.3f, 0.85f, 1.4f) * 0.6f;
         if (_padHub.GetColor("_BaseColor") != hub) _padHub.SetColor("_BaseColor", hub);
         PadRgbStep(fly);
         PadScreen(fly);

@@ -525,7 +525,7 @@ internal sealed partial class Station : INetThing {
 		int mode = Mathf.Clamp(StationMod.PrefPanelLights.Value, 0, 3);
 		Color? alarm = null;
 		if (_podPhase == PodPhase.Sealing || (_podPhase == PodPhase.Return && PodT < PodHatchSecs))
-			alarm = now * MostSlope % 1f < 0.5f ? new Color(PodHatchSecs, 0.75f, 0.08f) : new Color(0.2f, 0.09f, 0.01f);
+			alarm = now * MostSlope % 1f < 0.5f ? new Color(1.6f, 0.75f, 0.08f) : new Color(0.2f, 0.09f, 0.01f);
 		int n = _pod.Rgb.Count;
 		for (int i = 0; i < n; i++) {
 			Color col;
@@ -535,9 +535,9 @@ internal sealed partial class Station : INetThing {
 					// i / n spreads the hues evenly round the ring.
 					case 0: col = Hue(now * 0.07f + (float)i / n, 1.45f); break;
 					case 1:
-						col = _podPhase == PodPhase.Docked ? new Color(0.2f, 1.2f, AirOutDoorZ)
-							: _podPhase == PodPhase.Landed ? new Color(0.3f, 0.9f, AirInMove)
-							: new Color(AirInMove, ScreenBlend, 0.1f);
+						col = _podPhase == PodPhase.Docked ? new Color(0.2f, 1.2f, 0.35f)
+							: _podPhase == PodPhase.Landed ? new Color(0.3f, 0.9f, 1.4f)
+							: new Color(1.4f, 0.8f, 0.1f);
 						break;
 					case 2: col = SpeakerColor(i) * 1.2f; break;
 					default: col = new Color(0.03f, 0.03f, 0.035f); break;

@@ -151,7 +151,7 @@ internal sealed partial class Station : INetThing
                 surface = hit.point;
             // Placed a little above the hit so the rig doesn't start inside the deck.
             rig.Teleport(surface + up * 0.05f, true);
-            ButtonGate.Settle("stood up from a seat", ZoomRepeat);
+            ButtonGate.Settle("stood up from a seat");
             MelonLogger.Msg($"[StationShip] SIT: you stood up from {nm}, placed {(surface - sp.position).magnitude:F2} m {(stand != null ? "beside" : "in front of")} it");
         }
         catch (Exception e) { MelonLogger.Warning("[StationShip] SIT: stand up: " + e.Message); }

@@ -529,7 +529,7 @@ internal sealed partial class Station : INetThing
         // A point in the hull's own frame, 1.9 below its origin and 3 forward, so it follows the
         // hull wherever it flies.
         rm.Teleport(HullT.TransformPoint(new Vector3(0f, -1.9f, 3f)), true);
-        ButtonGate.Settle("brought back aboard", ZoomRepeat);
+        ButtonGate.Settle("brought back aboard");
     }
 
     private void Want(Go what, float wait)

@@ -78,10 +78,10 @@ internal sealed partial class Station
                 break;
             case KeyResult.LockedOut:
             case KeyResult.Tripped:
-                if (r == KeyResult.Tripped) p.IntruderUntil = Time.time + SafeDistance;
-                // A wait of 0 falls back to SafeDistance, and the result is never below one
+                if (r == KeyResult.Tripped) p.IntruderUntil = Time.time + KeyLock.LockoutSecs;
+                // A wait of 0 falls back to the lockout, and the result is never below one
                 // second. For example, wait 0.4 gives 1 s.
-                _kMyOutUntil = Time.time + Mathf.Max(1f, wait > 0f ? wait : SafeDistance);
+                _kMyOutUntil = Time.time + Mathf.Max(1f, wait > 0f ? wait : KeyLock.LockoutSecs);
                 _kTries = 3;
                 PadMsg(p, "LOCKED OUT", $"WAIT {Mathf.CeilToInt(_kMyOutUntil - Time.time)} S", KRed, 3f);
                 Sound(p.Bad);
@@ -367,7 +367,7 @@ internal sealed partial class Station
                 if (!on) continue;
                 // One press per touch. The cooldown starts before handling, and the break stops
                 // other caps on the same pad.
-                p.NextHand = now + AirOutDoorZ;
+                p.NextHand = now + ButtonGate.KeyRefireGap;
                 if (p.Beep != null) Sound(p.Beep);
                 KeyHandle(p, caseLbl);
                 break;

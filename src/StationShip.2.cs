@@ -395,7 +395,7 @@ internal sealed partial class Station : INetThing
                 float off = _big.time - pos;
                 // Drift is checked once a second, and a restart only happens when it exceeds 0.12
                 // s.
-                if (_big.isPlaying && Mathf.Abs(off) > 0.12f)
+                if (_big.isPlaying && Mathf.Abs(off) > MusicTiming.Drift)
                 {
                     StartAll(t, pos);
                     MelonLogger.Msg($"[StationShip] MUSIC: back in step, it was {off:+0.00;-0.00} s out");
@@ -422,7 +422,7 @@ internal sealed partial class Station : INetThing
         }
         // A voice line dips the whole mix.
         bool speaking = Time.time < _voiceFree;
-        _duck = Mathf.MoveTowards(_duck, speaking ? ZoomRepeat : 1, dt / 0.4f);
+        _duck = Mathf.MoveTowards(_duck, speaking ? MusicTiming.Duck : 1, dt / 0.4f);
         _inside = Mathf.MoveTowards(_inside, Aboard() ? 1 : 0, dt * 2);
         float mix = MusicTiming.Mix(_sharedShown, StationMod.PrefMusicMine.Value, _musicFade, _duck);
         // The launch song moves from the big source to the speakers once the crew are aboard.
@@ -654,10 +654,10 @@ internal sealed partial class Station : INetThing
     public float PadGap(ButtonGate.Entry e)
     {
         PadKey k = PadOf(e);
-        // Hold keys for the current face get no gap, and every other key gets DimRate.
+        // Hold keys for the current face get no gap, and every other key gets the slow gap.
         if (k == null || !PadHoldKey(k.K, _a.GetBool("Fly")))
         {
-            return DimRate;
+            return ButtonGate.SlowRefireGap;
         }
         return 0;
     }

@@ -105,7 +105,7 @@ namespace StationShip
                 var moved = false;
                 try { moved = best.TeleportRigToSeat(rig); } catch (Exception e) { MelonLogger.Warning("[StationShip] pod TeleportRigToSeat: " + e.Message); }
                 best.IngressRig(rig);
-                ButtonGate.Settle("belted into a pod seat", ZoomRepeat);
+                ButtonGate.Settle("belted into a pod seat");
                 // Counted as belted only if the seat holds your rig afterwards, whatever the
                 // teleport returned.
                 var ok = best.rigManager == rig;
@@ -140,7 +140,7 @@ namespace StationShip
             // Egress only if the seat still holds your rig.
             try { if (rig != null && s.rigManager == rig) s.EgressRig(true); }
             catch (Exception e) { MelonLogger.Warning("[StationShip] pod EgressRig: " + e.Message); }
-            ButtonGate.Settle("out of a pod seat", ZoomRepeat);
+            ButtonGate.Settle("out of a pod seat");
             // Collisions back on when you're out, so you don't fall through the floor.
             PodUnIgnore();
             MelonLogger.Msg("[StationShip] escape pod: belt released");

@@ -76,9 +76,9 @@ namespace StationShip
             }
             else
             {
-                // A tap, meaning the rate never rose above 0, jumps SafeDistance seconds in the
+                // A tap, meaning the rate never rose above 0, jumps JumpSecs seconds in the
                 // held direction. After a real scrub, letting go sends rate 0 instead.
-                if (_mvHoldRate == 0f) Ask("Movie", 2f, SafeDistance * _mvHoldDir, 0f, 0f, 0f);
+                if (_mvHoldRate == 0f) Ask("Movie", 2f, MovieState.JumpSecs * _mvHoldDir, 0f, 0f, 0f);
                 else Ask("Movie", 3f, 0f, 0f, 0f, 0f);
                 _mvHold = null;
                 _mvHoldRate = 0f;
@@ -566,8 +566,8 @@ namespace StationShip
                 {
                     // Each light is offset by i/n along the hue, which spreads the colours across
                     // the set.
-                    case 0: c = Hue(t * 0.05f + (float)i / n, _mv.Playing ? 0.9f : AirInMove); break;
-                    case 1: c = _mv.Playing ? new Color(0.2f, 1.2f, AirOutDoorZ) : new Color(0.3f, 0.9f, AirInMove); break;
+                    case 0: c = Hue(t * 0.05f + (float)i / n, _mv.Playing ? 0.9f : 1.4f); break;
+                    case 1: c = _mv.Playing ? new Color(0.2f, 1.2f, 0.35f) : new Color(0.3f, 0.9f, 1.4f); break;
                     case 2: c = SpeakerColor(i) * 1.2f; break;
                     default: c = new Color(0.03f, 0.03f, 0.035f); break;
                 }
