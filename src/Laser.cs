@@ -184,7 +184,7 @@ internal sealed class Laser
             BlastNet.LaserPlayers(at, r);
 
         if (StationMod.PrefBlastHurtMe.Value)
-            Me(at, r);
+            HurtMe(at, r);
     }
 
     private static void Shove(Rigidbody rb, Vector3 at, float speed)
@@ -221,7 +221,7 @@ internal sealed class Laser
         _burning.Add((fire, Time.time + BurnSeconds));
     }
 
-    private static void Me(Vector3 at, float radius)
+    private static void HurtMe(Vector3 at, float radius)
     {
         var head = BoneLib.Player.Head;
         if (head == null) return;

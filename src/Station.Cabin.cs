@@ -190,9 +190,9 @@ namespace StationShip
             CarryList(rig);
             // Positions are kept in the ship's own frame, relative to p0 and r0, so the ship
             // moving or turning does not count as the player drifting.
-            Quaternion up = Quaternion.Inverse(r0);
-            _cFeet0 = _cFeetNow = up * (rig.physicsRig.rbFeet.position - p0);
-            _cHead0 = BoneLib.Player.Head != null ? up * (BoneLib.Player.Head.position - p0) : Vector3.zero;
+            Quaternion toShip = Quaternion.Inverse(r0);
+            _cFeet0 = _cFeetNow = toShip * (rig.physicsRig.rbFeet.position - p0);
+            _cHead0 = BoneLib.Player.Head != null ? toShip * (BoneLib.Player.Head.position - p0) : Vector3.zero;
             float drag = 0f;
             foreach (float d in _cDrag) drag = Mathf.Max(drag, d);
             MelonLoader.MelonLogger.Msg($"[StationShip] CARRY: on, {_cBodies.Length} parts of your body move with the ship ({(drag > 0 ? $"air drag up to {drag:F2}, given back" : "no air drag on them")}), {_cHeld.Count} held; {(seated ? "in a seat: the seat holds and turns you" : "standing: you turn with the ship")}; feet {_cFeet0.ToString("F2")} in the ship");
@@ -230,10 +230,10 @@ namespace StationShip
 
         void CarryMeasure(RigManager rig, Vector3 p0, Quaternion r0, float dt)
         {
-            Quaternion up = Quaternion.Inverse(r0);
-            Vector3 feet = up * (rig.physicsRig.rbFeet.position - p0);
+            Quaternion toShip = Quaternion.Inverse(r0);
+            Vector3 feet = toShip * (rig.physicsRig.rbFeet.position - p0);
             // With no head, the start value is used, so the head's drift reads zero.
-            Vector3 head = BoneLib.Player.Head != null ? up * (BoneLib.Player.Head.position - p0) : _cHead0;
+            Vector3 head = BoneLib.Player.Head != null ? toShip * (BoneLib.Player.Head.position - p0) : _cHead0;
             _cSteps++;
             _cFeetNow = feet;
             Vector3 df = feet - _cFeet0;

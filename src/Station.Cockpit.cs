@@ -412,12 +412,12 @@ internal sealed partial class Station
         _logScreen.Clear();
         // Lines are drawn top down from y 92, SeatNetEv apart. The newest line is green.
         int at = 92;
-        List<string> na = StationMod.PrefNetDebug.Value ? NetLines() : null;
-        if (na != null)
+        List<string> netLines = StationMod.PrefNetDebug.Value ? NetLines() : null;
+        if (netLines != null)
         {
-            for (int i = 0; i < na.Count; i++)
+            for (int i = 0; i < netLines.Count; i++)
             {
-                _logScreen.Text(na[i], 8, at, Amber, 1); at -= SeatNetEv;
+                _logScreen.Text(netLines[i], 8, at, Amber, 1); at -= SeatNetEv;
             }
         }
         else

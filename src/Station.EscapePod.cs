@@ -35,9 +35,9 @@ internal sealed partial class Station : INetThing {
 		var was = _podPhase;
 		// Each phase change logs that phase's lock stats and starts them again from zero.
 		if (_pinOn && _pinPhaseSteps > 0) {
-			var _dTip = _podStrapped ? _podStrapped.transform : _pod.Pod;
-			var _dAvg = _dTip.InverseTransformDirection(_pinSum / _pinPhaseSteps) * 100f;
-			MelonLogger.Msg($"[StationShip] escape pod: rider lock during {was}: {_pinPhaseSteps} steps, most put back {_pinPhaseWorst * 100:F1} cm, on average off the anchor fwd {_dAvg.z:+0.00;-0.00} up {_dAvg.y:+0.00;-0.00} side {_dAvg.x:+0.00;-0.00} cm");
+			var frame = _podStrapped ? _podStrapped.transform : _pod.Pod;
+			var avg = frame.InverseTransformDirection(_pinSum / _pinPhaseSteps) * 100f;
+			MelonLogger.Msg($"[StationShip] escape pod: rider lock during {was}: {_pinPhaseSteps} steps, most put back {_pinPhaseWorst * 100:F1} cm, on average off the anchor fwd {avg.z:+0.00;-0.00} up {avg.y:+0.00;-0.00} side {avg.x:+0.00;-0.00} cm");
 		}
 		_pinPhaseWorst = 0f;
 		_pinPhaseSteps = 0;
@@ -108,9 +108,9 @@ internal sealed partial class Station : INetThing {
 			if (_podReturn == null || (_podReturn.Start - start).sqrMagnitude > 0.01f || Mathf.Abs(_podReturn.Fly - nums[5]) > 0.01f)
 				_podReturn = new ReturnPath(start, nums[4], nums[5]);
 		}
-		float sent = ArkBus.Core.HostNow() - nums[0];
+		float age = ArkBus.Core.HostNow() - nums[0];
 		// Backdate the phase by the age the host sent, never into the future.
-		PodEnter(ph, Time.time - Mathf.Max(0f, sent));
+		PodEnter(ph, Time.time - Mathf.Max(0f, age));
 	}
 
 	// Each frame: move the body to the pose, swing the hatch, size the tunnel and the chute.

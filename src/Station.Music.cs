@@ -150,18 +150,18 @@ internal sealed partial class Station : INetThing
             _nextDraw = 0;
         }
         // Lights, LaunchOffFlag plus mode means launch music off on the host.
-        int lm = (int)lights.x;
+        int packed = (int)lights.x;
         // The host packs the launch switch into the light mode: a mode below LaunchOffFlag means
         // launch music on, and LaunchOffFlag plus the mode means off. So mode 2 with launch off
         // arrives as LaunchOffFlag + 2 and is unpacked to 2 below.
-        bool lon = lm < LaunchOffFlag;
-        if (lon != _launchOn)
+        bool launchOn = packed < LaunchOffFlag;
+        if (launchOn != _launchOn)
         {
-            _launchOn = lon;
-            StationMod.SetLaunchMusic(lon);
+            _launchOn = launchOn;
+            StationMod.SetLaunchMusic(launchOn);
             _nextDraw = 0;
         }
-        _lightMode = lon ? lm : lm - LaunchOffFlag;
+        _lightMode = launchOn ? packed : packed - LaunchOffFlag;
         _lightColor = (int)lights.y;
         // The light clock is only reset when it is off by more than 0.3 s, so small network jitter
         // does not make the lights jump.
@@ -443,7 +443,7 @@ internal sealed partial class Station : INetThing
     }
 
     // In-game check for the ride up, logs what the speakers are doing.
-    private void MusicCheck(float inside)
+    private void MusicCheck(float volume)
     {
         if (Time.time < _nextMusicCheck || Player.Head == null)
         {
@@ -483,9 +483,9 @@ internal sealed partial class Station : INetThing
                 }
                 listener = best < float.MaxValue ? $"{Mathf.Sqrt(best):F2} m from your head" : "none found";
             }
-            catch (Exception li)
+            catch (Exception ex)
             {
-                listener = "unknown (" + li.Message + ")";
+                listener = "unknown (" + ex.Message + ")";
             }
             int playing = 0;
             int virtualOnes = 0;
@@ -526,7 +526,7 @@ internal sealed partial class Station : INetThing
                     anyOn++;
                 }
             }
-            MelonLogger.Msg($"[StationShip] MUSIC CHECK: ship {rise:F0} m up, aboard {_inside:F2}, speakers playing {playing} of {_spkMusic.Count}, silenced by the engine {virtualOnes}, volume {inside:F2}, nearest speaker {nearest:F1} m from your head and {nearMine:F1} m from your ears (the listener is {listener}), big source {_big.volume:F2} at {(_big.transform.position - head).magnitude:F0} m, {anyOn} ship sounds playing");
+            MelonLogger.Msg($"[StationShip] MUSIC CHECK: ship {rise:F0} m up, aboard {_inside:F2}, speakers playing {playing} of {_spkMusic.Count}, silenced by the engine {virtualOnes}, volume {volume:F2}, nearest speaker {nearest:F1} m from your head and {nearMine:F1} m from your ears (the listener is {listener}), big source {_big.volume:F2} at {(_big.transform.position - head).magnitude:F0} m, {anyOn} ship sounds playing");
         }
         catch (Exception e)
         {

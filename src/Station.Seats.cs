@@ -53,12 +53,12 @@ internal sealed partial class Station : INetThing
             if (!_bHeld) { _bHeld = true; _bAt = Time.time; }
             bool buckled = (_strapped != null && _belts && !_beltFree)
                         || (_podStrapped != null && (PodFlying || PodPinPhase()));
-            var up = head.position + head.forward * AirOutOpen - Vector3.up * 0.12f;
+            var hintAt = head.position + head.forward * AirOutOpen - Vector3.up * 0.12f;
             // With the belt or pod pin on, the sign shows with p = -1 and the hold timer has no
             // effect.
-            if (buckled) { Hint(up, "SEATBELT", "SIGN IS ON", -1f); return; }
+            if (buckled) { Hint(hintAt, "SEATBELT", "SIGN IS ON", -1f); return; }
             float pu = (Time.time - _bAt) / SitHold;
-            Hint(up, "HOLD B", "TO STAND", pu);
+            Hint(hintAt, "HOLD B", "TO STAND", pu);
             if (pu >= 1f) { _bNeedRelease = true; StandUp(strapped); Hint(null); }
             return;
         }

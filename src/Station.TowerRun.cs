@@ -387,11 +387,11 @@ internal sealed partial class Station : INetThing
         if (_flatDone && _method == RideMethod.B_SameStepShift)
         {
             // The delta has to be taken before Place overwrites _lastPos.
-            Vector3 deltaR = pos - _lastPos;
+            Vector3 move = pos - _lastPos;
             // Cargo is refreshed at most every 0.1 s, not every step.
             if (Time.time >= _nextCargo) { _nextCargo = Time.time + 0.1f; RefreshCargo(); }
             Place(pos, rot, true);
-            ShiftEverything(deltaR);
+            ShiftEverything(move);
         }
         else Place(pos, rot, false);
         Sample();
@@ -532,7 +532,7 @@ internal sealed partial class Station : INetThing
             if (d < bd) { bd = d; best = s; }
         }
         // No chair was found, so any seat from here on is a standing place that gets moved.
-        bool near = best == null;
+        bool standing = best == null;
         Seat seat = best ?? stand;
         if (seat == null)
         {
@@ -542,7 +542,7 @@ internal sealed partial class Station : INetThing
         try
         {
             // A standing place: put it where the player stands, facing the way they look.
-            if (near)
+            if (standing)
             {
                 Transform t = seat.transform.parent;
                 // The standing place goes 0.75 m above the feet along the hull's up.
@@ -562,7 +562,7 @@ internal sealed partial class Station : INetThing
             // Check that the seat actually took the rig.
             bool won = seat.rigManager == rig;
             _strapped = won ? seat : null;
-            MelonLogger.Msg($"[StationShip] belted in: {seat.transform.parent.name}, {(near ? "where you stood" : "chair")}, teleport {warped}, ok {won}");
+            MelonLogger.Msg($"[StationShip] belted in: {seat.transform.parent.name}, {(standing ? "where you stood" : "chair")}, teleport {warped}, ok {won}");
             // When the seat didn't take the rig, collisions come back and the seat can unseat
             // again.
             if (!won) { UnIgnore(); seat.blockUnseatAction = false; }

@@ -344,22 +344,22 @@ namespace StationShip
             byte who = W.Who;
             ushort uid = W.Uid;
             ushort seq = W.Seq;
-            int first = W.Index;
-            uint calls = W.Flags;
+            int index = W.Index;
+            uint flags = W.Flags;
             string text = W.Text ?? "";
             string text2 = W.Text2 ?? "";
             bool hasBlob = W.Blob != null;
             // The number count travels as one byte, so only the first 255 numbers fit on the wire.
-            byte early = (byte)(W.Nums?.Length ?? 0);
+            byte count = (byte)(W.Nums?.Length ?? 0);
             s.SerializeValue(ref kind);
             s.SerializeValue(ref uid);
             s.SerializeValue(ref seq);
             s.SerializeValue(ref who);
-            s.SerializeValue(ref first);
-            s.SerializeValue(ref calls);
+            s.SerializeValue(ref index);
+            s.SerializeValue(ref flags);
             s.SerializeValue(ref text);
             s.SerializeValue(ref text2);
-            s.SerializeValue(ref early);
+            s.SerializeValue(ref count);
             s.SerializeValue(ref hasBlob);
             // Values are written back only when reading, and before the loop below, because the
             // Nums array must exist before it is filled.
@@ -369,13 +369,13 @@ namespace StationShip
                 W.Who = who;
                 W.Uid = uid;
                 W.Seq = seq;
-                W.Index = first;
-                W.Flags = calls;
+                W.Index = index;
+                W.Flags = flags;
                 W.Text = text;
                 W.Text2 = text2;
-                W.Nums = early > 0 ? new float[early] : null;
+                W.Nums = count > 0 ? new float[count] : null;
             }
-            for (int i = 0; i < early; i++) s.SerializeValue(ref W.Nums[i]);
+            for (int i = 0; i < count; i++) s.SerializeValue(ref W.Nums[i]);
             // The blob goes last and only when the flag says it is there, so an empty array and
             // null stay apart.
             if (hasBlob) s.SerializeValue(ref W.Blob);

@@ -113,10 +113,10 @@ public sealed class ShipFollower
         bool newRun = S == null || S.Run != s.Run;
         // A changed kind or start time means a new segment, which snaps SimClock instead of
         // gliding it.
-        bool newWay = S == null || S.Seg.Kind != s.Seg.Kind || S.Seg.Start != s.Seg.Start;
+        bool newSegment = S == null || S.Seg.Kind != s.Seg.Kind || S.Seg.Start != s.Seg.Start;
         _seq = s.Seq; S = s;
         RunClock.Set(s.Clock, s.HostTime, s.RunRate, hostNow, newRun);
-        SimClock.Set(s.SimClock, s.HostTime, 1f, hostNow, newWay);
+        SimClock.Set(s.SimClock, s.HostTime, 1f, hostNow, newSegment);
         return true;
     }
 

@@ -354,30 +354,30 @@ namespace StationShip
             if (Time.time < _nextJam) return;
             _nextJam = Time.time + 0.25f;
 
-            List<Station> sl = Live();
+            List<Station> live = Live();
             // With fewer than two live ships nothing can overlap: every jam flag is cleared.
-            if (sl.Count < 2)
+            if (live.Count < 2)
             {
-                foreach (Station s in sl) s.Jam(false);
+                foreach (Station s in live) s.Jam(false);
                 return;
             }
 
-            // fps, jammed and wedged share the indexes of sl; each mover glides against a copy
+            // prints, jammed and movers share the indexes of live; each mover glides against a copy
             // with its own footprint removed.
-            List<Footprint> fps = sl.ConvertAll(delegate(Station s) { return s.Print; });
-            bool[] jammed = ShipSpace.Jammed(fps);
-            bool[] wedged = ShipSpace.Movers(fps,
-                sl.ConvertAll(delegate(Station s) { return s.Still; }),
-                sl.ConvertAll(delegate(Station s) { return s.Born; }));
+            List<Footprint> prints = live.ConvertAll(delegate(Station s) { return s.Print; });
+            bool[] jammed = ShipSpace.Jammed(prints);
+            bool[] movers = ShipSpace.Movers(prints,
+                live.ConvertAll(delegate(Station s) { return s.Still; }),
+                live.ConvertAll(delegate(Station s) { return s.Born; }));
 
-            for (int i = 0; i < sl.Count; i++)
+            for (int i = 0; i < live.Count; i++)
             {
-                sl[i].Jam(jammed[i]);
-                if (wedged[i])
+                live[i].Jam(jammed[i]);
+                if (movers[i])
                 {
-                    List<Footprint> others = new List<Footprint>(fps);
+                    List<Footprint> others = new List<Footprint>(prints);
                     others.RemoveAt(i);
-                    sl[i].GlideClear(others);
+                    live[i].GlideClear(others);
                 }
             }
         }
