@@ -274,7 +274,7 @@ internal sealed partial class Station : INetThing
         if (r == null || r.physicsRig == null) return false;
         Vector3 lp = HullT.InverseTransformPoint(r.physicsRig.rbFeet.position);
         // The feet are tested against a box in hull space.
-        return lp.x > -6.5f && lp.x < AirOutBackX && lp.y > -2.6f && lp.y < DimRate && lp.z > -0.65f && lp.z < 1.35f;
+        return lp.x > -6.5f && lp.x < AirOutBackX && lp.y > -2.6f && lp.y < 0.7f && lp.z > -0.65f && lp.z < 1.35f;
     }
 
     private bool PodCapsHeld => _podCapsHeld;
@@ -542,8 +542,8 @@ internal sealed partial class Station : INetThing
             Vector3 outward = HullT.TransformDirection(Vector3.left);
             float yaw = _pod.Dock.eulerAngles.y;
             // The first probe starts 2 m above the dock and reaches 1200 m down; on a miss the
-            // ground is taken as SafeDistance below the dock.
-            float gfy; float gg = GroundUnder(dock + Vector3.up * 2f, 1200f, out gfy) ? gfy : dock.y - SafeDistance;
+            // ground is taken as 30 m below the dock.
+            float gfy; float gg = GroundUnder(dock + Vector3.up * 2f, 1200f, out gfy) ? gfy : dock.y - 30f;
             PodPath p = new PodPath(dock, yaw, v, outward, gg);
             // look again under where it would land
             float gy2;

@@ -441,9 +441,9 @@ namespace StationShip
             }
             for (int i = 0; i < 5; i++)
             {
-                // A bar rises by the fraction DimRate of the gap each call and falls by a factor
+                // A bar rises by the fraction 0.7 of the gap each call and falls by a factor
                 // of 0.82 each call, so an idle bar halves in about four calls.
-                _eqLvl[i] = want[i] > _eqLvl[i] ? Mathf.Lerp(_eqLvl[i], want[i], DimRate) : _eqLvl[i] * 0.82f;
+                _eqLvl[i] = want[i] > _eqLvl[i] ? Mathf.Lerp(_eqLvl[i], want[i], 0.7f) : _eqLvl[i] * 0.82f;
                 int lit = Mathf.RoundToInt(_eqLvl[i] * 26f);
                 Color col = SpeakerColor(i * 3);
                 // A colour too dark to see is replaced with green. Brighter colours are then
@@ -515,7 +515,7 @@ namespace StationShip
                 _camTop.farClipPlane = 1000f;
                 return;
             }
-            _camTop.nearClipPlane = ZoomRepeat;
+            _camTop.nearClipPlane = 0.6f;
             _camTop.farClipPlane = 1800f;
             Vector3 at;
             Quaternion rot;

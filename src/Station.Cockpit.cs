@@ -410,21 +410,21 @@ internal sealed partial class Station
         _data.Show();
 
         _logScreen.Clear();
-        // Lines are drawn top down from y 92, SeatNetEv apart. The newest line is green.
+        // Lines are drawn top down from y 92, 12 apart. The newest line is green.
         int at = 92;
         List<string> netLines = StationMod.PrefNetDebug.Value ? NetLines() : null;
         if (netLines != null)
         {
             for (int i = 0; i < netLines.Count; i++)
             {
-                _logScreen.Text(netLines[i], 8, at, Amber, 1); at -= SeatNetEv;
+                _logScreen.Text(netLines[i], 8, at, Amber, 1); at -= 12;
             }
         }
         else
         {
             for (int i = 0; i < _lines.Count; i++)
             {
-                _logScreen.Text(_lines[i], 8, at, i == _lines.Count - 1 ? Green : White, 1); at -= SeatNetEv;
+                _logScreen.Text(_lines[i], 8, at, i == _lines.Count - 1 ? Green : White, 1); at -= 12;
             }
         }
         _logScreen.Show();
@@ -592,7 +592,7 @@ internal sealed partial class Station
         p.WarheadReady = (Sim.Phase == ShipPhase.Hold && _pending == Go.None && !cool && !Striking);
         p.Armed = _armedLamp.activeInHierarchy;
         p.Locked = _lockInd.activeInHierarchy;
-        p.BlinkOn = Mathf.Repeat(Time.time, 1.2f) < ScreenBlend;
+        p.BlinkOn = Mathf.Repeat(Time.time, 1.2f) < 0.8f;
         p.Distance = Vector3.Distance(Hull.position, _strike.position);
         p.GroundH = _strike.position.y;
         // The laser uses the preference. Yields 0, 2 and 3 give 8, 35 and 70, and any other yield
@@ -638,11 +638,11 @@ internal sealed partial class Station
         if (_wallFlash.activeSelf != flash) { _wallFlash.SetActive(flash); }
 
         Vector3 head = Player.Head != null ? Player.Head.position : _lit.transform.position;
-        if ((head - _lit.transform.position).sqrMagnitude > GroundFromAbove) { return ; }   // and only when somebody can read the screens
+        if ((head - _lit.transform.position).sqrMagnitude > 30f * 30f) { return ; }   // and only when somebody can read the screens
         if (Time.time >= _nextLive)
         {
             _nextLive = Time.time + 0.1f;
-            _p.Sweep = Mathf.Repeat(Time.time * PodHatchSecs, 6.2831855f);
+            _p.Sweep = Mathf.Repeat(Time.time * 1.6f, 6.2831855f);
             _p.Spin = Mathf.Repeat(Time.time * 0.4f, 6.2831855f);          // the globe's ring goes around once every 2.5 s
             Panels.DrawLive(_wallTop.Page, _p);
             _wallTop.Show();

@@ -136,7 +136,7 @@ internal sealed partial class Station : INetThing {
 				}
 				break;
 			case PodPhase.Landed:
-				want = _podLandPos; ori = Quaternion.Euler(0f, _podLandYaw, 0f); chute = Mathf.Clamp01(1f - t / MostSlope);
+				want = _podLandPos; ori = Quaternion.Euler(0f, _podLandYaw, 0f); chute = Mathf.Clamp01(1f - t / 2.5f);
 				break;
 			case PodPhase.Return:
 				if (_podReturn == null) { want = dock; ori = dockRot; }
@@ -153,9 +153,8 @@ internal sealed partial class Station : INetThing {
 		}
 		var body = _pod.Body;
 		var prev = body.position;
-		// GroundFromAbove is compared with a squared distance. Beyond it the body jumps instead of
-		// being swept.
-		bool teleport = snap || (body.position - want).sqrMagnitude > GroundFromAbove;
+		// Beyond 30 m the body jumps instead of being swept.
+		bool teleport = snap || (body.position - want).sqrMagnitude > 30f * 30f;
 		if (teleport) { body.position = want; body.rotation = ori; _pod.Pod.SetPositionAndRotation(want, ori); }
 		else { body.MovePosition(want); body.MoveRotation(ori); }
 		PodPinParts();
@@ -175,13 +174,13 @@ internal sealed partial class Station : INetThing {
 		// The first fifth of the eased travel is the slide and the swing comes after it. Example:
 		// s = 0.1 gives c = 0.5, so 5 cm out and no swing.
 		float c = Mathf.Clamp01(s / 0.2f);
-		float ang = 52f * Mathf.Clamp01((s - 0.2f) / ScreenBlend) * Mathf.Deg2Rad;
+		float ang = 52f * Mathf.Clamp01((s - 0.2f) / 0.8f) * Mathf.Deg2Rad;
 		_pod.Hatch.localPosition = new Vector3(-0.1f * c * Mathf.Cos(ang), 0f, 0.1f * c * Mathf.Sin(ang));
 		_pod.Hatch.localRotation = Quaternion.Euler(0f, ang * Mathf.Rad2Deg, 0f);
 		// Tunnel: full while docked, pulled in once the seal is done, run out again on redock.
 		float tunnel = _podPhase == PodPhase.Docked ? 1f
-			: _podPhase == PodPhase.Sealing ? 1f - Mathf.Clamp01((t - 2.6f) / AirOutClose)
-			: _podPhase == PodPhase.Redock ? Mathf.Clamp01(t / AirOutClose) : 0f;
+			: _podPhase == PodPhase.Sealing ? 1f - Mathf.Clamp01((t - 2.6f) / 2.4f)
+			: _podPhase == PodPhase.Redock ? Mathf.Clamp01(t / 2.4f) : 0f;
 		_podTunnel = tunnel;
 		// The tunnel never shrinks below 0.08 of its length on x.
 		_pod.Tunnel.localScale = new Vector3(Mathf.Lerp(0.08f, 1f, Mathf.SmoothStep(0f, 1f, tunnel)), 1f, 1f);
@@ -367,7 +366,7 @@ internal sealed partial class Station : INetThing {
 		_podPrevT = t;
 		switch (_podPhase) {
 			case PodPhase.Sealing:
-				if (Cross(AirOutClose)) Sound(_pod.Hiss);
+				if (Cross(2.4f)) Sound(_pod.Hiss);
 				if (Cross(2.6f)) Sound(_pod.TunnelMove);
 				if (Cross(5.2f)) Sound(_pod.Clamps);
 				break;
@@ -470,7 +469,7 @@ internal sealed partial class Station : INetThing {
 			PodCamPlace();
 			MelonLogger.Msg("[StationShip] escape pod camera " + (live ? "on: you're inside" : "off"));
 		}
-		bool dot = live && Time.unscaledTime % 1f < ZoomRepeat;
+		bool dot = live && Time.unscaledTime % 1f < 0.6f;
 		if (dot != _podLiveDot) {
 			_podLiveDot = dot;
 			PodCamLabel();
@@ -525,7 +524,7 @@ internal sealed partial class Station : INetThing {
 		int mode = Mathf.Clamp(StationMod.PrefPanelLights.Value, 0, 3);
 		Color? alarm = null;
 		if (_podPhase == PodPhase.Sealing || (_podPhase == PodPhase.Return && PodT < PodHatchSecs))
-			alarm = now * MostSlope % 1f < 0.5f ? new Color(1.6f, 0.75f, 0.08f) : new Color(0.2f, 0.09f, 0.01f);
+			alarm = now * 2.5f % 1f < 0.5f ? new Color(1.6f, 0.75f, 0.08f) : new Color(0.2f, 0.09f, 0.01f);
 		int n = _pod.Rgb.Count;
 		for (int i = 0; i < n; i++) {
 			Color col;

@@ -203,7 +203,7 @@ internal sealed partial class Station
     {
         if (_pcRoot == null) { return; }
         var head = BoneLib.Player.Head;
-        var near = head != null && (head.position - _pcRoot.position).sqrMagnitude <= GroundFromAbove;
+        var near = head != null && (head.position - _pcRoot.position).sqrMagnitude <= 30f * 30f;
         if (!near)
         {
             if (_pcLiveR.enabled) { _pcLiveR.enabled = false; }
@@ -241,7 +241,7 @@ internal sealed partial class Station
         var st = StateWordShort();
         var t = Time.time;
         var cpu = (41f + (6f * Mathf.Sin(t * 0.23f))) + (busy ? 18f : 0f) + (haveLive ? 9f : 0f);
-        var gpu = (47f + (7f * Mathf.Sin((t * 0.17f) + 1f))) + (busy ? Reach : 0f) + ((movieOn || haveLive) ? 12f : 0f);
+        var gpu = (47f + (7f * Mathf.Sin((t * 0.17f) + 1f))) + (busy ? 16f : 0f) + ((movieOn || haveLive) ? 12f : 0f);
         PcPanels.DrawStatus(_pcStatus.Page, d.ToString("HH:mm"), d.ToString("MMM d yyyy").ToUpperInvariant(), cpu, gpu, Mathf.RoundToInt(_pcFanSpin * 2.1f), st, _lastAlt, SpeakerLight.Modes[Mathf.Clamp(_lightMode, 0, 3)].Replace(" TO MUSIC", ""), t);
         _pcStatus.Show();
         if (_pcMon.Quad.activeSelf)

@@ -63,7 +63,7 @@ internal sealed partial class Station
             case KeyResult.Granted:
             case KeyResult.AlreadyIn:
                 PadMsg(p, "ACCESS GRANTED", "WELCOME " + MyName(), KGreen, 3f);
-                p.GreenUntil = Time.time + MostSlope;
+                p.GreenUntil = Time.time + 2.5f;
                 Sound(p.Ok);
                 // Code bon: le compteur de tentatives se remet a zero tout de suite.
                 _kTries = 3;
@@ -72,7 +72,7 @@ internal sealed partial class Station
             case KeyResult.Wrong:
                 // Tries travel as a float in Nums, so they are rounded back to a whole count.
                 _kTries = Mathf.RoundToInt(left);
-                PadMsg(p, "ACCESS DENIED", $"{_kTries} {(_kTries == 1 ? "TRY" : "TRIES")} LEFT", KRed, MostSlope);
+                PadMsg(p, "ACCESS DENIED", $"{_kTries} {(_kTries == 1 ? "TRY" : "TRIES")} LEFT", KRed, 2.5f);
                 p.RedUntil = Time.time + 1.2f;
                 Sound(p.Bad);
                 break;
@@ -88,7 +88,7 @@ internal sealed partial class Station
                 World.Notify("3 wrong codes: locked out for 30 seconds");
                 break;
             case KeyResult.NotReady:
-                PadMsg(p, "WAITING FOR", "THE OWNER", KAmber, MostSlope);
+                PadMsg(p, "WAITING FOR", "THE OWNER", KAmber, 2.5f);
                 Sound(p.Bad);
                 break;
             case KeyResult.Denied:
@@ -174,7 +174,7 @@ internal sealed partial class Station
         if (had && !MyAccess)
         {
             var p = NearestPad();
-            if (p != null) PadMsg(p, "LOCKED", "ACCESS REMOVED", KRed, MostSlope);
+            if (p != null) PadMsg(p, "LOCKED", "ACCESS REMOVED", KRed, 2.5f);
             World.Notify("Your access to this ship was removed");
         }
         // Les ecrans des paves se redessinent aussitot.
@@ -245,7 +245,7 @@ internal sealed partial class Station
             if (_lock.Owner == Me && !_lock.Ready)
             { _lock.Settings(StationMod.PrefShipCode.Value, StationMod.PrefLockOnSpawn.Value, StationMod.PrefOwnerNeedsCode.Value, StationMod.Trap); KeyShare(true); }
             // Il a montre son numero mais n'a pas envoye ses reglages (ou les a perdus).
-            if (_lock.Owner >= 0 && !_lock.Ready && Time.time - _born > Reach)
+            if (_lock.Owner >= 0 && !_lock.Ready && Time.time - _born > 16f)
             {
                 _lock.Settings(StationMod.PrefShipCode.Value, StationMod.PrefLockOnSpawn.Value, StationMod.PrefOwnerNeedsCode.Value, StationMod.Trap);
                 ArkBus.Line($"KEYPAD: no settings from player {_lock.Owner}: the host's code and choices are used");
@@ -413,7 +413,7 @@ internal sealed partial class Station
         // Rounded up, so 0.2 s left still shows "1 S" rather than 0.
         int outSec = MyLockout ? Mathf.CeilToInt(_kMyOutUntil - now) : 0;
         bool intruder = now < p.IntruderUntil;
-        bool flash = (now * MostSlope) % 1f < ZoomRepeat;
+        bool flash = (now * 2.5f) % 1f < 0.6f;
         // The screen is rebuilt only when this key changes. Setting Drawn to "" forces the next
         // redraw. The flash phase joins the key only during an intruder alert.
         string key = $"{mine}{msg}{p.Msg}{p.Msg2}{p.Typed}{outSec}{_kLocked}{_kTries}{ArkNet.InLobby}{intruder}{intruder && flash}";
@@ -424,14 +424,14 @@ internal sealed partial class Station
         int W = p.Screen.W, H = p.Screen.H;
         p.Screen.Clear();
         Color32 acc = mine ? KGreen : KRed;
-        pg.Fill(4, H - SeatNetEv, 7, 6, acc);                    // pastille, vert = acces
+        pg.Fill(4, H - 12, 7, 6, acc);                    // pastille, vert = acces
         pg.Frame(5, H - 6, 4, 4, acc);
         pg.Text("MERIDIAN ARK", 16, H - 4, KDim, 1);
 
         // Etat reseau: quatre barres.
         if (ArkNet.InLobby)
             for (int i = 0; i < 4; i++)
-                pg.Fill(W - 26 + i * 5, H - SeatNetEv, 3, 3 + i * 2, ArkBus.Core.OwnerId >= 0 ? KDim : KRed);
+                pg.Fill(W - 26 + i * 5, H - 12, 3, 3 + i * 2, ArkBus.Core.OwnerId >= 0 ? KDim : KRed);
         else
             pg.TextRight("SOLO", W - 4, H - 4, KDim, 1);
         pg.Line(2, H - 16, W - 3, H - 16, KDim);
@@ -446,7 +446,7 @@ internal sealed partial class Station
         else if (mine) { main = "UNLOCKED"; sub = _kLocked ? "YOU HAVE ACCESS" : "LOCK IS OFF"; mcol = KGreen; scale = 3; }
         else { main = "LOCKED"; sub = "ENTER CODE"; mcol = KRed; scale = 3; }
         // Deux mots trop grands debordent: sur deux lignes centrees.
-        if (scale == 2 && main.Length * SeatNetEv > W - 6 && main.Contains(" "))
+        if (scale == 2 && main.Length * 12 > W - 6 && main.Contains(" "))
         {
             // Split at the first space only. "ACCESS GRANTED" becomes "ACCESS" over "GRANTED".
             int at = main.IndexOf(' ');

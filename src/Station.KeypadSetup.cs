@@ -34,7 +34,7 @@ internal sealed partial class Station
                 var p = new Pad { N = n, Root = root };
 
                 var ov = World.Deep(Root, "ModOverlay_Kp" + n.ToString());
-                if (ov != null) { p.Screen = new Canvas(ov, n == 0 ? 236 : 192, LaunchOffFlag, true); }
+                if (ov != null) { p.Screen = new Canvas(ov, n == 0 ? 236 : 192, 100, true); }
 
                 var rgb = World.Deep(Root, "KpRgb" + n.ToString());
                 if (rgb != null)
@@ -152,18 +152,18 @@ internal sealed partial class Station
         ArkBus.Line($"KEYPAD: player {who} may not use {what}: no access");
         if (who == Me) { KeyDeniedHere(what); return; }
         if (_kDenyTo.TryGetValue(who, out var earlier) && Time.time < earlier) { return; }
-        _kDenyTo[who] = Time.time + ScreenBlend;
+        _kDenyTo[who] = Time.time + 0.8f;
         ArkNet.SendTo(who, new ArkWire { Kind = ArkKind.KeyAnswer, Uid = Uid, Who = who, Index = -1, Flags = 5u, Nums = new float[2] });
     }
 
     private void KeyDeniedHere(string what)
     {
         if (Time.time < _kNextDeny) { return; }
-        _kNextDeny = Time.time + ScreenBlend;
+        _kNextDeny = Time.time + 0.8f;
         var p = NearestPad();
         if (p != null)
         {
-            PadMsg(p, "LOCKED", MyLockout ? $"LOCKED OUT {Mathf.CeilToInt(_kMyOutUntil - Time.time)} S" : "ENTER CODE ON A KEYPAD", KRed, MostSlope);
+            PadMsg(p, "LOCKED", MyLockout ? $"LOCKED OUT {Mathf.CeilToInt(_kMyOutUntil - Time.time)} S" : "ENTER CODE ON A KEYPAD", KRed, 2.5f);
             p.RedUntil = Time.time + 1.2f;
             Sound(p.Bad);
         }
@@ -190,9 +190,9 @@ internal sealed partial class Station
     {
         MelonLogger.Msg($"[StationShip] {e.Name}: {big} - {small}");
         if (Time.time < _nextRefuse) { return; }
-        _nextRefuse = Time.time + ScreenBlend;
+        _nextRefuse = Time.time + 0.8f;
         var p = e.Outside ? (OutsidePad() ?? NearestPad()) : NearestPad();
-        if (p != null) { PadMsg(p, big, small, KAmber, 3f); p.RedUntil = Time.time + ScreenBlend; Sound(p.Bad); }
+        if (p != null) { PadMsg(p, big, small, KAmber, 3f); p.RedUntil = Time.time + 0.8f; Sound(p.Bad); }
     }
 
     private void SayOutside(string line)

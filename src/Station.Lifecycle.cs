@@ -403,7 +403,7 @@ internal sealed partial class Station : INetThing
         var at = new Vector3[]
         {
             new Vector3(0f, 7.0f, 2f),
-            new Vector3(5f, 5.0f, MovieNear), new Vector3(-5f, 5.0f, MovieNear),
+            new Vector3(5f, 5.0f, 15f), new Vector3(-5f, 5.0f, 15f),
             new Vector3(5f, 5.0f, -14f), new Vector3(-5f, 5.0f, -14f),
         };
         foreach (var local in at)
@@ -634,6 +634,6 @@ internal sealed partial class Station : INetThing
     {
         var rm = BoneLib.Player.RigManager;
         // The player counts as aboard by where their feet are.
-        return rm != null && Inside(rm.physicsRig.rbFeet.position, ZoomRepeat);
+        return rm != null && Inside(rm.physicsRig.rbFeet.position, 0.6f);
     }
 }

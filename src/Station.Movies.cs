@@ -297,9 +297,9 @@ namespace StationShip
                 }
             }
             Transform s = _mvAudio.transform;
-            // GroundFromAbove is compared against a squared distance. Beyond it the sound jumps;
+            // Beyond 30 m the sound jumps;
             // nearer, it glides at 12 units a second.
-            s.position = (s.position - target).sqrMagnitude > GroundFromAbove
+            s.position = (s.position - target).sqrMagnitude > 30f * 30f
                 ? target : Vector3.MoveTowards(s.position, target, 12f * Time.deltaTime);
             _mvAudioInPod = true;
             // Speaker changes are logged at most once per 3 s. A change made within that window is

@@ -407,7 +407,7 @@ internal sealed partial class Station : INetThing
         }
         else if (_playing != null)
         {
-            _musicFade = Mathf.MoveTowards(_musicFade, 0, dt / (_isLaunch ? 5f : ZoomRepeat));
+            _musicFade = Mathf.MoveTowards(_musicFade, 0, dt / (_isLaunch ? 5f : 0.6f));
             // Keep counting, the light rings and tank keep moving while the mix fades.
             _musicPos += dt;
             if (_musicFade <= 0 || !_big.isPlaying)

@@ -198,13 +198,13 @@ namespace StationShip
             if (_flames.activeSelf != s.Flames) { _flames.SetActive(s.Flames); }
             if (s.Belts != _belts)
             {
-                // Belts on sets the fields directly, with the next belt check MostSlope seconds
+                // Belts on sets the fields directly, with the next belt check 2.5 s
                 // out; off goes through Belts(false).
                 if (s.Belts)
                 {
                     _belts = true;
                     _beltFree = false;
-                    _nextBelt = Time.time + MostSlope;
+                    _nextBelt = Time.time + 2.5f;
                 }
                 else
                 {
@@ -435,7 +435,7 @@ namespace StationShip
             ArkNet.SendWire(w, !drive);
         }
 
-        private bool FarPilot => Time.time - _farPilotAt < AirOutDoorZ;
+        private bool FarPilot => Time.time - _farPilotAt < 0.35f;
 
         private void BossWatch()
         {
@@ -581,10 +581,10 @@ namespace StationShip
                 MelonLogger.Msg($"[StationShip] ship size: {mesh} collider(s) of another shape left out");
             }
             var half = (hi - lo) * 0.5f;
-            // Fewer than 10 colliders, or a half-size outside x 3-25, z 12-45 or y 4-SafeDistance,
+            // Fewer than 10 colliders, or a half-size outside x 3-25, z 12-45 or y 4-30,
             // falls back to the default. The default is 18 × 26 × 48 m, centred 7.1 m up and 1 m
             // forward.
-            if (kept < 10 || half.x < 3f || half.x > 25f || half.z < 12f || half.z > 45f || half.y < 4f || half.y > SafeDistance)
+            if (kept < 10 || half.x < 3f || half.x > 25f || half.z < 12f || half.z > 45f || half.y < 4f || half.y > 30f)
             {
                 _boxMid = new Vector3(0, 7.1f, 1f);
                 _boxHalf = new Vector3(9f, 13f, 24f);
@@ -805,10 +805,10 @@ namespace StationShip
                 var src = l.Source;
                 float d = BoneLib.Player.Head != null ? Vector3.Distance(BoneLib.Player.Head.position, src.transform.position) : 0f;
                 bool playing = src.isPlaying;
-                bool far = d > src.maxDistance * ScreenBlend;
+                bool far = d > src.maxDistance * 0.8f;
                 bool loaded = src.clip.loadState == AudioDataLoadState.Loaded;
                 // Near lines are repeated on the head speaker when they did not start or the
-                // listener is beyond ScreenBlend of their reach. Far lines never are.
+                // listener is beyond 0.8 of their reach. Far lines never are.
                 bool sent = !l.Far && (!playing || far);
                 if (sent) { Pa(src.clip); }
                 var pos = src.transform.position;

@@ -33,7 +33,7 @@ namespace StationShip
             switch (_podPhase)
             {
                 case PodPhase.Sealing:
-                    l1 = t < AirOutClose ? "SEALING" : t < 5f ? "TUNNEL AWAY" : "RELEASE";
+                    l1 = t < 2.4f ? "SEALING" : t < 5f ? "TUNNEL AWAY" : "RELEASE";
                     // Seconds to launch, rounded up and never below 0: 2.3 s left shows 3.
                     l2 = "LAUNCH IN " + Mathf.Max(0, Mathf.CeilToInt(PodSep - t));
                     l1c = Amber; er1 = "POD LAUNCHING"; er1c = Amber;
@@ -303,7 +303,7 @@ namespace StationShip
         private void RideScan()
         {
             var rig = Player.RigManager;
-            var n = Physics.OverlapBoxNonAlloc(HullT.TransformPoint(0f, 0f, 0.95f), new Vector3(PodRedock, PodRedock, CountFrom), RideHits, HullT.rotation, ~0, QueryTriggerInteraction.Ignore);
+            var n = Physics.OverlapBoxNonAlloc(HullT.TransformPoint(0f, 0f, 0.95f), new Vector3(4.5f, 4.5f, 14f), RideHits, HullT.rotation, ~0, QueryTriggerInteraction.Ignore);
             for (var i = 0; i < n; i++)
             {
                 var rb = RideHits[i] != null ? RideHits[i].attachedRigidbody : null;
@@ -442,7 +442,7 @@ namespace StationShip
             var fallback = from - p.Root.forward * 1.2f;
             Vector3? to;
             if (!p.Mine) to = FusionPlayers.ChestOf(p.Victim);
-            else to = Player.Head != null ? Player.Head.position + Vector3.down * AirOutDoorZ : null;
+            else to = Player.Head != null ? Player.Head.position + Vector3.down * 0.35f : null;
             if (to == null) return fallback;
             var v = to.Value - from;
             // Capped at 10 from the pad.
@@ -456,10 +456,10 @@ namespace StationShip
             p.Victim = who;
             // Only a hit on the local player runs ShockMe. For anyone else the bolt is only drawn.
             p.Mine = who == Me;
-            p.BoltUntil = Time.time + AirOutOpen;
+            p.BoltUntil = Time.time + 0.55f;
             p.NextJag = 0f;
-            // The thunder lags the zap by ScreenBlend seconds.
-            p.ThunderAt = Time.time + ScreenBlend;
+            // The thunder lags the zap by 0.8 s.
+            p.ThunderAt = Time.time + 0.8f;
             p.BoltGroup.gameObject.SetActive(true);
             // Toggled off and on so the sparks are enabled afresh for each shock.
             if (p.Sparks != null) { p.Sparks.gameObject.SetActive(false); p.Sparks.gameObject.SetActive(true); }
@@ -485,7 +485,7 @@ namespace StationShip
                 from.y = 0f;
                 // The push is flat away from the pad plus a fixed upward part. Within 0.1 of the
                 // pad (squared 0.01) it falls back to the pad's -forward.
-                var kb = (from.sqrMagnitude > 0.01f ? from.normalized : -p.Root.forward) + Vector3.up * AirOutDoorZ;
+                var kb = (from.sqrMagnitude > 0.01f ? from.normalized : -p.Root.forward) + Vector3.up * 0.35f;
                 var m = mode == ShockMode.Lethal ? 6f : 3.5f;
                 // The same velocity goes to every non-kinematic body of the rig, so the whole body
                 // moves together.
@@ -543,23 +543,23 @@ namespace StationShip
                 return;
             }
             // Off for one slot in four, so the bolt shows three quarters of the time.
-            var on = ((int)(now * SafeDistance) % 4) != 0;        // flickers on and off
+            var on = ((int)(now * 30f) % 4) != 0;        // flickers on and off
             if (p.BoltGroup.gameObject.activeSelf != on) p.BoltGroup.gameObject.SetActive(on);
-            // Time since ShockStart, since BoltUntil was set to start + AirOutOpen.
-            var age = AirOutOpen - (p.BoltUntil - now);
+            // Time since ShockStart, since BoltUntil was set to start + 0.55 s.
+            var age = 0.55f - (p.BoltUntil - now);
             if (p.Flash != null)
             {
                 var flashing = age < 0.12f;                       // only at the start
                 if (p.Flash.gameObject.activeSelf != flashing) p.Flash.gameObject.SetActive(flashing);
-                // Grows 3 per second from AirOutDoorZ, for at most 0.12 s.
-                if (flashing) p.Flash.localScale = Vector3.one * (AirOutDoorZ + age * 3f);
+                // Grows 3 per second from 0.35, for at most 0.12 s.
+                if (flashing) p.Flash.localScale = Vector3.one * (0.35f + age * 3f);
             }
             // The path is redrawn at most every 0.05 s (20 times a second), not every frame.
             if (now < p.NextJag) return;
             p.NextJag = now + 0.05f;
             var from = BoltFrom(p);
             var to = BoltTo(p);
-            var mid = to + Vector3.up * AirOutDoorZ;
+            var mid = to + Vector3.up * 0.35f;
             Func<float> jag = () => (float)_jag.NextDouble();
             BoltPath.Both(from, to, mid, jag, out var toHead, out var toMid);
             // Segments 0-7 follow the 9 points of toHead and 8-15 those of toMid. Indices past

@@ -53,7 +53,7 @@ internal sealed partial class Station : INetThing
             if (!_bHeld) { _bHeld = true; _bAt = Time.time; }
             bool buckled = (_strapped != null && _belts && !_beltFree)
                         || (_podStrapped != null && (PodFlying || PodPinPhase()));
-            var hintAt = head.position + head.forward * AirOutOpen - Vector3.up * 0.12f;
+            var hintAt = head.position + head.forward * 0.55f - Vector3.up * 0.12f;
             // With the belt or pod pin on, the sign shows with p = -1 and the hold timer has no
             // effect.
             if (buckled) { Hint(hintAt, "SEATBELT", "SIGN IS ON", -1f); return; }
@@ -66,7 +66,7 @@ internal sealed partial class Station : INetThing
         // Looking away with B held arms the release wait, so turning onto a seat with B already
         // down doesn't start a sit.
         if (seat == null) { if (!b) { _bHeld = false; _bNeedRelease = false; } else _bNeedRelease = true; Hint(null); return; }
-        var anchor = seat.transform.parent.position + seat.transform.parent.up * AirOutOpen;
+        var anchor = seat.transform.parent.position + seat.transform.parent.up * 0.55f;
         // Released mid-way (or before the icon came): wait for the press to end.
         if (_bNeedRelease) { if (!b) _bNeedRelease = false; Hint(anchor, "HOLD B", "TO SIT"); return; }
         if (!b) { _bHeld = false; Hint(anchor, "HOLD B", "TO SIT"); return; }
@@ -147,7 +147,7 @@ internal sealed partial class Station : INetThing
             var stand = sp.Find("Stand");
             if (stand != null) { p = stand.position + up * 0.4f; surface = stand.position; }
             // Find the actual deck below that spot.
-            if (Physics.Raycast(new Ray(p + up * 0.3f, -up), out var hit, MostSlope, ~0, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(new Ray(p + up * 0.3f, -up), out var hit, 2.5f, ~0, QueryTriggerInteraction.Ignore))
                 surface = hit.point;
             // Placed a little above the hit so the rig doesn't start inside the deck.
             rig.Teleport(surface + up * 0.05f, true);
@@ -204,7 +204,7 @@ internal sealed partial class Station : INetThing
         for (int y = 4; y < 52; y++) for (int x = 4; x < 52; x++)
         {
             float dx = x + 0.5f - 28f, dy = y + 0.5f - 28f, r = Mathf.Sqrt(dx * dx + dy * dy);
-            if (r < MovieNear || r > ShipHalf) continue;
+            if (r < 15f || r > 22f) continue;
             // Angle measured from straight up on the board, wrapped into [0, 1), so the ring fills
             // clockwise from the top in proportion to filled / 40.
             float frac = Mathf.Repeat(Mathf.Atan2(dx, dy) / (Mathf.PI * 2f), 1f);

@@ -447,7 +447,7 @@ internal sealed partial class Station : INetThing
     private void BeltsOn()
     {
         _belts = true; _beltFree = false;
-        _nextBelt = Time.time + MostSlope;
+        _nextBelt = Time.time + 2.5f;
         Speak("chime"); Speak("ship_seatbelts_on");
         Tell("SEATBELTS - TAKE YOUR SEATS");
     }
@@ -479,7 +479,7 @@ internal sealed partial class Station : INetThing
         Vector3 feet = rig.physicsRig.rbFeet.position;
         Vector3 local = HullT.InverseTransformPoint(feet);
         // Feet more than 2.9 m below the hull centre count as off the deck, even inside the zone.
-        if (Inside(feet, ZoomRepeat) && local.y > -2.9f) { _rider = true; return; }   // standing on the deck
+        if (Inside(feet, 0.6f) && local.y > -2.9f) { _rider = true; return; }   // standing on the deck
         // Only someone who was a rider is caught, and at most every 0.5 s.
         if (!_rider || Time.time < _nextCatch) return;
         _nextCatch = Time.time + 0.5f;
@@ -512,7 +512,7 @@ internal sealed partial class Station : INetThing
         // While belts are on, a free player is checked once a second.
         _nextBelt = Time.time + 1f;
         Vector3 feet = rig.physicsRig.rbFeet.position;
-        if (!Inside(feet, ZoomRepeat)) return;
+        if (!Inside(feet, 0.6f)) return;
         Strap(rig);
     }
 
@@ -675,8 +675,8 @@ internal sealed partial class Station : INetThing
         if (_hum.activeSelf != moving) _hum.SetActive(moving);
         if (Time.time >= _nextHum)
         {
-            if (moving) { _nextHum = Time.time + AirOutClose; ImpactShake.Pulse(Hull.position); }
-            else if (_run == Run.Climb && _climbT < SafeDistance)
+            if (moving) { _nextHum = Time.time + 2.4f; ImpactShake.Pulse(Hull.position); }
+            else if (_run == Run.Climb && _climbT < 30f)
             { _nextHum = Time.time + 0.45f; ImpactShake.Pulse(Hull.position); }
             else if (_run == Run.Count && _cnt < 1f)
             { _nextHum = Time.time + 0.3f; ImpactShake.Pulse(Hull.position); }

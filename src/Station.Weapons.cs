@@ -98,8 +98,8 @@ internal sealed partial class Station : INetThing {
         }
         if (!_wantApply || Time.time < _applyAt) return;
         if (on == StationMod.PrefSafety.Value) { _wantApply = false; return; }
-        // The send repeats every ZoomRepeat seconds until the switch matches the setting.
-        _applyAt = Time.time + ZoomRepeat;
+        // The send repeats every 0.6 s until the switch matches the setting.
+        _applyAt = Time.time + 0.6f;
         Send("Send_SwSAFETY");
     }
 
@@ -227,8 +227,8 @@ internal sealed partial class Station : INetThing {
             return;
         }
         VoiceTx.State state = VoiceTx.Read();
-        // The meter jumps up to a new level at once and falls back at MostSlope per second.
-        _txLevel = Mathf.Max(state.Level, Mathf.MoveTowards(_txLevel, 0f, MostSlope * Time.deltaTime));
+        // The meter jumps up to a new level at once and falls back at 2.5 per second.
+        _txLevel = Mathf.Max(state.Level, Mathf.MoveTowards(_txLevel, 0f, 2.5f * Time.deltaTime));
         _txBar.localScale = new Vector3(0.19f * _txLevel, 1f, 1f);
         if (_wallTx.activeSelf != state.Sending) _wallTx.SetActive(state.Sending);
         if (_txLight.activeSelf != state.Sending) _txLight.SetActive(state.Sending);
@@ -241,9 +241,9 @@ internal sealed partial class Station : INetThing {
         // Stored after the log, so "samples moving" compares against the position from the
         // previous log, one second earlier.
         _txPos = mic.Position;
-        // A chosen mic that is still silent MostSlope seconds into this TALK is dropped for
+        // A chosen mic that is still silent 2.5 s into this TALK is dropped for
         // Fusion's mic.
-        if (TalkMic.Active && !state.Sending && state.Level <= 0f && Time.time - _talkSince > MostSlope) {
+        if (TalkMic.Active && !state.Sending && state.Level <= 0f && Time.time - _talkSince > 2.5f) {
             MelonLogger.Warning("[StationShip] " + TalkMic.Current + " gives only silence: going back to Fusion's mic for this TALK");
             World.Notify(TalkMic.Current + " is silent. Using Fusion's mic");
             TalkMic.GiveUp();
