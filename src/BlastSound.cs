@@ -96,7 +96,7 @@ internal static class BlastSound
             float sag = 35f + 75f * Exp(-t / 0.06f);
             p1 += 2 * Math.PI * sag / Rate;
             p2 += 2 * Math.PI * (28f + 20f * Exp(-t / 0.2f)) / Rate;
-            float det = ((float)Math.Sin(p1) * 2.6f * Exp(-t / 0.3f) +
+            float thump = ((float)Math.Sin(p1) * 2.6f * Exp(-t / 0.3f) +
                          (float)Math.Sin(p2) * 1.6f * Exp(-t / 0.7f) +
                          no2.Run(no.Run(x, 600f), 600f) * 3f * Exp(-t / 0.15f)) * rise;
 
@@ -111,7 +111,7 @@ internal static class BlastSound
             float crack = ec.Run(ck.Run(x, 2200f), 500f) *
                           (r.U() < 0.02f ? 1f : 0.1f) * Exp(-t / 0.9f) * 0.35f;
 
-            o[i] = det + tail + crack;
+            o[i] = thump + tail + crack;
         }
 
         return Finish(o, 1.8f);

@@ -59,13 +59,13 @@ namespace StationShip
                 MelonLoader.MelonLogger.Msg($"[StationShip] AIRLOCK: you are being blown out of the ship at {Sim.Height:F0} m");
             }
             _airThrown = Time.time;
-            Vector3 target2 = rm.physicsRig.rbFeet.position;
-            Vector3 feel = Hull.GetPointVelocity(target2) + AirWind(target2) * AirSpeed;
+            Vector3 feet = rm.physicsRig.rbFeet.position;
+            Vector3 targetVel = Hull.GetPointVelocity(feet) + AirWind(feet) * AirSpeed;
             // Every part of the rig gets the same target, taken at the feet, so the body is moved
             // as one piece.
             foreach (Rigidbody b in _airRig)
                 if (b != null && !b.isKinematic)
-                    b.velocity = Vector3.MoveTowards(b.velocity, feel, AirAccel * dt);
+                    b.velocity = Vector3.MoveTowards(b.velocity, targetVel, AirAccel * dt);
         }
 
         // The airlock's three screens, redrawn at most every tenth of a

@@ -285,9 +285,9 @@ internal sealed partial class Station
         // Standing on the highest foot keeps every leg above the ground.
         Vector3 want = new Vector3(_strike.position.x, hi + Lift, _strike.position.z);   // the standing height over the highest foot
         // The footprint is moved by the same offset the hull would move.
-        Footprint body = Print; body = body.MovedTo(body.Centre + (want - Hull.position));
+        Footprint landing = Print; landing = landing.MovedTo(landing.Centre + (want - Hull.position));
         // Only other ships' prints are tested, never our own.
-        if (ShipSpace.Blocked(body, World.PrintsBut(this), 1f))        // somebody else's: nobody lands there
+        if (ShipSpace.Blocked(landing, World.PrintsBut(this), 1f))        // somebody else's: nobody lands there
         {
             Say("LZ TAKEN BY ANOTHER SHIP");
             return ;

@@ -112,20 +112,20 @@ internal sealed partial class Station
     private void CameraBeat()
     {
         var on = _lit.activeInHierarchy;
-        var topT = false;
-        var pipT = false;
+        var drawTop = false;
+        var drawPip = false;
         if (on) { PoseCamera(); }
         if (on)
         {
             var u = Time.unscaledTime;
-            if (u >= _nextTop) { _nextTop = Mathf.Max(_nextTop + (1f / 30f), u); topT = true; }
-            else if (u >= _nextPip) { _nextPip = Mathf.Max(_nextPip + (1f / 15f), u); pipT = true; }
+            if (u >= _nextTop) { _nextTop = Mathf.Max(_nextTop + (1f / 30f), u); drawTop = true; }
+            else if (u >= _nextPip) { _nextPip = Mathf.Max(_nextPip + (1f / 15f), u); drawPip = true; }
         }
-        if (_camTop.enabled != topT) { _camTop.enabled = topT; }
+        if (_camTop.enabled != drawTop) { _camTop.enabled = drawTop; }
         var pip = _a.GetInteger("Pip");
-        if (_podCamLive) { pipT = false; }
-        var target = pipT && pip != 1;
-        var chase = pipT && pip == 1;
+        if (_podCamLive) { drawPip = false; }
+        var target = drawPip && pip != 1;
+        var chase = drawPip && pip == 1;
         if (_camTgt.enabled != target) { _camTgt.enabled = target; }
         if (_camChase.enabled != chase) { _camChase.enabled = chase; }
     }

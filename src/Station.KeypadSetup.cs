@@ -134,10 +134,10 @@ internal sealed partial class Station
         {
             if (index >= _entries.Count || _entries[index] == null) { return true; }
             var t = _entries[index].transform;
-            var inPanel = t.parent.name;
-            if (inPanel.StartsWith("Btn_KP")) { return true; }
-            locked = KeyLock.LockedButton(inPanel, _outsidePanelT != null && t.IsChildOf(_outsidePanelT));
-            name = inPanel;
+            var button = t.parent.name;
+            if (button.StartsWith("Btn_KP")) { return true; }
+            locked = KeyLock.LockedButton(button, _outsidePanelT != null && t.IsChildOf(_outsidePanelT));
+            name = button;
         }
         else if (index == -1) { locked = KeyLock.LockedSend(name); }
         else if (index == -2) { locked = KeyLock.LockedAsk(name); }
@@ -200,8 +200,8 @@ internal sealed partial class Station
         if (Time.time - _outsidePressAt > 1.5f || string.IsNullOrEmpty(line)) { return; }
         var p = OutsidePad();
         if (p == null) { return; }
-        var short1 = line.Length <= 18;
-        PadMsg(p, short1 ? line : "SHIP SAYS", short1 ? "" : (line.Length > 38 ? line.Substring(0, 38) : line), KAmber, 3f);
+        var fits = line.Length <= 18;
+        PadMsg(p, fits ? line : "SHIP SAYS", fits ? "" : (line.Length > 38 ? line.Substring(0, 38) : line), KAmber, 3f);
     }
 
     private Pad NearestPad()

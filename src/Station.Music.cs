@@ -243,34 +243,34 @@ internal sealed partial class Station : INetThing
         // s.
         _sharedShown = Mathf.MoveTowards(_sharedShown, _sharedVol, 30 * dt);
         // The song's timeline, -1 means no host supplies one.
-        float mineT = -1;
-        float simT = -1;
+        float toLift = -1;
+        float sinceLift = -1;
         if (_run == Run.Load && _auto && _rate > 0)
         {
-            mineT = MusicTiming.ToLift(_tt, StationMod.CraneSpeed, CountFrom);
+            toLift = MusicTiming.ToLift(_tt, StationMod.CraneSpeed, CountFrom);
         }
         else if (_run == Run.Count)
         {
-            mineT = _cnt;
+            toLift = _cnt;
         }
         else if (_run == Run.Climb && !_flatDone)
         {
-            simT = _climbT;
+            sinceLift = _climbT;
         }
         else if (StationMod.PrefMusicDirect.Value)
         {
             if (_pending == Go.Launch && _goAt > 0)
             {
                 // This is the seconds left until the launch, never below 0.
-                mineT = Mathf.Max(0, _goAt - Time.time);
+                toLift = Mathf.Max(0, _goAt - Time.time);
             }
             else if (Sim.Phase == ShipPhase.Climb)
             {
-                simT = Sim.Clock;
+                sinceLift = Sim.Clock;
             }
         }
         // Nothing counting down any more, let the hush go.
-        if (mineT < 0 && simT < 0)
+        if (toLift < 0 && sinceLift < 0)
         {
             // Clearing the hush here lets the next countdown play again.
             _hushed = false;
@@ -282,9 +282,9 @@ internal sealed partial class Station : INetThing
         float pos = 0;
         if (t != null && _launchOn && !_hushed)
         {
-            if (mineT >= 0 || simT >= 0)
+            if (toLift >= 0 || sinceLift >= 0)
             {
-                pos = MusicTiming.Pos(t.Drop, mineT, simT);
+                pos = MusicTiming.Pos(t.Drop, toLift, sinceLift);
                 // A track that is still loading counts as in the song. A loaded track stops 0.1 s
                 // before its end.
                 bool inSong = pos >= 0 && (!ready || pos < t.Length - 0.1f);
@@ -300,7 +300,7 @@ internal sealed partial class Station : INetThing
             }
         }
         // A new countdown allows the liftoff line to be logged again.
-        if (simT < 0)
+        if (sinceLift < 0)
         {
             // A new countdown, the liftoff line may be said again.
             _liftSaid = false;
@@ -459,7 +459,7 @@ internal sealed partial class Station : INetThing
         try
         {
             Vector3 head = Player.Head.position;
-            Vector3 mine = head;
+            Vector3 ears = head;
             string listener = "?";
             try
             {
@@ -478,7 +478,7 @@ internal sealed partial class Station : INetThing
                     if (ds < best)
                     {
                         best = ds;
-                        mine = l.transform.position;
+                        ears = l.transform.position;
                     }
                 }
                 listener = best < float.MaxValue ? $"{Mathf.Sqrt(best):F2} m from your head" : "none found";
@@ -515,7 +515,7 @@ internal sealed partial class Station : INetThing
                 }
                 Vector3 at = s.transform.position;
                 nearest = Mathf.Min(nearest, (at - head).magnitude);
-                nearMine = Mathf.Min(nearMine, (at - mine).magnitude);
+                nearMine = Mathf.Min(nearMine, (at - ears).magnitude);
             }
             // How many ship sounds are playing anywhere, to tell a dead sound system from one source gone quiet.
             int anyOn = 0;
