@@ -37,9 +37,10 @@ internal sealed partial class Station
         }
 
         // and, while he's aboard, what's in his hands, which may be held clear of the cabin
+        if (!Aboard()) { return ; }
         foreach (Hand h in new Hand[] { Player.LeftHand, Player.RightHand })
         {
-            GameObject held = h != null && Aboard() ? Player.GetObjectInHand(h) : null;
+            GameObject held = h != null ? Player.GetObjectInHand(h) : null;
             if (held == null) { continue ; }
             Rigidbody rb = held.GetComponentInParent<Rigidbody>();
             if (rb == null) { continue ; }
