@@ -205,7 +205,7 @@ namespace StationShip
             float dPod = head != null && _pmScreen != null && _pmVidR != null
                 ? (head.position - _pmScreen.position).sqrMagnitude : float.MaxValue;
             float dPcMv = PcMovieDist(head);
-            bool near = dWing < MovieNear * MovieNear || dPod < PodMovieNear * PodMovieNear || dPcMv < PodMovieNear * PodMovieNear;
+            bool near = dWing < MovieNear * MovieNear || dPod < PodMovieNear * PodMovieNear || dPcMv < 4f * 4f;
             // The Movie sound whole-ship option: on while you are aboard, in the pod or in the tunnel.
             bool whole = StationMod.PrefMovieSound != null && StationMod.PrefMovieSound.Value == 1;
             bool inPod = whole && _pmScreen != null && _pmVidR != null && MeInPod();
